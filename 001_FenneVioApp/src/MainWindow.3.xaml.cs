@@ -1,0 +1,435 @@
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using FenneVio.Contracts;
+namespace FenneVio.App;
+public partial class MainWindow : Window
+{
+    internal Grid ContentRoot = new();
+    internal Border Wallpaper = new();
+    internal ImageBrush WallpaperImage = new();
+    internal Border WallpaperDimmer = new();
+    internal Button MaximizeButton = new();
+    internal Border Sidebar = new();
+    internal TextBlock SidebarBrand = new();
+    internal Button SidebarToggle = new();
+    internal System.Windows.Shapes.Path SidebarChevron = new();
+    internal Button NavSubscriptions = new();
+    internal TextBlock ConnectionNavLabel = new();
+    internal Button NavSettings = new();
+    internal TextBlock SettingsNavLabel = new();
+    internal Button NavDiagnostics = new();
+    internal TextBlock HelpNavLabel = new();
+    internal StackPanel SidebarFooter = new();
+    internal TextBlock VersionText = new();
+    internal Grid PageBody = new();
+    internal TextBlock PageTitle = new();
+    internal TextBlock PageSubtitle = new();
+    internal Button AddButton = new();
+    internal Border ConnectionCard = new();
+    internal System.Windows.Shapes.Ellipse StateDot = new();
+    internal TextBlock ConnectionText = new();
+    internal TextBlock ConnectionMessage = new();
+    internal ServerNameText ActiveServerText = new();
+    internal TextBlock DurationText = new();
+    internal ComboBox NetworkMode = new();
+    internal Button ConnectButton = new();
+    internal Grid ActivityTrack = new();
+    internal System.Windows.Shapes.Rectangle ActivityLine = new();
+    internal TranslateTransform ActivityOffset = new();
+    internal Grid SubscriptionsPanel = new();
+    internal ListBox SourceList = new();
+    internal Button RefreshButton = new();
+    internal Button RemoveLocalNodeButton = new();
+    internal Button RemoveButton = new();
+    internal TextBlock SourceTitle = new();
+    internal TextBlock SourceInfo = new();
+    internal StackPanel SubscriptionInfoPanel = new();
+    internal TextBlock SubscriptionTrafficText = new();
+    internal TextBlock SubscriptionExpiryText = new();
+    internal Button MainSupportButton = new();
+    internal Button WebsiteButton = new();
+    internal Button LatencyButton = new();
+    internal TextBlock LatencyStatusText = new();
+    internal Button RecommendedCompatibilityButton = new();
+    internal ListBox NodeList = new();
+    internal ScrollViewer SettingsPanel = new();
+    internal ComboBox ThemeChoice = new();
+    internal TextBlock BackgroundCaption = new();
+    internal Slider BackgroundStrength = new();
+    internal Button CheckUpdatesButton = new();
+    internal TextBlock UpdateStatusText = new();
+    internal ComboBox PingMethodChoice = new();
+    internal StackPanel PingProxyPanel = new();
+    internal ComboBox PingProxyModeChoice = new();
+    internal TextBlock PingProxyDescription = new();
+    internal TextBlock RoutingModeText = new();
+    internal Button FullVpnButton = new();
+    internal Button RoutingProfilesButton = new();
+    internal Button JournalButton = new();
+    internal Button NetworkSettingsButton = new();
+    internal Button CompatibilityButton = new();
+    internal Button SubscriptionFormatButton = new();
+    internal ScrollViewer DiagnosticsPanel = new();
+    internal Button ExportButton = new();
+    internal Button SupportButton = new();
+    internal TextBlock DiagnosticText = new();
+    internal TextBlock NodeDetail = new();
+    internal Button SiteCheckButton = new();
+    internal TextBlock StatusText = new();
+    internal Button QuickReportButton = new();
+    /// <summary>
+    /// Children are added in drawing order, so later entries paint on top. The dimmer sits over the
+    /// wallpaper and the shell sits over both.
+    /// </summary>
+    public void InitializeComponent()
+    {
+        Wallpaper.Background = WallpaperImage;
+        ContentRoot.Children.Add(Wallpaper);
+        ContentRoot.Children.Add(WallpaperDimmer);
+
+        var shell = new Grid();
+        shell.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        shell.RowDefinitions.Add(new RowDefinition());
+        shell.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        shell.ColumnDefinitions.Add(new ColumnDefinition());
+        ContentRoot.Children.Add(shell);
+
+        var minimizeButton = new Button();
+        minimizeButton.Click += Minimize_Click;
+        MaximizeButton.Click += Maximize_Click;
+        var closeButton = new Button();
+        closeButton.Click += CloseWindow_Click;
+        var titleBar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        titleBar.Children.Add(minimizeButton);
+        titleBar.Children.Add(MaximizeButton);
+        titleBar.Children.Add(closeButton);
+        Grid.SetColumn(titleBar, 1);
+        shell.Children.Add(titleBar);
+
+        SidebarToggle.Content = SidebarChevron;
+        SidebarToggle.Click += SidebarToggle_Click;
+        NavSubscriptions.Content = ConnectionNavLabel;
+        NavSubscriptions.Click += Subscriptions_Click;
+        NavSettings.Content = SettingsNavLabel;
+        NavSettings.Click += Settings_Click;
+        NavDiagnostics.Content = HelpNavLabel;
+        NavDiagnostics.Click += Diagnostics_Click;
+        var navigation = new StackPanel();
+        navigation.Children.Add(SidebarBrand);
+        navigation.Children.Add(SidebarToggle);
+        navigation.Children.Add(NavSubscriptions);
+        navigation.Children.Add(NavSettings);
+        navigation.Children.Add(NavDiagnostics);
+        SidebarFooter.VerticalAlignment = VerticalAlignment.Bottom;
+        SidebarFooter.Children.Add(VersionText);
+        var sidebarContent = new Grid();
+        sidebarContent.Children.Add(navigation);
+        sidebarContent.Children.Add(SidebarFooter);
+        Sidebar.Child = sidebarContent;
+        Grid.SetRow(Sidebar, 1);
+        shell.Children.Add(Sidebar);
+
+        PageBody.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        PageBody.RowDefinitions.Add(new RowDefinition());
+        PageBody.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        Grid.SetRow(PageBody, 1);
+        Grid.SetColumn(PageBody, 1);
+        shell.Children.Add(PageBody);
+
+        var headings = new StackPanel();
+        headings.Children.Add(PageTitle);
+        headings.Children.Add(PageSubtitle);
+        AddButton.HorizontalAlignment = HorizontalAlignment.Right;
+        AddButton.Click += Add_Click;
+        var header = new Grid();
+        header.Children.Add(headings);
+        header.Children.Add(AddButton);
+        PageBody.Children.Add(header);
+
+        var pages = new Grid();
+        Grid.SetRow(pages, 1);
+        PageBody.Children.Add(pages);
+
+        var stateLine = new StackPanel { Orientation = Orientation.Horizontal };
+        stateLine.Children.Add(StateDot);
+        stateLine.Children.Add(ConnectionText);
+        ConnectButton.Click += Connect_Click;
+        ActivityLine.RenderTransform = ActivityOffset;
+        ActivityTrack.Children.Add(ActivityLine);
+        var card = new StackPanel();
+        card.Children.Add(stateLine);
+        card.Children.Add(ConnectionMessage);
+        card.Children.Add(ActiveServerText);
+        card.Children.Add(DurationText);
+        card.Children.Add(NetworkMode);
+        card.Children.Add(ConnectButton);
+        card.Children.Add(ActivityTrack);
+        ConnectionCard.Child = card;
+
+        var connectionPage = new Grid();
+        connectionPage.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        connectionPage.RowDefinitions.Add(new RowDefinition());
+        connectionPage.Children.Add(ConnectionCard);
+        Grid.SetRow(SubscriptionsPanel, 1);
+        connectionPage.Children.Add(SubscriptionsPanel);
+        pages.Children.Add(connectionPage);
+
+        SubscriptionsPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        SubscriptionsPanel.ColumnDefinitions.Add(new ColumnDefinition());
+        SourceList.SelectionChanged += Source_Changed;
+        RefreshButton.Click += Refresh_Click;
+        RemoveLocalNodeButton.Click += RemoveLocalNode_Click;
+        RemoveButton.Click += Remove_Click;
+        var sourceActions = new StackPanel { Orientation = Orientation.Horizontal };
+        sourceActions.Children.Add(RefreshButton);
+        sourceActions.Children.Add(RemoveLocalNodeButton);
+        sourceActions.Children.Add(RemoveButton);
+        var sourceColumn = new DockPanel();
+        DockPanel.SetDock(sourceActions, Dock.Bottom);
+        sourceColumn.Children.Add(sourceActions);
+        sourceColumn.Children.Add(SourceList);
+        SubscriptionsPanel.Children.Add(sourceColumn);
+
+        SubscriptionInfoPanel.Children.Add(SubscriptionTrafficText);
+        SubscriptionInfoPanel.Children.Add(SubscriptionExpiryText);
+        MainSupportButton.Click += Support_Click;
+        WebsiteButton.Click += Website_Click;
+        LatencyButton.Click += Latency_Click;
+        RecommendedCompatibilityButton.Click += RecommendedCompatibility_Click;
+        var sourceLinks = new StackPanel { Orientation = Orientation.Horizontal };
+        sourceLinks.Children.Add(MainSupportButton);
+        sourceLinks.Children.Add(WebsiteButton);
+        sourceLinks.Children.Add(LatencyButton);
+        sourceLinks.Children.Add(LatencyStatusText);
+        sourceLinks.Children.Add(RecommendedCompatibilityButton);
+        var sourceHeader = new StackPanel();
+        sourceHeader.Children.Add(SourceTitle);
+        sourceHeader.Children.Add(SourceInfo);
+        sourceHeader.Children.Add(SubscriptionInfoPanel);
+        sourceHeader.Children.Add(sourceLinks);
+        NodeList.SelectionChanged += Node_Changed;
+        var details = new DockPanel();
+        DockPanel.SetDock(sourceHeader, Dock.Top);
+        details.Children.Add(sourceHeader);
+        details.Children.Add(NodeList);
+        Grid.SetColumn(details, 1);
+        SubscriptionsPanel.Children.Add(details);
+
+        ThemeChoice.SelectionChanged += Theme_Changed;
+        var pickBackgroundButton = new Button();
+        pickBackgroundButton.Click += PickBackground_Click;
+        var removeBackgroundButton = new Button();
+        removeBackgroundButton.Click += RemoveBackground_Click;
+        BackgroundStrength.ValueChanged += BackgroundStrength_Changed;
+        BackgroundStrength.PreviewMouseLeftButtonUp += BackgroundStrength_Save;
+        BackgroundStrength.KeyUp += BackgroundStrength_KeyUp;
+        CheckUpdatesButton.Click += CheckUpdates_Click;
+        PingMethodChoice.SelectionChanged += PingMethod_Changed;
+        PingProxyModeChoice.SelectionChanged += PingProxyMode_Changed;
+        PingProxyPanel.Children.Add(PingProxyModeChoice);
+        PingProxyPanel.Children.Add(PingProxyDescription);
+        FullVpnButton.Click += FullVpn_Click;
+        RoutingProfilesButton.Click += RoutingProfiles_Click;
+        JournalButton.Click += Journal_Click;
+        NetworkSettingsButton.Click += NetworkSettings_Click;
+        CompatibilityButton.Click += Compatibility_Click;
+        SubscriptionFormatButton.Click += SubscriptionFormat_Click;
+        var settingsContent = new StackPanel();
+        settingsContent.Children.Add(ThemeChoice);
+        settingsContent.Children.Add(pickBackgroundButton);
+        settingsContent.Children.Add(removeBackgroundButton);
+        settingsContent.Children.Add(BackgroundCaption);
+        settingsContent.Children.Add(BackgroundStrength);
+        settingsContent.Children.Add(CheckUpdatesButton);
+        settingsContent.Children.Add(UpdateStatusText);
+        settingsContent.Children.Add(PingMethodChoice);
+        settingsContent.Children.Add(PingProxyPanel);
+        settingsContent.Children.Add(RoutingModeText);
+        settingsContent.Children.Add(FullVpnButton);
+        settingsContent.Children.Add(RoutingProfilesButton);
+        settingsContent.Children.Add(JournalButton);
+        settingsContent.Children.Add(NetworkSettingsButton);
+        settingsContent.Children.Add(CompatibilityButton);
+        settingsContent.Children.Add(SubscriptionFormatButton);
+        SettingsPanel.Content = settingsContent;
+        pages.Children.Add(SettingsPanel);
+
+        ExportButton.Click += Export_Click;
+        SupportButton.Click += Support_Click;
+        var diagnosticsJournalButton = new Button();
+        diagnosticsJournalButton.Click += Journal_Click;
+        var installServiceButton = new Button();
+        installServiceButton.Click += InstallService_Click;
+        var recoverButton = new Button();
+        recoverButton.Click += Recover_Click;
+        SiteCheckButton.Click += SiteCheck_Click;
+        var removeServiceButton = new Button();
+        removeServiceButton.Click += RemoveService_Click;
+        var diagnosticsContent = new StackPanel();
+        diagnosticsContent.Children.Add(ExportButton);
+        diagnosticsContent.Children.Add(SupportButton);
+        diagnosticsContent.Children.Add(diagnosticsJournalButton);
+        diagnosticsContent.Children.Add(DiagnosticText);
+        diagnosticsContent.Children.Add(NodeDetail);
+        diagnosticsContent.Children.Add(installServiceButton);
+        diagnosticsContent.Children.Add(recoverButton);
+        diagnosticsContent.Children.Add(SiteCheckButton);
+        diagnosticsContent.Children.Add(removeServiceButton);
+        DiagnosticsPanel.Content = diagnosticsContent;
+        pages.Children.Add(DiagnosticsPanel);
+
+        QuickReportButton.Click += Export_Click;
+        var footer = new StackPanel { Orientation = Orientation.Horizontal };
+        footer.Children.Add(StatusText);
+        footer.Children.Add(QuickReportButton);
+        Grid.SetRow(footer, 2);
+        PageBody.Children.Add(footer);
+
+        Content = ContentRoot;
+    }
+    /// <summary>
+    /// The animation runs only while connecting or disconnecting and the window is not closing; a
+    /// null catalog counts as idle. The cached flags skip the call when nothing has changed, so
+    /// only force re-applies an unchanged state.
+    /// </summary>
+    private void UpdateActivity(bool force = false) { var active = !closingUi && catalog?.ConnectionState is "connecting" or "disconnecting"; var enabled = UiMotion.Enabled; if (!force && active == activityActive && enabled == motionEnabled) return; activityActive = active; motionEnabled = enabled; UiMotion.Activity(ActivityTrack, ActivityLine, ActivityOffset, active); }
+    private void SystemVisualsChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        // A system animation or contrast change does not alter the cached flags, so force is
+        // needed. closingUi is read again inside the queued action because the window may start
+        // closing before it runs.
+        if (e.PropertyName is "ClientAreaAnimation" or "HighContrast")
+            Dispatcher.BeginInvoke(new Action(() => { if (!closingUi) UpdateActivity(true); }));
+    }
+    /// <summary>
+    /// The clip is built from the current size, so it has to be rebuilt after any resize or state
+    /// change. Maximized windows get square corners; otherwise the radius is 12.
+    /// </summary>
+    private void UpdateShellClip() { ContentRoot.Clip = new RectangleGeometry(new System.Windows.Rect(0, 0, ContentRoot.ActualWidth, ContentRoot.ActualHeight), WindowState == WindowState.Maximized ? 0 : 12, WindowState == WindowState.Maximized ? 0 : 12); }
+    private void Window_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.F11) { ToggleFullScreen(); e.Handled = true; return; }
+        // Escape is handled only in full screen, so other handlers still receive it.
+        if (e.Key == Key.Escape && fullScreen) { ToggleFullScreen(); e.Handled = true; return; }
+        if (e.Key == Key.F1) { Diagnostics_Click(this, new RoutedEventArgs()); e.Handled = true; return; }
+        if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.I && AddButton.IsEnabled && !busy) { Add_Click(this, new RoutedEventArgs()); e.Handled = true; return; }
+        if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.R && RefreshButton.IsEnabled) { Refresh_Click(this, new RoutedEventArgs()); e.Handled = true; }
+    }
+    private async void Export_Click(object sender, RoutedEventArgs e)
+    {
+        // With no catalog there is nothing to report, so no dialog is shown.
+        if (catalog is null) return;
+        var dialog = new SaveFileDialog { Filter = "Отчёт для поддержки (*.json)|*.json", FileName = "SELTENIA-diagnostics.json" };
+        if (dialog.ShowDialog(this) != true) return;
+        // Values set in the with-block replace whatever Create filled in. Maintenance is null when
+        // App.Desktop is null.
+        var report = SafeDiagnosticReport.Create(catalog) with
+        {
+            SiteChecks = SafeDiagnosticReport.SafeSites(siteChecks),
+            SchemaVersion = 16,
+            NetworkProfile = SafeDiagnosticReport.SafeProfile(networkSettings),
+            Maintenance = ((App)System.Windows.Application.Current).Desktop?.MaintenanceHistory.Snapshot,
+            LastImportFailure = SafeDiagnosticReport.SafeImportFailure(importFeedback.LastFailure)
+        };
+        if (catalog.InstalledServiceVersion == "0.6.47-diag1") report = report with { InstalledServiceVersion = "0.6.47-diag1" };
+        // Only I/O and access errors are turned into a status message; any other exception is not
+        // caught here.
+        try { await File.WriteAllTextAsync(dialog.FileName, System.Text.Json.JsonSerializer.Serialize(report, DiagnosticJson)); StatusText.Text = "Отчёт сохранён. Отправьте этот файл в поддержку SELTENIA."; }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { StatusText.Text = "Не удалось сохранить отчёт в выбранную папку."; }
+    }
+    /// <summary>
+    /// Copies the shared protocol options, so field naming matches the rest of the wire format, and
+    /// adds indentation for readability.
+    /// </summary>
+    private static readonly System.Text.Json.JsonSerializerOptions DiagnosticJson = new(Protocol.Json) { WriteIndented = true };
+    /// <summary>
+    /// Each named state renders a fixed synthetic catalog. Any other value falls to the last branch
+    /// and is used as the subscription status. Only the service and cleanup branches call
+    /// UpdateButtons.
+    /// </summary>
+    public void SetDesignPreview(string state = "ready")
+    {
+        designPreview = true;
+        if (state == "settling")
+        {
+            Apply(new CatalogView("0.6.54", false, "disconnecting", "Завершаем сеанс.", [], "STOPPING", "tun", null, "SETTLING", null, null), null);
+            UpdateButtons();
+            return;
+        }
+        if (state == "upgrade")
+        {
+            Apply(new CatalogView("0.6.54", false, "unavailable", "Обновление не запускает VPN и сохраняет подписку.", [], "SYSTEM_SERVICE_UPGRADE_REQUIRED", "none", null, "NOT_REQUIRED", null, null), null);
+            UpdateButtons();
+            return;
+        }
+        if (state is "stopped-old-service" or "stopped-current-service" or "unavailable-service")
+        {
+            // Only "stopped-current-service" yields the STOPPED code. Only "stopped-old-service"
+            // reports the older installed version, "0.6.18" against "0.6.54".
+            Apply(new CatalogView("0.6.54", false, "unavailable", "Синтетический пример состояния службы.", [], state == "stopped-current-service" ? "SYSTEM_SERVICE_STOPPED" : "SYSTEM_SERVICE_UNAVAILABLE", "none", null, "NOT_REQUIRED", null, state == "stopped-old-service" ? "0.6.18" : "0.6.54", null), null);
+            UpdateButtons();
+            return;
+        }
+        if (state == "cleanup")
+        {
+            Apply(new CatalogView("0.6.54", false, "faulted", "Не подтверждена очистка сети. Повторное подключение заблокировано.", [], "CLEANUP_INCOMPLETE", "none", "DISCONNECTED", "OWN_ADAPTER_REMAINS"), null);
+            UpdateButtons();
+            StatusText.Text = "Синтетический пример очистки · никаких изменений сети";
+            return;
+        }
+        var node = new NodeView("preview", "Пример локации • 320 МБ / 50 ГБ", "vless", "XHTTP · REALITY", [new IssueView("XHTTP_CORE_PENDING", "query.type", "Требуется проверка ядра.")]);
+        if (state == "connected-full")
+        {
+            Apply(new CatalogView("0.6.54", true, "connected", "Синтетический сеанс; сеть не запускалась.", [new SourceView("preview", "FENNEVIO", "vpn", "ready", null, null, null, null, true, false, false, null, false, 1, [node], AccessClass: "all_vpn")],
+                "CONNECTED", "tun", null, "NOT_REQUIRED", null, null, null, "NOT_REQUESTED", 3661), null);
+            UpdateButtons();
+            return;
+        }
+        if (state == "compatible")
+        {
+            var nodes = new List<NodeView>();
+            for (var i = 0; i < 6; i++) nodes.Add(new NodeView("preview-" + i, "Синтетический узел " + (i + 1), i < 3 ? "hysteria2" : "vless", i < 3 ? "QUIC · TLS" : "TCP · TLS", []));
+            // These renames use indices from before the Insert below. Moving them after it would
+            // rename the wrong nodes.
+            nodes[0] = nodes[0] with { Name = "🇫🇮 Финляндия · Hysteria2" };
+            nodes[1] = nodes[1] with { Name = "🇫🇷 Франция · Hysteria2" };
+            nodes[3] = nodes[3] with { Name = "🇫🇮 Финляндия · XHTTP" };
+            nodes[4] = nodes[4] with { Name = "🇨🇿 Чехия · XHTTP" };
+            nodes[3] = nodes[3] with { Details = "XHTTP · TLS", Issues = [new IssueView("XHTTP_CORE_PENDING", "query.type", "Информация: реальное соединение ещё не проверено.")] };
+            // Inserting at index 2 gives 7 entries, 6 nodes plus 1 unrecognised entry, which is
+            // the "6 + 1" shown in the status text.
+            nodes.Insert(2, new NodeView("preview-blocked", "Нераспознанная запись подписки", "unsupported", "Не VPN-узел до классификации · сохранена защищённо", [new IssueView("PROTOCOL_UNSUPPORTED", "protocol", "Может быть служебной ссылкой. Не открывается автоматически.")]));
+            Apply(new CatalogView("0.6.54", false, "unavailable", "Проверка импорта: VPN и изменение сети отключены.", [new SourceView("preview", "VPN · режим совместимости", "vpn", "ready", null, null, null, null, true, false, true, "Нераспознанных записей: 1. Это может быть служебная ссылка; автоматически не открывается. Остальные узлы проходят обычную проверку.", true, 1, nodes,
+                AccessClass: "personal", Usage: new SubscriptionUsageView(1_073_741_824, 2_147_483_648, 53_687_091_200, 1_798_761_600, DateTimeOffset.Parse("2026-10-10T12:00:00+03:00")),
+                ClientProfileAvailable: true)],
+                "IMPORT_ONLY", "none", null, "NOT_REQUIRED"), null);
+            StatusText.Text = "Визуальный пример 6 + 1 · это не рабочая подписка";
+            return;
+        }
+        // "ready" carries no notice; every other state gets BlockedNotice for that state.
+        Apply(new CatalogView("0.6.54", false, "disconnected", "Сетевой модуль ещё не установлен.", [new SourceView("preview", "БС · пример интерфейса", "whitelist", state,
+            DateTimeOffset.Parse("2026-10-05T12:00:00+03:00"), null, null, null, true, false, false, state == "ready" ? null : BlockedNotice(state), false, 1, [node], AccessClass: "personal")], "LEGACY", "none", null, "NOT_REQUIRED"), null);
+        StatusText.Text = "Визуальный пример · это не рабочая подписка";
+    }
+    internal void ApplyUiTest(CatalogView value) { designPreview = true; Apply(value); UpdateButtons(); }
+    internal void TestPage(bool diagnostics) => ShowPage(diagnostics ? "diagnostics" : "connection");
+    internal void TestSettingsPage() => ShowPage("settings");
+    internal void TestPolling(bool value) { polling = value; UpdateButtons(); }
+    /// <summary>
+    /// Every kind other than "whitelist" is shown as an ordinary VPN, including unknown kinds.
+    /// </summary>
+    internal static string KindText(string kind) => kind is "whitelist" ? "БС / белые списки" : "Обычный VPN";
+    internal static string StateText(string state) => SubscriptionStatus.Text(state);
+    /// <summary>
+    /// Russian plural forms. The 11–14 test has to come first, because those numbers end in 1–4 but
+    /// still take "серверов". For example, 1 → "1 сервер", 3 → "3 сервера", 12 → "12 серверов", 21
+    /// → "21 сервер", 112 → "112 серверов".
+    /// </summary>
+    private static string ServerCount(int count) => count + " " + (count % 100 is >= 11 and <= 14 ? "серверов" : (count % 10) switch { 1 => "сервер", 2 or 3 or 4 => "сервера", _ => "серверов" });
+    private static string BlockedNotice(string state) => SubscriptionStatus.Notice(state);
+}
