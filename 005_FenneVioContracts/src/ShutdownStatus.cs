@@ -3,12 +3,12 @@ namespace FenneVio.Contracts;
 public static class ShutdownStatus
 {
     /// <summary>
-    /// Both flags must be false and cleanup released or not required; then either the tunnel is
+    /// The proxy flag must be false, and with a tunnel cleanup released or not required; then either the tunnel is
     /// disconnected, or the service is reported missing or outdated, which also counts as shut
     /// down.
     /// </summary>
     public static bool Confirmed(CatalogView catalog, bool noTunnel, bool proxyFault) =>
-        !proxyFault && !noTunnel && catalog.CleanupCode is "NOT_REQUIRED" or "RELEASED"
+        noTunnel && !proxyFault || !proxyFault && catalog.CleanupCode is "NOT_REQUIRED" or "RELEASED"
         && (catalog.ConnectionState == "disconnected"
             && catalog.ConnectionCode is "READY" or "DISCONNECTED" or "LEASE_EXPIRED"
             || catalog.ConnectionState == "unavailable"
