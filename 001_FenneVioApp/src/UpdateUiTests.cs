@@ -61,7 +61,7 @@ internal static class UpdateUiTests
         {
             // Any request other than the expected feed URL fails the test, so unexpected network
             // calls are caught.
-            if (request.RequestUri?.AbsoluteUri != "https://updates.example/updates/windows/latest.json")
+            if (request.RequestUri?.AbsoluteUri != "https://fennevio.example/updates/windows/latest.json")
                 throw new InvalidOperationException("TEST_UPDATES_UNEXPECTED_HTTP");
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
             { Content = new StringContent("{\"schemaVersion\":1,\"release\":null,\"signature\":null}", Encoding.UTF8, "application/json") });
