@@ -118,6 +118,8 @@ public class StatusTests
         Assert.False(ShutdownStatus.Confirmed(Catalog("connected", "CONNECTED"), false, false));
         Assert.False(ShutdownStatus.Confirmed(Catalog("disconnected", "READY", "SETTLING"), false, false));
         Assert.False(ShutdownStatus.Confirmed(Catalog("disconnected", "READY"), false, true));
+        Assert.True(ShutdownStatus.Confirmed(Catalog("unavailable", "IMPORT_ONLY"), true, false));
+        Assert.False(ShutdownStatus.Confirmed(Catalog("unavailable", "IMPORT_ONLY"), true, true));
     }
 
     [Fact]

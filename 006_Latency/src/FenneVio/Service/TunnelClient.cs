@@ -32,7 +32,7 @@ internal sealed class TunnelClient(string? pipeName = null)
             await Framing.WriteAsync(pipe, request, token);
             reply = await Framing.ReadAsync<TunnelReply>(pipe, token);
         }
-        catch (Exception error) when (error is TimeoutException or IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException)
+        catch (Exception error) when (error is System.TimeoutException or IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException)
         {
             return Unavailable(ServiceCode());
         }
