@@ -57,8 +57,7 @@ internal sealed class TunnelClient(string? pipeName = null)
         try
         {
             using var service = new ServiceController(TunnelProtocol.ServiceName);
-            return service.Status is ServiceControllerStatus.Stopped or ServiceControllerStatus.StopPending
-                ? "SYSTEM_SERVICE_STOPPED" : "SYSTEM_SERVICE_UNAVAILABLE";
+            return service.Status == ServiceControllerStatus.Stopped ? "SYSTEM_SERVICE_STOPPED" : "SYSTEM_SERVICE_UNAVAILABLE";
         }
         // 1060 is ERROR_SERVICE_DOES_NOT_EXIST.
         catch (InvalidOperationException error) when (error.InnerException is Win32Exception { NativeErrorCode: 1060 })
