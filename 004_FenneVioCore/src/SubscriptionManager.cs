@@ -43,7 +43,7 @@ public sealed partial class SubscriptionManager
             var diff = Diff(existing.Current.Nodes, candidate.Current.Nodes, existing.AllowHysteriaFingerprintFallback);
             // PolicyOnly makes commit leave fetch timestamps and the error code unchanged.
             var id = Guid.NewGuid().ToString("N"); previews[id] = new(candidate, existing.Id, existing.Revision, DateTimeOffset.UtcNow, diff, PolicyOnly: true);
-            return new(id, candidate.View().Title, candidate.Kind, candidate.Current.State, diff, [.. candidate.Current.Nodes.Select(n => n.View(candidate.AllowHysteriaFingerprintFallback))]);
+            return new(id, candidate.View().Title, candidate.Kind, candidate.Current.State, diff, [.. candidate.Current.Nodes.Select(n => n.View(candidate.AllowHysteriaFingerprintFallback))], candidate.Current.Metadata.Announcement);
         }
         finally { gate.Release(); }
     }
