@@ -629,6 +629,6 @@ public static partial class SubscriptionParser
     static ClientFault Fault(string code,string message)=>new(code,message);
 
     [GeneratedRegex(@"%(?![0-9A-Fa-f]{2})", RegexOptions.CultureInvariant)] private static partial Regex BadPercent();
-    [GeneratedRegex(@"^(?:[0-9a-fA-F]{2}){0,8}$", RegexOptions.CultureInvariant)] private static partial Regex ShortId();
+    [GeneratedRegex(@"^(?:[0-9a-fA-F]{2}){0,8}$", RegexOptions.CultureInvariant)] internal static partial Regex ShortId();
     [GeneratedRegex(@"^[A-Za-z][A-Za-z0-9_-]*[ \t]*:(?!//)", RegexOptions.CultureInvariant)] private static partial Regex YamlField();
 }
