@@ -113,7 +113,7 @@ public sealed partial class SubscriptionManager
         finally { gate.Release(); }
     }
     // Returns the secret, node-specific VPN URI and mode-specific policy. Direct/VPN never borrows provider rules.
-    public async Task<(string Uri, NetworkSettings Settings)> ConnectionPlanAsync(string sourceId, string nodeId, NetworkSettings? settings, bool useTun, CancellationToken token = default)
+    public async Task<(string ConnectionText, NetworkSettings NetworkSettings)> ConnectionPlanAsync(string sourceId, string nodeId, NetworkSettings? settings, bool useTun, CancellationToken token = default)
     {
         await gate.WaitAsync(token);
         try

@@ -82,7 +82,7 @@ public sealed class WindowsTunnelRuntime : ITunnelRuntime
         // Process detection runs only in TUN mode with compatibility set to auto.
         var compatibility=ZapretCompatibilityPolicy.Select(settings,useTun,useTun&&settings.ZapretCompatibilityMode=="auto"
             ? ZapretProcessDetection.Read()
-            : PacketFilterPresence.None);
+            : PacketFilterPresence.Absent);
         compatibilityState=compatibility.Status;
         effectiveTunStack=compatibility.Stack;
         if(useTun)settings=settings with{Stack=compatibility.Stack};

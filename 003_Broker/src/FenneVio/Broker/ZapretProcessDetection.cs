@@ -26,7 +26,7 @@ internal static class ZapretProcessDetection
                 // Dispose every match before the early return, so no process handles are held once
                 // the result is known.
                 foreach (var process in matches) process.Dispose();
-                if (hasAny) return PacketFilterPresence.Running;
+                if (hasAny) return PacketFilterPresence.Present;
             }
 
             return PacketFilterPresence.Absent;

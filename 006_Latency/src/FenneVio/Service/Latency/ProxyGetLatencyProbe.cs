@@ -307,7 +307,7 @@ public sealed class ProxyGetLatencyProbe : IServerProxyLatencyProbe, IServerProx
             diagnosticPassword,
             false,
             "FENNEVIO-v3",
-            protectionSettings: new() { IpMode = "dual" });
+            networkSettings: new() { IpMode = "dual" });
 
     public async Task<int?> MeasureAsync(
         ServerLatencyTarget target,
@@ -371,8 +371,8 @@ public sealed class ProxyGetLatencyProbe : IServerProxyLatencyProbe, IServerProx
             ? TunnelConfigBuilder.Build(
                 node, endpoint, bridgePort, bridgePassword,
                 diagnosticPort, diagnosticPassword, false, "FENNEVIO-v3",
-                protectionSettings: new() { IpMode = "dual" },
-                preResolvedServerAddresses: dnsAddresses)
+                networkSettings: new() { IpMode = "dual" },
+                groupEndpoints: dnsAddresses)
             : BuildPlan(node, endpoint, bridgePort, bridgePassword,
                 diagnosticPort, diagnosticPassword);
         var sing = new EngineProcess();

@@ -51,7 +51,7 @@ internal sealed class ProxyLatencyBatch : IServerLatencyPreparedBatch, IAsyncDis
                         || target.Port is < 1 or > 65535
                         || target.Host.Length is > 253 or 0
                         || Uri.CheckHostName(target.Host) == UriHostNameType.Unknown)
-                        throw new ClientFault("LATENCY_TARGET_INVALID");
+                        throw new ClientFault("LATENCY_TARGET_INVALID", "Некорректный сервер для проверки пинга.");
                     var uriBytes = System.Text.Encoding.UTF8.GetBytes(target.ConnectionUri);
                     Node node;
                     try
@@ -66,7 +66,7 @@ internal sealed class ProxyLatencyBatch : IServerLatencyPreparedBatch, IAsyncDis
                     // The parsed node must match the target's host, port and protocol, otherwise
                     // the target is rejected.
                     if (node.Host != target.Host || node.Port != target.Port || node.Protocol != target.Protocol)
-                        throw new ClientFault("LATENCY_TARGET_INVALID");
+                        throw new ClientFault("LATENCY_TARGET_INVALID", "Некорректный сервер для проверки пинга.");
                     IPAddress[]? group = null;
                     IPAddress[] addresses;
                     if (node.AutoSelection is not null)
