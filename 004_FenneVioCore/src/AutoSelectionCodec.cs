@@ -125,6 +125,30 @@ public static partial class AutoSelectionCodec
   }
 
   /// <summary>
+  /// The inverse of Encode: every candidate URI is parsed again and the group must pass CheckShape.
+  /// Host and Port are the fallback candidate's, so the same link always gives the same endpoint.
+  /// Any fault, whatever its cause, becomes AUTO_PROFILE_UNSUPPORTED.
+  /// </summary>
+  public static Node Decode(string link)
+  {
+    if (!link.StartsWith(Prefix, StringComparison.Ordinal) || link.Length > 393216) throw Fault();
+    byte[] bytes;
+    try { bytes = Convert.FromBase64String(link[Prefix.Length..]); } catch (FormatException) { throw Fault(); }
+    try
+    {
+      var wire = JsonSerializer.Deserialize<Wire>(bytes, Protocol.Json) ?? throw Fault();
+      if (wire.Version != 1 || wire.Candidates is null || wire.Candidates.Length is < 1 or > MaxCandidates) throw Fault();
+      var group = new AutoSelection { Candidates = [.. wire.Candidates.Select(uri => SubscriptionParser.Parse(Encoding.UTF8.GetBytes(uri)).Nodes.Single())], ProbeUrl = wire.ProbeUrl, IntervalSeconds = wire.IntervalSeconds, Concurrent = wire.Concurrent, FallbackIndex = wire.FallbackIndex };
+      CheckShape(group);
+      var fallback = group.Candidates[group.FallbackIndex];
+      var name = Limits.Text(wire.Name, 200);
+      return new Node { Protocol = "auto", Name = name.Length == 0 ? "Автовыбор" : name, Host = fallback.Host, Port = fallback.Port, AutoSelection = group, ContentHash = Node.Hash(link), Identity = Node.Hash("auto\n" + string.Join('\n', group.Candidates.Select(c => c.Identity))) };
+    }
+    catch (Exception ex) when (ex is ClientFault or JsonException or InvalidOperationException or ArgumentException or NotSupportedException) { throw Fault(); }
+    finally { CryptographicOperations.ZeroMemory(bytes); }
+  }
+
+  /// <summary>
   /// Requires 1 to 8 strings, each 1 to 128 characters with no control characters.
   /// </summary>
   private static string[] Strings(JsonElement element) => element.ValueKind != JsonValueKind.Array || element.GetArrayLength() is < 1 or > 8 ? throw Fault() : [.. element.EnumerateArray().Select(e => e.GetString() is { Length: > 0 and <= 128 } value && !value.Any(char.IsControl) ? value : throw Fault())];

@@ -25,6 +25,91 @@ internal static class ConfigSubscriptionReader
             ? "Конфигурация содержит неподдерживаемые параметры подключения. Raw config не исполняется."
             : "Некорректный или превышающий безопасные ограничения JSON/YAML профиль.");
 
+    /// <summary>Elements (JSON) or nodes (YAML) one whole document may hold.</summary>
+    private const int Budget = 200_000;
+
+    /// <summary>
+    /// One Xray profile or an array of them. Each proxy outbound becomes one connection line named
+    /// by the profile's remarks or, failing that, its tag; a profile with balancers becomes one
+    /// auto-selection link over its proxy outbounds. freedom, blackhole, dns and loopback are
+    /// skipped, and any other unsupported protocol refuses the whole import.
+    /// </summary>
+    public static string Xray(string text)
+    {
+        using var document = Document(text);
+        var root = document.RootElement;
+        var lines = new List<string>();
+        try
+        {
+            foreach (var profile in root.ValueKind == JsonValueKind.Array ? root.EnumerateArray().ToArray() : new[] { root })
+            {
+                var title = String(profile, "remarks", "");
+                var balanced = profile.TryGetProperty("routing", out var routing) && routing.ValueKind == JsonValueKind.Object && routing.TryGetProperty("balancers", out _);
+                var found = new List<(string Tag, string Uri)>();
+                foreach (var outbound in Required(profile, "outbounds", JsonValueKind.Array).EnumerateArray())
+                {
+                    var protocol = String(outbound, "protocol", ""); var tag = String(outbound, "tag", "");
+                    var line = ExtractXrayOutbound(outbound, protocol, balanced || title.Length == 0 ? tag : title);
+                    if (line is not null) found.Add((tag, line));
+                    else if (protocol is not ("freedom" or "blackhole" or "dns" or "loopback")) throw SubscriptionDiagnostics.Config(protocol, false);
+                }
+                if (balanced) lines.Add(AutoSelectionCodec.FromXray(profile, found));
+                else lines.AddRange(found.Select(f => f.Uri));
+            }
+        }
+        // FromXray reads required members with GetProperty and GetString.
+        catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException) { throw Fault("CONFIG_SHAPE"); }
+        return string.Join('\n', lines);
+    }
+
+    /// <summary>A sing-box config: each supported outbound becomes one line named by its tag.</summary>
+    public static string SingBox(string text)
+    {
+        using var document = Document(text);
+        var lines = new List<string>();
+        foreach (var outbound in Required(document.RootElement, "outbounds", JsonValueKind.Array).EnumerateArray())
+            if (ExtractSingBoxOutbound(outbound, String(outbound, "type", "").ToLowerInvariant(), String(outbound, "tag", "")) is { } line) lines.Add(line);
+        return string.Join('\n', lines);
+    }
+
+    /// <summary>
+    /// A Mihomo (Clash) YAML document: each entry of "proxies" becomes one line named by its name. A
+    /// proxy with a server whose type is not read here refuses the whole import.
+    /// </summary>
+    public static string Mihomo(string text)
+    {
+        object? tree;
+        try
+        {
+            var parser = new Parser(new System.IO.StringReader(text));
+            var budget = Budget;
+            parser.Consume<StreamStart>(); parser.Consume<DocumentStart>();
+            tree = YamlNode(parser, 0, ref budget);
+            // A second document in the same stream is a shape error.
+            parser.Consume<DocumentEnd>(); if (!parser.TryConsume<StreamEnd>(out _)) throw Fault("CONFIG_SHAPE");
+        }
+        catch (YamlException) { throw Fault("CONFIG_PARSE"); }
+        using var document = JsonSerializer.SerializeToDocument(tree);
+        var lines = new List<string>();
+        foreach (var proxy in Required(document.RootElement, "proxies", JsonValueKind.Array).EnumerateArray())
+        {
+            var type = String(proxy, "type", "").ToLowerInvariant();
+            if (ExtractMihomoProxy(proxy, type, String(proxy, "name", "")) is { } line) lines.Add(line);
+            else if (String(proxy, "server", "").Length > 0) throw SubscriptionDiagnostics.Config(type, true);
+        }
+        return string.Join('\n', lines);
+    }
+
+    /// <summary>Parses JSON and walks it once under the shared budget.</summary>
+    private static JsonDocument Document(string text)
+    {
+        JsonDocument document;
+        try { document = JsonDocument.Parse(text, new JsonDocumentOptions { MaxDepth = 16 }); }
+        catch (JsonException) { throw Fault("CONFIG_PARSE"); }
+        try { var budget = Budget; ValidateTree(document.RootElement, ref budget); return document; }
+        catch { document.Dispose(); throw; }
+    }
+
     /// <summary>
     /// Returns null for protocols this reader does not handle, so such outbounds are skipped. A
     /// supported protocol with a missing or malformed field throws ClientFault instead.

@@ -52,7 +52,7 @@ public sealed partial class SubscriptionManager
     /// every supported node is a service placeholder, the state is that placeholder's state, or
     /// "service_blocked" when they differ.
     /// </summary>
-    private static string LocalState(List<Node> nodes)
+    internal static string LocalState(List<Node> nodes)
     {
         if (nodes.Count == 0) return "ready";
         var active = nodes.Where(n => n.UnsupportedUri.Length == 0).ToArray();
@@ -277,6 +277,112 @@ public sealed partial class SubscriptionManager
         _ = shared.ContinueWith(completed => { _ = completed.Exception; flights.TryRemove(new KeyValuePair<string, Lazy<Task<PreviewView>>>(request.SourceId, task)); }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
         // Each caller can stop waiting with its own token without cancelling the shared task.
         return await shared.WaitAsync(token);
+    }
+    /// <summary>
+    /// Previews a local append, a refresh of a saved subscription (by SourceId) or a new
+    /// subscription URL. Fetching and parsing run outside the gate. A refresh that fails records the
+    /// failure on the saved source, and a block the provider confirms is saved at once and thrown.
+    /// An "auto" format not yet resolved tries Xray JSON first and keeps it only when the answer
+    /// brings auto-selection or a confirmed state; otherwise the original format is fetched.
+    /// </summary>
+    private async Task<PreviewView> PreviewCoreAsync(Request request, CancellationToken token)
+    {
+        Source? existing = null; string deviceId;
+        await gate.WaitAsync(token);
+        try
+        {
+            var document = await vault.LoadAsync(token); deviceId = document.DeviceId;
+            if (request.Operation == "local-append-preview")
+            {
+                var local = Find(document, request.SourceId ?? "");
+                if (local.Url is not null) throw new ClientFault("LOCAL_SOURCE_REQUIRED", "Серверы подписки изменяются при её обновлении.");
+                var content = Encoding.UTF8.GetBytes(request.Content ?? "");
+                ParsedSubscription added;
+                try { added = SubscriptionParser.Parse(content, null, local.PreserveUnsupportedUris); } finally { CryptographicOperations.ZeroMemory(content); }
+                if (added.HasRoutingDirective) throw new ClientFault("LOCAL_ROUTING_UNSUPPORTED", "Маршрутизация подписки не добавляется в локальную группу.");
+                var appended = Clone(local); appended.Current.Nodes.AddRange(added.Nodes); appended.Current.State = LocalState(appended.Current.Nodes);
+                SanitizePublicText(appended, deviceId);
+                return StorePreviewLocked(appended, local, added.Notice);
+            }
+            if (request.SourceId is not null && (existing = Clone(Find(document, request.SourceId))).Url is null) throw new ClientFault("SUBSCRIPTION_URL_INVALID", "У локальной группы нет ссылки обновления.");
+        }
+        finally { gate.Release(); }
+        if (existing is null && request.Kind is not (null or "vpn" or "whitelist")) throw new ClientFault("KIND_INVALID", "Выберите VPN или БС.");
+        var url = existing?.Url ?? request.Url?.Trim() ?? throw new ClientFault("SUBSCRIPTION_URL_INVALID", "Введите ссылку подписки.");
+        SubscriptionFetcher.ValidateUrl(url);
+        var requested = request.SubscriptionFormat ?? existing?.SubscriptionFormat ?? "auto";
+        if (requested is not ("auto" or "original" or "xray_json")) throw new ClientFault("SUBSCRIPTION_FORMAT_INVALID", "Неизвестный формат подписки.");
+        // A format chosen in this request drops the resolution and the validators of the old one.
+        var resolved = request.SubscriptionFormat is null ? existing?.ResolvedSubscriptionFormat : null;
+        var format = CandidateFormat(new Source { SubscriptionFormat = requested, ResolvedSubscriptionFormat = resolved });
+        var preserve = existing?.PreserveUnsupportedUris ?? request.PreserveUnsupportedUris;
+        var device = existing?.SendDeviceId ?? request.SendDeviceId ? deviceId : "";
+        FetchResult? fetched = null; ParsedSubscription? parsed = null;
+        try
+        {
+            var probing = requested == "auto" && resolved is null;
+            if (probing)
+            {
+                try
+                {
+                    var trial = await fetcher.FetchAsync(SubscriptionRequestFormat.Url(url, "xray_json"), device, null, null, token);
+                    var candidate = trial.NotModified ? null : SubscriptionParser.Parse(trial.Body, trial.Headers, preserve);
+                    if (candidate is not null && (HasAutomaticSelection(candidate) || KnownBlockingState(candidate))) { fetched = trial; parsed = candidate; format = "xray_json"; }
+                }
+                catch (ClientFault) { }
+            }
+            // Validators are sent only for the format they were received with.
+            var conditional = existing is not null && request.SubscriptionFormat is null && !probing;
+            fetched ??= await fetcher.FetchAsync(SubscriptionRequestFormat.Url(url, format), device, conditional ? existing!.ETag : null, conditional ? existing!.LastModified : null, token);
+            if (fetched.NotModified && (!conditional || existing!.ETag is null && existing.LastModified is null)) throw new ClientFault("UNEXPECTED_304", "Сервер ответил «не изменено», хотя сохранённой версии нет.");
+            if (!fetched.NotModified) parsed ??= SubscriptionParser.Parse(fetched.Body, fetched.Headers, preserve);
+        }
+        catch (ClientFault fault) when (existing is not null)
+        {
+            await gate.WaitAsync(token);
+            try { var document = await vault.LoadAsync(token); RecordFetchFailure(Find(document, existing.Id), fault.Code); await vault.SaveAsync(document, token); } finally { gate.Release(); }
+            throw;
+        }
+        await gate.WaitAsync(token);
+        try
+        {
+            if (existing is not null && parsed is not null && KnownBlockingState(parsed))
+            {
+                // An expiry in the past without a blocked state is a confirmed expiry.
+                var state = SubscriptionStatus.IsBlocked(parsed.State) ? parsed.State : "expired";
+                var document = await vault.LoadAsync(token); var stored = Find(document, existing.Id);
+                ApplyConfirmedBlockLocked(stored, state, BlockFault(state).Code, parsed.Metadata); SanitizePublicText(stored, document.DeviceId);
+                await vault.SaveAsync(document, token);
+                throw BlockFault(state);
+            }
+            Source result;
+            if (existing is null) result = new Source { Url = url, Kind = request.Kind ?? "vpn", Label = Limits.Text(request.Label, 120), SendDeviceId = request.SendDeviceId, AutoRefresh = request.AutoRefresh, PreserveUnsupportedUris = preserve, AllowHysteriaFingerprintFallback = request.AllowHysteriaFingerprintFallback ?? false, Current = parsed! };
+            else
+            {
+                result = Clone(existing);
+                // A 304 refreshes only the usage figures and links the headers carry.
+                if (parsed is null) SubscriptionParser.MergeDisplayMetadata(result.Current.Metadata, fetched!.Headers);
+                else { PreserveIds(existing.Current.Nodes, parsed.Nodes); result.Current = parsed; }
+            }
+            if (parsed is not null) { result.ETag = fetched!.ETag; result.LastModified = fetched.LastModified; }
+            result.SubscriptionFormat = requested; result.ResolvedSubscriptionFormat = requested == "auto" ? format : null;
+            SanitizePublicText(result, deviceId);
+            return StorePreviewLocked(result, existing, result.Current.Notice);
+        }
+        finally { gate.Release(); }
+    }
+    /// <summary>
+    /// Keeps the candidate until commit; call it holding the gate. Previews older than 10 minutes
+    /// are pruned before the cap of 8 is enforced.
+    /// </summary>
+    private PreviewView StorePreviewLocked(Source candidate, Source? existing, string? notice)
+    {
+        foreach (var stale in previews.Where(p => DateTimeOffset.UtcNow - p.Value.Created > TimeSpan.FromMinutes(10)).Select(p => p.Key).ToArray()) previews.Remove(stale);
+        if (previews.Count >= 8) throw new ClientFault("PREVIEW_LIMIT", "Слишком много ожидающих просмотров.");
+        var diff = Diff(existing?.Current.Nodes ?? [], candidate.Current.Nodes, candidate.AllowHysteriaFingerprintFallback);
+        var id = Guid.NewGuid().ToString("N"); previews[id] = new(candidate, existing?.Id, existing?.Revision ?? 0, DateTimeOffset.UtcNow, diff);
+        var announcement = string.Join("\n", new[] { notice, candidate.Current.Metadata.Announcement }.Where(t => !string.IsNullOrEmpty(t)));
+        return new(id, candidate.View().Title, candidate.Kind, candidate.Current.State, diff, [.. candidate.Current.Nodes.Select(n => n.View(candidate.AllowHysteriaFingerprintFallback))], announcement, candidate.Current.RoutingProfile?.View(false), candidate.Current.RoutingError);
     }
 
     /// <summary>

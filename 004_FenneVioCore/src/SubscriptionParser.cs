@@ -54,6 +54,72 @@ public static partial class SubscriptionParser
         "vless" or "vmess" or "trojan"=>StreamKeys.Contains(key),"hysteria2"=>HyKeys.Contains(key),
         "tuic"=>TuicKeys.Contains(key),"anytls"=>AnyTlsKeys.Contains(key),"shadowsocks"=>SsKeys.Contains(key),
         "wireguard"=>WgKeys.Contains(key),"socks" or "http"=>ProxyKeys.Contains(key),_=>false};
+    /// <summary>
+    /// Reads one subscription response or pasted text: strict UTF-8, display comments over the
+    /// headers, the routing header, a raw config or manifest, else a URI list (Base64 when no line
+    /// holds "://"). Routing links go to SubscriptionRoutingReader and auto-selection links to
+    /// AutoSelectionCodec. Lines of an unsupported scheme are kept as blocked entries when
+    /// preserveUnsupportedUris is set and refuse the whole import otherwise.
+    /// </summary>
+    public static ParsedSubscription Parse(byte[] body,IReadOnlyDictionary<string,string>? headers=null,bool preserveUnsupportedUris=false)
+    {
+        string text;
+        try{text=StrictUtf8.GetString(body).Trim('\uFEFF',' ','\r','\n','\t');}
+        catch(DecoderFallbackException){throw Fault("INVALID_UTF8","Подписка должна быть в кодировке UTF-8.");}
+        var merged=new Dictionary<string,string>(headers??new Dictionary<string,string>(),StringComparer.OrdinalIgnoreCase);
+        ReadDisplayComments(text,merged);
+        var notice=false;
+        if(text.StartsWith('{')||IsRawConfig(text))text=ConfigOrManifest(text,ref notice);
+        else if(!WithoutComments(text).Contains("://",StringComparison.Ordinal))
+        {
+            text=DecodeBase64(WithoutComments(text)).Trim('\uFEFF',' ','\r','\n','\t');
+            ReadDisplayComments(text,merged);
+            if(text.StartsWith('{')||IsRawConfig(text))text=ConfigOrManifest(text,ref notice);
+        }
+        var parsed=new ParsedSubscription{Metadata=ReadMetadata(merged)};
+        if(merged.TryGetValue("routing",out var routing)&&routing.Trim().Length>0)SubscriptionRoutingReader.Read(routing.Trim(),parsed,"header");
+        var unsupported=new List<string>();string? code=null;
+        foreach(var line in WithoutComments(text).Split('\n',StringSplitOptions.RemoveEmptyEntries))
+        {
+            if(SubscriptionRoutingReader.Recognizes(line)){SubscriptionRoutingReader.Read(line,parsed);continue;}
+            if(line.StartsWith(AutoSelectionCodec.Prefix,StringComparison.Ordinal)){parsed.Nodes.Add(AutoSelectionCodec.Decode(line));continue;}
+            try{parsed.Nodes.Add(ParseNode(line));}
+            catch(ClientFault fault) when(fault.Code is "PROTOCOL_UNSUPPORTED" or "HYSTERIA1_UNSUPPORTED")
+            {
+                unsupported.Add(line);code??=fault.Code;
+                var colon=line.IndexOf(':');
+                if(preserveUnsupportedUris)parsed.Nodes.Add(new Node{Name="Нераспознанная запись · "+SubscriptionDiagnostics.SafeLabel(colon>0&&colon<=32?line[..colon]:null),UnsupportedUri=line,
+                    ContentHash=Node.Hash(line),Identity=Node.Hash(line),Issues=[new IssueView(fault.Code,"scheme",fault.Message)]});
+            }
+        }
+        // An auto-selection link counts once per candidate, as the vault's total does.
+        if(parsed.Nodes.Sum(n=>n.AutoSelection?.Candidates.Count??1)>2048)throw Fault("NODE_LIMIT","Подписка содержит слишком много узлов.");
+        if(unsupported.Count>0&&!preserveUnsupportedUris)throw SubscriptionDiagnostics.UriList([.. unsupported],code!);
+        if(unsupported.Count>256)throw Fault("COMPATIBILITY_LIMIT","Слишком много нераспознанных записей.");
+        parsed.State=SubscriptionManager.LocalState(parsed.Nodes);
+        var notices=new List<string>();
+        if(notice)notices.Add(ConfigSubscriptionReader.Notice);
+        if(unsupported.Count>0)notices.Add(SubscriptionDiagnostics.CompatibilityNotice([.. unsupported],unsupported.Count));
+        parsed.Notice=notices.Count>0?string.Join(' ',notices):null;
+        ScrubMetadata(parsed);
+        return parsed;
+    }
+    /// <summary>
+    /// A manifest is {"kind":"subscription","version":1,"links":[...]}: its links are read as the
+    /// lines of a URI list. Other fields, kinds or versions are refused.
+    /// </summary>
+    static string ParseManifest(string text)
+    {
+        using var doc=JsonDocument.Parse(text,new JsonDocumentOptions{MaxDepth=16});
+        var root=doc.RootElement;RequireUnique(root);
+        if(root.EnumerateObject().Any(p=>p.Name is not ("kind" or "version" or "links"))||root.GetProperty("kind").ValueKind!=JsonValueKind.String||root.GetProperty("kind").GetString()!="subscription")
+            throw Fault("CONFIG_UNSUPPORTED","Неизвестный формат manifest.");
+        if(!root.TryGetProperty("version",out var version)||version.ValueKind!=JsonValueKind.Number||!version.TryGetInt32(out var number)||number!=1)
+            throw Fault("MANIFEST_VERSION","Версия manifest не поддерживается.");
+        if(!root.TryGetProperty("links",out var links)||links.ValueKind!=JsonValueKind.Array||links.EnumerateArray().Any(l=>l.ValueKind!=JsonValueKind.String))
+            throw Fault("CONFIG_SHAPE","Manifest должен содержать список ссылок.");
+        return string.Join('\n',links.EnumerateArray().Select(l=>l.GetString()));
+    }
     static string WithoutComments(string text){
         var lines=text.Split(['\n','\r'],StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries);
         // The length check runs before comment lines are dropped, so an oversized "#" line
