@@ -62,3 +62,5 @@ public static class NetworkGuard {
  static ClientFault Fault(string code)=>new(code,"Проверка сетевого окружения не разрешила подключение. Чужие VPN и настройки не изменены.");
 }
 public sealed record InterfaceState(string Id,string Name,string Description,int V4Index,int V6Index,bool Up,NetworkInterfaceType Type,string[] Addresses,string[] Dns,string[]? Prefixes=null,bool IpBound=true);
+public sealed record NetworkSnapshot(InterfaceState[] Interfaces,RouteState[] Routes);
+public sealed record RouteState(string DestinationPrefix,int InterfaceIndex,int RouteMetric,int InterfaceMetric,string NextHop);

@@ -193,8 +193,8 @@ public sealed class WindowsTunnelRuntime : ITunnelRuntime
             InterfaceState? adapter=NetworkGuard.Interfaces().SingleOrDefault(i=>i.Name==interfaceName&&i.Up&&i.Dns.Contains("172.31.253.2"));
             if(adapter is null
                 ||(verifiedProbeAddresses.Length>0&&!verifiedProbeAddresses.Any(address=>NetworkGuard.RoutesThrough(snapshot,address,adapter)))
-                ||!NetworkGuard.RoutesThrough(snapshot,verifiedEndpoint,adapter)
-                ||(verifiedEndpoints.Length>1&&verifiedEndpoints.Any(address=>!NetworkGuard.RoutesThrough(snapshot,address,adapter))))return false;
+                ||NetworkGuard.RoutesThrough(snapshot,verifiedEndpoint,adapter)
+                ||(verifiedEndpoints.Length>1&&verifiedEndpoints.Any(address=>NetworkGuard.RoutesThrough(snapshot,address,adapter))))return false;
         }
         return true;
     }
