@@ -38,8 +38,6 @@ public static class ConnectionCompatibility
         var p = node.Parameters;
         foreach (var key in p.Keys.Order(StringComparer.Ordinal))
         {
-            // Keys the parser folds into node fields or checks below are not listed again.
-            if (node.Protocol == "hysteria2" && key is "obfs" or "obfs-password") continue;
             if (!SubscriptionParser.IsKnownParameter(node.Protocol, key))
                 Add(CriticalKeys.Contains(key) ? "UNKNOWN_CRITICAL_PARAMETER" : "UNKNOWN_PARAMETER_IGNORED", "query." + key, CriticalKeys.Contains(key) ? "Параметр меняет соединение, но не поддерживается." : "Неизвестный параметр не используется.");
             else if (IgnoredOptions.Contains(key) && p[key].Length > 0) Add("UNSUPPORTED_OPTION_IGNORED", "query." + key, "Параметр не используется ядром.");
