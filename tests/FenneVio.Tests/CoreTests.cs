@@ -134,7 +134,7 @@ public class TunnelConfigBuilderTests
         var singBox = JsonNode.Parse(plan.SingBox.Content.Span)!;
         var xray = JsonNode.Parse(plan.Xray!.Content.Span)!;
         Assert.Equal("tun", singBox["inbounds"]![0]!["type"]!.GetValue<string>());
-        Assert.Equal("203.0.113.5/32", singBox["inbounds"]![0]!["route_address"]![0]!.GetValue<string>());
+        Assert.Equal("203.0.113.5/32", singBox["inbounds"]![0]!["route_exclude_address"]![0]!.GetValue<string>());
         Assert.Equal("socks", singBox["outbounds"]![0]!["type"]!.GetValue<string>());
         Assert.Equal("203.0.113.5", xray["outbounds"]![0]!["settings"]!["address"]!.GetValue<string>());
         Assert.Equal(20001, xray["inbounds"]![0]!["port"]!.GetValue<int>());
