@@ -158,6 +158,13 @@ public partial class JournalWindow : Window {
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
 
+    private void Copy_Click(object sender, RoutedEventArgs e) {
+        // The selected rows in list order, or every shown row when nothing is selected.
+        var rows = visible.Where(EntriesList.SelectedItems.Contains).ToArray();
+        try { Clipboard.SetText(AppJournal.Export(rows.Length > 0 ? rows : visible)); CountText.Text = "Скопировано в буфер обмена."; }
+        catch (System.Runtime.InteropServices.ExternalException) { CountText.Text = "Буфер обмена занят другим приложением."; }
+    }
+
     /// <summary>Synthetic self-check of the journal window's filter, pause, level, retention and layout behaviour.</summary>
     internal void VerifySyntheticUi() {
         // Setting SelectedValue runs Filter_Changed synchronously, so visible is already filtered
