@@ -56,13 +56,6 @@ internal sealed class AppJournal
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { PersistenceFailed = true; }
     }
 
-    /// <summary>Default store: %LOCALAPPDATA%\FENNEVIO\Journal.</summary>
-    internal static AppJournal Open()
-    {
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FENNEVIO", "Journal");
-        return new(Path.Combine(folder, "journal.json"), Path.Combine(folder, "journal-settings.json"));
-    }
-
     /// <summary>
     /// Events below the minimum level are not recorded; the oldest entry gives way past 1000.
     /// </summary>
