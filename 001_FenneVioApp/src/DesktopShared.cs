@@ -520,7 +520,7 @@ internal sealed class DesktopMaintenanceHistory
         try
         {
             await action();
-            lastAttempt = new MaintenanceAttemptView(DateTimeOffset.UtcNow, operation, "success", "CONFIRMED");
+            lastAttempt = new MaintenanceAttemptView(DateTimeOffset.UtcNow, operation, "success", "CONFIRMED", "NONE");
         }
         catch (Exception exception)
         {

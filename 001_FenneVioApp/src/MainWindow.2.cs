@@ -116,7 +116,7 @@ public partial class MainWindow : Window
                 _ => "Не удалось подтвердить параметры сеанса. Сохраните отчёт в разделе «Помощь»."
             };
         }
-        if (action != ServiceAction.None) { ConnectionText.Text = action switch { ServiceAction.Install => "Нужна подготовка", ServiceAction.Update => "Нужно обновление", ServiceAction.RepairInstall => "Первый запуск", _ => "SELTENIA не отвечает" }; ConnectionMessage.Text = action == ServiceAction.Repair ? "Не удалось связаться с SELTENIA. Повторите проверку или сохраните отчёт." : "Нажмите кнопку справа. Windows попросит разрешение — это нужно для работы VPN."; }
+        if (action != ServiceAction.None) { ConnectionText.Text = action switch { ServiceAction.Install => "Нужна подготовка", ServiceAction.Upgrade => "Нужно обновление", ServiceAction.Start => "Первый запуск", _ => "SELTENIA не отвечает" }; ConnectionMessage.Text = action == ServiceAction.RetryStatus ? "Не удалось связаться с SELTENIA. Повторите проверку или сохраните отчёт." : "Нажмите кнопку справа. Windows попросит разрешение — это нужно для работы VPN."; }
         StateDot.Fill = (Brush)FindResource(value.ConnectionState == "connected" ? "Accent" : "Muted");
         // The reveal animation runs only when the headline text actually changes, not on every
         // poll.
@@ -208,7 +208,7 @@ public partial class MainWindow : Window
         // Button text is overridden in order: cleanup-incomplete first, then a required service
         // action, which takes precedence.
         if (cleanupIncomplete) ConnectButton.Content = "Восстановить сеть";
-        if (action != ServiceAction.None) ConnectButton.Content = action switch { ServiceAction.Install or ServiceAction.RepairInstall => "Подготовить VPN", ServiceAction.Update => "Обновить VPN", _ => "Повторить проверку" };
+        if (action != ServiceAction.None) ConnectButton.Content = action switch { ServiceAction.Install or ServiceAction.Start => "Подготовить VPN", ServiceAction.Upgrade => "Обновить VPN", _ => "Повторить проверку" };
         // While active, the button always allows disconnecting, even without a selected node.
         // Connecting needs a ready source and a usable node.
         ConnectButton.IsEnabled = !Protocol.IsSafeProfile && !busy && (active || (!invalidNetworkSettings && catalog?.CanConnect == true && catalog.ConnectionState != "disconnecting" && source?.State == "ready" && node is not null && CompatibilityStatus.IsConnection(node) && !CompatibilityStatus.HasBlockingIssues(node)));

@@ -278,7 +278,7 @@ public partial class MainWindow : Window
             // promises.
             siteChecks=await SiteConnectivityProbe.RunAsync(v4,v6,networkSettings!.IpMode == "dual",lifetime.Token);
             // No result dialog is shown if exit began during the check.
-            if(!closingUi) SelteniaDialog.Show(this,string.Join("\n",siteChecks.Select(c=>$"{c.Label} · {c.Code} · {c.Evidence}"))+"\n\nПроверяются фрагменты данных, не вся страница. Перенаправление и HTTP 403/404 не означают загрузку ресурса. Результаты сохраняются в отчёте.",
+            if(!closingUi) SelteniaDialog.Show(this,string.Join("\n",siteChecks.Select(c=>$"{c.Site} · {c.Result} · {c.AddressFamily} · HTTP {c.HttpStatus?.ToString() ?? "—"} · {c.SampleBytes} Б · {c.ElapsedMs} мс"))+"\n\nПроверяются фрагменты данных, не вся страница. Перенаправление и HTTP 403/404 не означают загрузку ресурса. Результаты сохраняются в отчёте.",
                 "Проверка сайтов",MessageBoxButton.OK,MessageBoxImage.None);
         }
         catch(OperationCanceledException) when(closingUi) { }
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
     {
         var dialog=new ImportDialog(null){Owner=this};
         if(dialog.ShowDialog()!=true||dialog.Request is null) return;
-        await PreviewAndCommitAsync(dialog.Request);
+        await SendPreviewMutationAsync(dialog.Request);
     }
     private async void Refresh_Click(object sender,RoutedEventArgs e)
     {
@@ -354,11 +354,11 @@ public partial class MainWindow : Window
         // same source id.
         if(source.CanRefresh)
         {
-            await PreviewAndCommitAsync(new Request{Operation="preview",SourceId=source.Id});
+            await SendPreviewMutationAsync(new Request{Operation="preview",SourceId=source.Id});
             return;
         }
         var dialog=new ImportDialog(source.Id){Owner=this};
-        if(dialog.ShowDialog()==true&&dialog.Request is not null) await PreviewAndCommitAsync(dialog.Request);
+        if(dialog.ShowDialog()==true&&dialog.Request is not null) await SendPreviewMutationAsync(dialog.Request);
     }
     // A user explicitly changes only this remote source's request format.
     private async void SubscriptionFormat_Click(object sender,RoutedEventArgs e)
@@ -369,7 +369,7 @@ public partial class MainWindow : Window
         // "Yes" forces xray_json and "No" resets to auto. The "original" format cannot be chosen
         // here.
         if(answer==MessageBoxResult.Cancel) return;
-        await PreviewAndCommitAsync(new Request{Operation="preview",SourceId=source.Id,
+        await SendPreviewMutationAsync(new Request{Operation="preview",SourceId=source.Id,
             SubscriptionFormat=answer==MessageBoxResult.Yes?"xray_json":"auto"});
     }
     // Local nodes are removed through the ordinary preview and commit path.
@@ -378,7 +378,7 @@ public partial class MainWindow : Window
         // Applies only to a non-refreshable source with a selected node.
         if(busy||(SourceList.SelectedItem as SourceRow)?.Source is not { CanRefresh:false } source
             ||(NodeList.SelectedItem as NodeRow) is not { } local) return;
-        await PreviewAndCommitAsync(new Request{Operation="local-remove-node-preview",
+        await SendPreviewMutationAsync(new Request{Operation="local-remove-node-preview",
             SourceId=source.Id,NodeId=local.Node.Id});
     }
     private async void Remove_Click(object sender,RoutedEventArgs e)
@@ -394,7 +394,7 @@ public partial class MainWindow : Window
             ||(SourceList.SelectedItem as SourceRow)?.Source is not { State:"ready" } source) return;
         // The recommended path always enables the fallback. It requires a ready source and no
         // active or transitional connection.
-        await PreviewAndCommitAsync(new Request{Operation="compatibility-preview",SourceId=source.Id,
+        await SendPreviewMutationAsync(new Request{Operation="compatibility-preview",SourceId=source.Id,
             AllowHysteriaFingerprintFallback=true});
     }
     private async void Compatibility_Click(object sender,RoutedEventArgs e)
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
             MessageBoxButton.YesNoCancel,MessageBoxImage.Information);
         // "No" is sent as an explicit false, so it also revokes an earlier fallback.
         if(answer==MessageBoxResult.Cancel) return;
-        await PreviewAndCommitAsync(new Request{Operation="compatibility-preview",SourceId=source.Id,
+        await SendPreviewMutationAsync(new Request{Operation="compatibility-preview",SourceId=source.Id,
             AllowHysteriaFingerprintFallback=answer==MessageBoxResult.Yes});
     }
     private async void Support_Click(object sender,RoutedEventArgs e) => await OpenSubscriptionLinkAsync(false);

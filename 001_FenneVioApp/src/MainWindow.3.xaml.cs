@@ -385,7 +385,7 @@ public partial class MainWindow : Window
         var node = new NodeView("preview", "Пример локации • 320 МБ / 50 ГБ", "vless", "XHTTP · REALITY", [new IssueView("XHTTP_CORE_PENDING", "query.type", "Требуется проверка ядра.")]);
         if (state == "connected-full")
         {
-            Apply(new CatalogView("0.6.54", true, "connected", "Синтетический сеанс; сеть не запускалась.", [new SourceView("preview", "FENNEVIO", "vpn", "ready", null, null, null, null, true, false, false, null, false, 1, [node], AccessClass: "all_vpn")],
+            Apply(new CatalogView("0.6.54", true, "connected", "Синтетический сеанс; сеть не запускалась.", [new SourceView("preview", "FENNEVIO", "vpn", "ready", null, null, null, null, true, false, false, null, false, 1, [node], RoutingMode: "all_vpn")],
                 "CONNECTED", "tun", null, "NOT_REQUIRED", null, null, null, "NOT_REQUESTED", 3661), null);
             UpdateButtons();
             return;
@@ -405,15 +405,15 @@ public partial class MainWindow : Window
             // the "6 + 1" shown in the status text.
             nodes.Insert(2, new NodeView("preview-blocked", "Нераспознанная запись подписки", "unsupported", "Не VPN-узел до классификации · сохранена защищённо", [new IssueView("PROTOCOL_UNSUPPORTED", "protocol", "Может быть служебной ссылкой. Не открывается автоматически.")]));
             Apply(new CatalogView("0.6.54", false, "unavailable", "Проверка импорта: VPN и изменение сети отключены.", [new SourceView("preview", "VPN · режим совместимости", "vpn", "ready", null, null, null, null, true, false, true, "Нераспознанных записей: 1. Это может быть служебная ссылка; автоматически не открывается. Остальные узлы проходят обычную проверку.", true, 1, nodes,
-                AccessClass: "personal", Usage: new SubscriptionUsageView(1_073_741_824, 2_147_483_648, 53_687_091_200, 1_798_761_600, DateTimeOffset.Parse("2026-10-10T12:00:00+03:00")),
-                ClientProfileAvailable: true)],
+                RoutingMode: "personal", Usage: new SubscriptionUsageView(1_073_741_824, 2_147_483_648, 53_687_091_200, 1_798_761_600, DateTimeOffset.Parse("2026-10-10T12:00:00+03:00")),
+                HasWebsiteLink: true)],
                 "IMPORT_ONLY", "none", null, "NOT_REQUIRED"), null);
             StatusText.Text = "Визуальный пример 6 + 1 · это не рабочая подписка";
             return;
         }
         // "ready" carries no notice; every other state gets BlockedNotice for that state.
         Apply(new CatalogView("0.6.54", false, "disconnected", "Сетевой модуль ещё не установлен.", [new SourceView("preview", "БС · пример интерфейса", "whitelist", state,
-            DateTimeOffset.Parse("2026-10-05T12:00:00+03:00"), null, null, null, true, false, false, state == "ready" ? null : BlockedNotice(state), false, 1, [node], AccessClass: "personal")], "LEGACY", "none", null, "NOT_REQUIRED"), null);
+            DateTimeOffset.Parse("2026-10-05T12:00:00+03:00"), null, null, null, true, false, false, state == "ready" ? null : BlockedNotice(state), false, 1, [node], RoutingMode: "personal")], "LEGACY", "none", null, "NOT_REQUIRED"), null);
         StatusText.Text = "Визуальный пример · это не рабочая подписка";
     }
     internal void ApplyUiTest(CatalogView value) { designPreview = true; Apply(value); UpdateButtons(); }

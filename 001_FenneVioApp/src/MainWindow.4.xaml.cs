@@ -92,7 +92,7 @@ public partial class MainWindow : Window
         if (!ConnectButton.IsEnabled || closingUi)
             return;
         var action = ServiceReadiness.Action(catalog);
-        if (action == ServiceAction.Blocked)
+        if (action == ServiceAction.RetryStatus)
         {
             await StatusAsync();
             return;

@@ -132,9 +132,9 @@ public partial class MainWindow
             // run has ended.
             if (latencyCache.TryGetValue(newSource.Id, out var cached) &&
                 cached.Revision == newSource.Revision &&
-                cached.Values.Any(r => r.State == "PENDING"))
+                cached.Values.Values.Any(r => r.State == "PENDING"))
             {
-                var retained = cached.Values.Select(r => r.State == "PENDING"
+                var retained = cached.Values.Values.Select(r => r.State == "PENDING"
                     ? r with { State = "CANCELLED" } : r).ToDictionary(r => r.NodeId);
                 latencyCache[newSource.Id] = (newSource.Revision, retained);
                 if (!closingUi) ApplyLatency(newSource,

@@ -21,7 +21,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Cached latencies per source id, tagged with the source revision they were measured for.
     /// </summary>
-    private readonly Dictionary<string, (int Revision, Dictionary<string, ServerLatencyView> Results)> latencyCache = [];
+    private readonly Dictionary<string, (int Revision, Dictionary<string, ServerLatencyView> Values)> latencyCache = [];
     private readonly ImportFeedback importFeedback = new();
     private readonly CancellationTokenSource lifetime = new();
     private readonly DispatcherTimer poll = new() { Interval = TimeSpan.FromSeconds(10) };
@@ -153,56 +153,9 @@ public partial class MainWindow : Window
             selected.Id == source.Id && selected.Revision == source.Revision;
     }
 
-    private async void Latency_Click(object sender, RoutedEventArgs e)
-    {
-        // One button both starts and stops; Tag "cancel" marks a run in progress.
-        if (sender is Button { Tag: "cancel" }) { latencyCancellation?.Cancel(); return; }
-        if (busy || SourceList.SelectedItem is not SourceRow { Source: { } source }) return;
-        var cts = new CancellationTokenSource();
-        // Any earlier run is cancelled before this one takes its place.
-        latencyCancellation?.Cancel();
-        latencyCancellation = cts;
-        Button goButton = LatencyButton;
-        goButton.Content = "Остановить"; goButton.Tag = "cancel";
-        LatencyStatusText.Text = "Запускаем проверку…";
-        try
-        {
-            ServerLatencyBatchView batch = await Api.StartLatencyAsync(source, null, cts.Token).ConfigureAwait(true);
-            // Switching source ends the loop quietly. The button is then left as it is.
-            if (!LatencySourceVisible(source)) return;
-            ApplyLatency(source, batch);
-            while (batch.Running)
-            {
-                // Polls every 450 ms. The delay observes the token, so Stop ends the wait at once.
-                await Task.Delay(450, cts.Token).ConfigureAwait(true);
-                batch = await Api.GetLatencyAsync(source.Id, batch.BatchId, cts.Token).ConfigureAwait(true);
-                if (!LatencySourceVisible(source)) return;
-                ApplyLatency(source, batch);
-            }
-        }
-        catch (OperationCanceledException) when (cts.IsCancellationRequested)
-        {
-            // Uses CancellationToken.None because cts is already cancelled. A failure here is only
-            // journaled.
-            try { await Api.CancelLatencyAsync(source.Id, CancellationToken.None).ConfigureAwait(true); }
-            catch (Exception error) { journal?.Add(JournalKind.LatencyFailed, JournalAction.None, DesktopErrors.Code(error)); }
-        }
-        catch (Exception)
-        {
-            if (LatencySourceVisible(source)) LatencyStatusText.Text = "Проверка задержки недоступна";
-        }
-        finally
-        {
-            if (LatencySourceVisible(source))
-            {
-                goButton.Content = "Проверить задержку"; goButton.Tag = null;
-            }
-            // A newer click may already have replaced latencyCancellation, so it is cleared only
-            // while it still holds this run's source.
-            if (ReferenceEquals(latencyCancellation, cts)) latencyCancellation = null;
-            cts.Dispose();
-        }
-    }
+    // One button both starts and stops: the latency run (latency-start/status/cancel by run id)
+    // cancels an active run instead of starting a second one.
+    private void Latency_Click(object sender, RoutedEventArgs e) => SourceList_SelectionChanged(sender, null);
 
     internal void VerifyLatencyUi()
     {

@@ -20,7 +20,7 @@ public partial class MainWindow : Window
     private bool syncingPingChoices;
     private bool updateBusy;
     private bool automaticUpdateCheckStarted;
-    private FenneVio.Updates.WindowsUpdateClient updateClient = new();
+    private FenneVio.Updates.WindowsUpdateClient? updateClient;
 
     private void UpdateActiveConnectionUi()
     {
