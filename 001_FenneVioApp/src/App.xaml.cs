@@ -56,8 +56,8 @@ public partial class App : Application
     private void StartInteractive()
     {
         var sid = DesktopInstallation.Owner;
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FENNEVIO");
-        journal = new AppJournal(Path.Combine(folder, "journal.json"), Path.Combine(folder, "journal-settings.json"));
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FENNEVIO", "Journal");
+        journal = new AppJournal(Path.Combine(folder, "journal.json"), Path.Combine(folder, "settings.json"));
         Desktop = new DesktopLifecycle();
         try { Desktop.Start(); }
         catch (InvalidOperationException exception) when (exception.Message == "CLIENT_ALREADY_OPEN")

@@ -290,8 +290,106 @@ public partial class MainWindow : Window
         Grid.SetRow(footer, 2);
         PageBody.Children.Add(footer);
 
+        // Window frame, labels, sizes and styles of the elements built above. Brushes are dynamic
+        // resources, so a theme change repaints everything at once.
+        Title = "FENNEVIO";
+        Width = 1080; Height = 740; MinWidth = 960; MinHeight = 720;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        Style = (Style)FindResource(typeof(Window));
+        System.Windows.Shell.WindowChrome.SetWindowChrome(this, new System.Windows.Shell.WindowChrome { CaptionHeight = 44, ResizeBorderThickness = new(6), GlassFrameThickness = new(0), CornerRadius = new(12) });
+        ContentRoot.SetResourceReference(Panel.BackgroundProperty, "Canvas");
+        WallpaperImage.Stretch = Stretch.UniformToFill;
+        Wallpaper.ClipToBounds = true;
+        Wallpaper.IsHitTestVisible = WallpaperDimmer.IsHitTestVisible = false;
+        WallpaperDimmer.Background = new SolidColorBrush(Color.FromArgb(0x14, 0, 0, 0));
+        var titleStyle = (Style)FindResource("TitleButton");
+        var navStyle = (Style)FindResource("NavButton");
+        var primaryStyle = (Style)FindResource("PrimaryButton");
+        minimizeButton.Style = MaximizeButton.Style = closeButton.Style = titleStyle;
+        minimizeButton.Content = "—"; MaximizeButton.Content = "□"; closeButton.Content = "✕";
+        System.Windows.Automation.AutomationProperties.SetName(minimizeButton, "Свернуть");
+        System.Windows.Automation.AutomationProperties.SetName(closeButton, "Закрыть");
+        Sidebar.Width = 184;
+        Sidebar.SetResourceReference(Border.BackgroundProperty, "SidebarSurface");
+        SidebarBrand.Text = "FENNEVIO";
+        SidebarBrand.FontSize = 18; SidebarBrand.FontWeight = FontWeights.Bold; SidebarBrand.Margin = new(20, 4, 12, 12);
+        SidebarToggle.Style = titleStyle;
+        SidebarToggle.Width = 40; SidebarToggle.Height = 32; SidebarToggle.HorizontalAlignment = HorizontalAlignment.Left; SidebarToggle.Margin = new(12, 0, 0, 8);
+        SidebarChevron.Data = Geometry.Parse("M 7.5 2 L 3.5 6 L 7.5 10");
+        SidebarChevron.Width = SidebarChevron.Height = 12;
+        SidebarChevron.StrokeThickness = 1.6;
+        SidebarChevron.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, "Ink");
+        NavSubscriptions.Style = NavSettings.Style = NavDiagnostics.Style = navStyle;
+        NavSubscriptions.Tag = "active";
+        ConnectionNavLabel.Text = "Подключение"; SettingsNavLabel.Text = "Настройки"; HelpNavLabel.Text = "Помощь";
+        VersionText.Margin = new(20, 0, 12, 16);
+        VersionText.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
+        PageBody.Margin = new(28, 4, 28, 16);
+        PageTitle.Text = "Подключение";
+        PageTitle.FontSize = 26; PageTitle.FontWeight = FontWeights.SemiBold;
+        PageSubtitle.Text = "Выберите сервер и нажмите «Подключиться».";
+        PageSubtitle.Margin = new(0, 4, 0, 16);
+        AddButton.Style = primaryStyle; AddButton.Content = "Добавить подписку"; AddButton.VerticalAlignment = VerticalAlignment.Top;
+        ConnectionCard.SetResourceReference(Border.BackgroundProperty, "ReadingSurface");
+        ConnectionCard.CornerRadius = new(14); ConnectionCard.Padding = new(20, 16, 20, 16); ConnectionCard.Margin = new(0, 0, 0, 16);
+        StateDot.Width = StateDot.Height = 10; StateDot.Margin = new(0, 0, 10, 0); StateDot.VerticalAlignment = VerticalAlignment.Center;
+        ConnectionText.FontSize = 20; ConnectionText.FontWeight = FontWeights.SemiBold; ConnectionText.Text = "Проверяем SELTENIA…";
+        ConnectionMessage.TextWrapping = TextWrapping.Wrap; ConnectionMessage.Margin = new(0, 4, 0, 6);
+        ActiveServerText.Margin = new(0, 0, 0, 4);
+        NetworkMode.Width = 280; NetworkMode.HorizontalAlignment = HorizontalAlignment.Left; NetworkMode.Margin = new(0, 6, 0, 10);
+        ConnectButton.Style = primaryStyle; ConnectButton.Content = "Подключиться"; ConnectButton.MinWidth = 200; ConnectButton.HorizontalAlignment = HorizontalAlignment.Left;
+        ActivityTrack.Height = 3; ActivityTrack.ClipToBounds = true;
+        ActivityLine.Width = 80; ActivityLine.Height = 3; ActivityLine.HorizontalAlignment = HorizontalAlignment.Left;
+        ActivityLine.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, "Accent");
+        SourceList.Width = 260; SourceList.Margin = new(0, 0, 16, 8);
+        SourceList.ItemTemplate = Template("""<StackPanel><TextBlock Text="{Binding Title, Mode=OneWay}" FontWeight="SemiBold" TextTrimming="CharacterEllipsis"/><TextBlock Foreground="{DynamicResource Muted}" TextTrimming="CharacterEllipsis"><Run Text="{Binding KindText, Mode=OneWay}"/><Run Text=" · "/><Run Text="{Binding Summary, Mode=OneWay}"/></TextBlock></StackPanel>""");
+        NodeList.ItemTemplate = Template("""<Grid><Grid.ColumnDefinitions><ColumnDefinition Width="Auto"/><ColumnDefinition/><ColumnDefinition Width="Auto"/></Grid.ColumnDefinitions><Border Width="3" Margin="0,2,10,2" CornerRadius="2" Background="{DynamicResource Accent}" Visibility="{Binding ActiveVisibility, Mode=OneWay}"/><StackPanel Grid.Column="1"><app:ServerNameText Label="{Binding Name, Mode=OneWay}" FontWeight="SemiBold" TextTrimming="CharacterEllipsis"/><TextBlock Text="{Binding Subtitle, Mode=OneWay}" Foreground="{DynamicResource Muted}" TextTrimming="CharacterEllipsis"/><TextBlock Text="{Binding State, Mode=OneWay}" Foreground="{DynamicResource Muted}" TextWrapping="Wrap"/></StackPanel><TextBlock Grid.Column="2" Margin="12,0,0,0" VerticalAlignment="Center" FontWeight="SemiBold" Text="{Binding LatencyText, Mode=OneWay}" Foreground="{Binding LatencyColor, Mode=OneWay}" Visibility="{Binding LatencyVisibility, Mode=OneWay}" ToolTip="{Binding LatencyHint, Mode=OneWay}" AutomationProperties.Name="{Binding LatencyAccessible, Mode=OneWay}"/></Grid>""");
+        RemoveLocalNodeButton.Content = "Удалить сервер";
+        SourceTitle.FontSize = 18; SourceTitle.FontWeight = FontWeights.SemiBold; SourceTitle.TextTrimming = TextTrimming.CharacterEllipsis;
+        foreach (var text in new[] { SourceInfo, SubscriptionTrafficText, SubscriptionExpiryText, LatencyStatusText, BackgroundCaption, UpdateStatusText, PingProxyDescription, DiagnosticText, StatusText })
+        {
+            text.TextWrapping = TextWrapping.Wrap;
+            text.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
+        }
+        SourceInfo.Margin = new(0, 4, 0, 8); SubscriptionInfoPanel.Margin = new(0, 0, 0, 8);
+        LatencyStatusText.VerticalAlignment = VerticalAlignment.Center; LatencyStatusText.MaxWidth = 260;
+        MainSupportButton.Content = "Поддержка"; WebsiteButton.Content = "Сайт подписки";
+        LatencyButton.MinHeight = 44; LatencyButton.Content = "Проверить пинг";
+        RecommendedCompatibilityButton.Content = "Включить совместимость";
+        NodeDetail.TextWrapping = TextWrapping.Wrap;
+        SettingsPanel.Visibility = DiagnosticsPanel.Visibility = Visibility.Collapsed;
+        SettingsPanel.VerticalScrollBarVisibility = DiagnosticsPanel.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+        ThemeChoice.SelectedValuePath = PingMethodChoice.SelectedValuePath = PingProxyModeChoice.SelectedValuePath = "Tag";
+        foreach (var (tag, label) in new[] { ("graphite", "Графит"), ("purple", "Фиолетовая"), ("blue", "Синяя"), ("green", "Зелёная"), ("light", "Светлая") })
+            ThemeChoice.Items.Add(new ComboBoxItem { Tag = tag, Content = label });
+        PingMethodChoice.Items.Add(new ComboBoxItem { Tag = "proxy_get", Content = "Via Proxy GET · через сервер" });
+        PingMethodChoice.Items.Add(new ComboBoxItem { Tag = "tcp", Content = "TCP · до порта сервера" });
+        PingProxyModeChoice.Items.Add(new ComboBoxItem { Tag = "keep_alive", Content = "Keep Alive · готовое соединение" });
+        PingProxyModeChoice.Items.Add(new ComboBoxItem { Tag = "fresh", Content = "Обычный запрос · с TLS" });
+        PingProxyModeChoice.MinHeight = 44;
+        BackgroundStrength.Minimum = 0; BackgroundStrength.Maximum = 30;
+        pickBackgroundButton.Content = "Выбрать фон"; removeBackgroundButton.Content = "Убрать фон";
+        CheckUpdatesButton.Content = "Проверить обновления";
+        FullVpnButton.Content = "Весь трафик через VPN"; RoutingProfilesButton.Content = "Профили маршрутизации";
+        JournalButton.Content = diagnosticsJournalButton.Content = "Журнал событий";
+        NetworkSettingsButton.Content = "Открыть настройки сети";
+        CompatibilityButton.Content = "Совместимость Hysteria2"; SubscriptionFormatButton.Content = "Формат подписки";
+        ExportButton.Content = "Сохранить отчёт"; SupportButton.Content = "Поддержка подписки";
+        installServiceButton.Content = "Установить службу"; recoverButton.Content = "Восстановить SELTENIA";
+        SiteCheckButton.Content = "Проверить сайты"; removeServiceButton.Content = "Удалить службу";
+        QuickReportButton.Content = "Отчёт для поддержки";
+        StatusText.VerticalAlignment = VerticalAlignment.Center; StatusText.MaxWidth = 560; StatusText.Margin = new(0, 8, 16, 0);
+        foreach (var element in settingsContent.Children.OfType<FrameworkElement>().Concat(diagnosticsContent.Children.OfType<FrameworkElement>()))
+        {
+            element.HorizontalAlignment = HorizontalAlignment.Left;
+            if (element is ComboBox or Slider) element.Width = 320;
+        }
         Content = ContentRoot;
     }
+    /// <summary>Item templates bind the rows' own properties; ServerNameText shows flags as images.</summary>
+    private static DataTemplate Template(string content) => (DataTemplate)System.Windows.Markup.XamlReader.Parse(
+        "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:app=\"clr-namespace:FenneVio.App;assembly=FenneVio.App\">"
+        + content + "</DataTemplate>");
     /// <summary>
     /// The animation runs only while connecting or disconnecting and the window is not closing; a
     /// null catalog counts as idle. The cached flags skip the call when nothing has changed, so
