@@ -56,8 +56,6 @@ public partial class App : Application
     private void StartInteractive()
     {
         var sid = DesktopInstallation.Owner;
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FENNEVIO", "Journal");
-        journal = new AppJournal(Path.Combine(folder, "journal.json"), Path.Combine(folder, "settings.json"));
         Desktop = new DesktopLifecycle();
         try { Desktop.Start(); }
         catch (InvalidOperationException exception) when (exception.Message == "CLIENT_ALREADY_OPEN")
@@ -69,6 +67,8 @@ public partial class App : Application
             Shutdown(0);
             return;
         }
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FENNEVIO", "Journal");
+        journal = new AppJournal(Path.Combine(folder, "journal.json"), Path.Combine(folder, "settings.json"));
         journal.Add(JournalKind.Started, JournalAction.None, null, "none");
         window = new MainWindow();
         window.AttachJournal(journal);
