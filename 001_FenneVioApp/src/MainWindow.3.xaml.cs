@@ -366,7 +366,7 @@ public partial class MainWindow : Window
         PingMethodChoice.Items.Add(new ComboBoxItem { Tag = "tcp", Content = "TCP · до порта сервера" });
         PingProxyModeChoice.Items.Add(new ComboBoxItem { Tag = "keep_alive", Content = "Keep Alive · готовое соединение" });
         PingProxyModeChoice.Items.Add(new ComboBoxItem { Tag = "fresh", Content = "Обычный запрос · с TLS" });
-        PingProxyModeChoice.MinHeight = 44;
+        PingProxyModeChoice.MinHeight = 44; PingProxyModeChoice.Width = 320;
         BackgroundStrength.Minimum = 0; BackgroundStrength.Maximum = 30;
         pickBackgroundButton.Content = "Выбрать фон"; removeBackgroundButton.Content = "Убрать фон";
         CheckUpdatesButton.Content = "Проверить обновления";
