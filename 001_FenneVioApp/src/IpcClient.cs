@@ -23,15 +23,26 @@ internal static class IpcClient
         // Another process that took the pipe name first never receives the request.
         if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var serverPid) || serverPid != hostPid)
             throw new UnauthorizedAccessException("IPC_SERVER_NOT_HOST");
-        await Framing.WriteAsync(pipe, request, exchange.Token);
-        var reply = await Framing.ReadAsync<Reply>(pipe, exchange.Token, Protocol.MaxMessageBytes)
-            ?? throw new InvalidDataException("IPC_JSON");
+        return await ExchangeAsync(pipe, request, exchange.Token);
+    }
+
+    /// <summary>
+    /// One framed request and its reply. Every failure is an IOException, the transport failure the
+    /// callers handle.
+    /// </summary>
+    internal static async Task<Reply> ExchangeAsync(Stream pipe, Request request, CancellationToken token)
+    {
+        await Framing.WriteAsync(pipe, request, token);
+        Reply? reply;
+        try { reply = await Framing.ReadAsync<Reply>(pipe, token, Protocol.MaxMessageBytes); }
+        catch (InvalidDataException exception) { throw new IOException(exception.Message, exception); }
+        if (reply is null) throw new IOException("IPC_JSON");
         // A refusal before the host validated the id carries an empty RequestId; any other id, or
         // another protocol version, is not an answer to this request.
         if (reply.ProtocolVersion != Protocol.Version)
-            throw new InvalidDataException("IPC_VERSION_MISMATCH");
+            throw new IOException("IPC_VERSION_MISMATCH");
         if (reply.RequestId != request.RequestId && !(reply is { Ok: false, RequestId: "" }))
-            throw new InvalidDataException("IPC_REPLY_MISMATCH");
+            throw new IOException("IPC_REPLY_MISMATCH");
         return reply;
     }
 

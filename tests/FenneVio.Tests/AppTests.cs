@@ -242,6 +242,46 @@ public class AppPresentationTests
     }
 }
 
+public class IpcClientTests
+{
+    /// <summary>A host end served on a loopback pipe answers one framed request as <paramref name="host"/> says.</summary>
+    [Theory]
+    [InlineData("echo", null)]
+    [InlineData("refused-before-id", null)]
+    [InlineData("other-id", "IPC_REPLY_MISMATCH")]
+    [InlineData("old-version", "IPC_VERSION_MISMATCH")]
+    [InlineData("not-an-object", "IPC_JSON")]
+    public async Task AcceptsOnlyTheAnswerToThisRequestInThisProtocolVersion(string host, string? fault)
+    {
+        var name = "fv-test-" + Guid.NewGuid().ToString("N");
+        await using var server = new System.IO.Pipes.NamedPipeServerStream(name, System.IO.Pipes.PipeDirection.InOut, 1,
+            System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous);
+        var served = Task.Run(async () =>
+        {
+            await server.WaitForConnectionAsync();
+            var received = (await Framing.ReadAsync<Request>(server, CancellationToken.None))!;
+            if (host == "not-an-object") { await Framing.WriteAsync(server, new[] { 1 }, CancellationToken.None); return received; }
+            await Framing.WriteAsync(server, new Reply
+            {
+                Ok = host != "refused-before-id", Code = host == "refused-before-id" ? "IPC_REQUEST_INVALID" : null,
+                RequestId = host switch { "refused-before-id" => "", "other-id" => Guid.NewGuid().ToString("N"), _ => received.RequestId },
+                ProtocolVersion = host == "old-version" ? 16 : received.ProtocolVersion,
+            }, CancellationToken.None);
+            return received;
+        });
+        await using var client = new System.IO.Pipes.NamedPipeClientStream(".", name, System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.PipeOptions.Asynchronous);
+        await client.ConnectAsync(3000);
+        var request = new Request { Operation = "status" };
+        if (fault is null)
+        {
+            var reply = await IpcClient.ExchangeAsync(client, request, CancellationToken.None);
+            Assert.Equal(host == "echo", reply.Ok);
+        }
+        else Assert.Equal(fault, (await Assert.ThrowsAsync<IOException>(() => IpcClient.ExchangeAsync(client, request, CancellationToken.None))).Message);
+        Assert.Equal((request.RequestId, "status"), ((await served).RequestId, (await served).Operation));
+    }
+}
+
 public class DesktopErrorsTests
 {
     public static TheoryData<Exception, string, int> Faults => new()
