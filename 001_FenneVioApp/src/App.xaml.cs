@@ -32,6 +32,9 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // The brushes the styles read exist before any window: the elevation consent and start-up
+        // errors are shown before the main window applies the saved theme.
+        AppearanceTheme.Apply("graphite");
         string[] args = e.Args;
         try
         {

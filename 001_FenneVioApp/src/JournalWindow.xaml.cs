@@ -28,6 +28,7 @@ public partial class JournalWindow : Window {
     internal JournalWindow(AppJournal journal) {
         this.journal = journal;
         InitializeComponent();
+        Style = (Style)FindResource(typeof(Window));
         new WindowCorners(this, false).Attach();
         FilterChoice.SelectedValue = "all";
         // The enum name in lower case must equal an item Tag, for example Information becomes

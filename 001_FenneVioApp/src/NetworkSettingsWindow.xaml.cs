@@ -31,6 +31,7 @@ public partial class NetworkSettingsWindow : Window
     public NetworkSettingsWindow(NetworkSettings value)
     {
         InitializeComponent();
+        Style = (Style)FindResource(typeof(Window));
         new WindowCorners(this, false).Attach();
         // Result starts as the passed-in settings. Cancel then leaves it unchanged, and Save can
         // copy the ping fields, which this dialog does not edit.
