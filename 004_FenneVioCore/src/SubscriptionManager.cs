@@ -158,7 +158,7 @@ public sealed partial class SubscriptionManager
                 if (string.IsNullOrEmpty(variantId) && snapshot.RoutingVariants.Count > 1 && snapshot.RoutingProfile?.Status != "compiled") throw SubscriptionRoutingReader.Fault("ROUTING_NOT_READY");
                 // An empty ID means the current profile. An ID that matches the current profile
                 // reuses it, and any other ID is looked up among the variants.
-                selected = (string.IsNullOrEmpty(variantId) ? snapshot.RoutingProfile : snapshot.RoutingProfile?.Id == variantId ? snapshot.RoutingProfile : snapshot.RoutingVariants.Find(p => p.Id == variantId)) ?? throw SubscriptionRoutingReader.Fault("ROUTING_NOT_READY");
+                selected = (string.IsNullOrEmpty(variantId) ? snapshot.RoutingProfile ?? snapshot.Current.RoutingProfile : snapshot.RoutingProfile?.Id == variantId ? snapshot.RoutingProfile : snapshot.RoutingVariants.Concat(snapshot.Current.RoutingVariants).FirstOrDefault(p => p.Id == variantId)) ?? throw SubscriptionRoutingReader.Fault("ROUTING_NOT_READY");
                 if (snapshot.Current.State != "ready") throw new ClientFault("SUBSCRIPTION_BLOCKED", "Подписка недоступна.");
             }
         }
