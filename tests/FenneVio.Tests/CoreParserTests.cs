@@ -119,6 +119,18 @@ public class CoreSubscriptionPreviewTests
         Assert.Equal("LOCAL_ROUTING_UNSUPPORTED", routing.Code);
     }
 
+    [Fact]
+    public async Task ARoutingVariantOfTheFetchedSubscriptionCanBeChosenAndReachesThePlan()
+    {
+        var routing = "happ://routing/add/" + Convert.ToBase64String(Encoding.UTF8.GetBytes("""{"Name":"Провайдер","GlobalProxy":"false","ProxySites":["domain:example.org"]}"""));
+        var manager = new SubscriptionManager(new MemoryVault(), new QueueFetcher { Answer = _ => Body(routing + "\ntrojan://pw@a.example.com:443#A") });
+        var source = (await manager.CommitAsync((await manager.PreviewAsync(new Request { Operation = "preview", Url = "https://sub.example.com/s" })).Id)).Sources.Single();
+        await manager.SelectRoutingVariantAsync(source.Id, true, source.RoutingVariants!.Single().Id, default, "provider");
+        var plan = await manager.ConnectionPlanAsync(source.Id, source.Nodes.Single().Id, null, true);
+        Assert.Equal(("direct", "example.org"), (plan.NetworkSettings.ProviderRouting!.DefaultAction, plan.NetworkSettings.ProviderRouting.Rules.Single().Values.Single()));
+        Assert.True((await manager.StatusAsync()).Sources.Single().Routing!.Selected);
+    }
+
     [Theory]
     [InlineData("trojan://pw@device-limit.invalid:443#Лимит", "HWID_LIMIT_REACHED", "device_limit")]
     [InlineData(null, "SUBSCRIPTION_TIMEOUT", "ready")]
