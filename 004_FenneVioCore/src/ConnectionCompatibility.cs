@@ -35,6 +35,8 @@ public static class ConnectionCompatibility
         }
         if (node.UnsupportedUri.Length > 0 || !SupportedProtocols.Contains(node.Protocol))
             return [new("PROTOCOL_UNSUPPORTED", "protocol", "Протокол не поддерживается.")];
+        // A provider's service entry (expired, device or traffic limit) is shown as its notice.
+        if (ServicePlaceholder.Issue(node.Host) is { } notice) issues.Add(notice);
         var p = node.Parameters;
         foreach (var key in p.Keys.Order(StringComparer.Ordinal))
         {

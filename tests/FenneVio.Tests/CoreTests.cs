@@ -259,4 +259,12 @@ public class ConnectionCompatibilityTests
         if (blocking) Assert.Equal("TUNNEL_NODE_UNSUPPORTED", Assert.Throws<ClientFault>(() => TunnelNode.Validate(node)).Code);
         else TunnelNode.Validate(node);
     }
+
+    [Fact]
+    public void AProviderServiceEntryIsShownAsItsNoticeAndNeverConnects()
+    {
+        var view = CoreSamples.Parse("trojan://p@device-limit.invalid:443#Лимит").View(false);
+        Assert.Equal((true, SubscriptionStatus.Text("device_limit")), (CompatibilityStatus.IsServiceNotice(view), CompatibilityStatus.EntryState(view)));
+        Assert.True(CompatibilityStatus.HasBlockingIssues(view));
+    }
 }
