@@ -111,6 +111,8 @@ public static class ConnectionCompatibility
             if (node.ServerName == "" || !SubscriptionParser.ValidKey(node.RealityPublicKey) || !SubscriptionParser.ShortId().IsMatch(node.ShortId))
                 add("REALITY_FIELDS_INVALID", "security.reality", "Проверьте SNI, public key и short ID у поставщика.");
             if (node.Alpn != "") add("ALPN_IGNORED_ON_REALITY", "query.alpn", "Информация: ALPN не используется с REALITY.");
+            // The post-quantum key exchange flag has no place in the engine config, so the handshake would differ.
+            if (IsTrue(p.GetValueOrDefault("support-x25519mlkem768"))) add("REALITY_PQ_UNSUPPORTED", "query.support-x25519mlkem768", "Постквантовый обмен ключами REALITY не поддерживается.");
         }
         // Vision needs VLESS directly over TCP with TLS or REALITY; the compiler would drop it elsewhere.
         if (node.Flow != "" && (node.Protocol != "vless" || node.Flow is not ("xtls-rprx-vision" or "xtls-rprx-vision-udp443") || node.Transport != "tcp" || node.Security == "none"))

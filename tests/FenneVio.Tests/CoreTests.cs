@@ -240,6 +240,7 @@ public class ConnectionCompatibilityTests
     [Theory]
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=tcp&security=reality&sni=a.example.com&pbk=short&sid=ab", "REALITY_FIELDS_INVALID", true)]
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=ws&security=tls&flow=xtls-rprx-vision", "FLOW_COMBINATION", true)]
+    [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=tcp&security=reality&sni=a.example.com&pbk=BwcHBwcHBwcHBwcHBwcHBwcHBwcHBwcHBwcHBwcHBwc&support-x25519mlkem768=true", "REALITY_PQ_UNSUPPORTED", true)]
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=h2&security=tls", "TRANSPORT_UNSUPPORTED", true)]
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=grpc&security=tls&idle_timeout=soon", "GRPC_OPTIONS_INVALID", true)]
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=xhttp&security=tls&extra=%7Bbad", "XHTTP_OPTIONS_INVALID", true)]
