@@ -247,6 +247,7 @@ public class ConnectionCompatibilityTests
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=xhttp&security=tls&mode=packet-up", "XHTTP_CORE_PENDING", false)]
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=tcp&security=tls&colour=blue", "UNKNOWN_PARAMETER_IGNORED", false)]
     [InlineData("trojan://p@a.example.com:443?allowInsecure=1", "INSECURE_TLS_REJECTED", true)]
+    [InlineData("hysteria2://p@a.example.com:443?insecure=1", "INSECURE_TLS_ENABLED", false)]
     [InlineData("hysteria2://p@a.example.com:443?obfs=other", "OBFS_UNSUPPORTED", true)]
     [InlineData("hysteria2://p@a.example.com:443?obfs=salamander", "OBFS_PASSWORD_MISSING", true)]
     [InlineData("hysteria2://p@a.example.com:443?fp=chrome", "HY2_BROWSER_FINGERPRINT_UNSUPPORTED", true)]
