@@ -240,12 +240,14 @@ public class ConnectionCompatibilityTests
     [Theory]
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=tcp&security=reality&sni=a.example.com&pbk=short&sid=ab", "REALITY_FIELDS_INVALID", true)]
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=ws&security=tls&flow=xtls-rprx-vision", "FLOW_COMBINATION", true)]
+    [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=tcp&security=reality&sni=a.example.com&pbk=BwcHBwcHBwcHBwcHBwcHBwcHBwcHBwcHBwcHBwcHBwc&support-x25519mlkem768=true", "REALITY_PQ_UNSUPPORTED", true)]
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=h2&security=tls", "TRANSPORT_UNSUPPORTED", true)]
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=grpc&security=tls&idle_timeout=soon", "GRPC_OPTIONS_INVALID", true)]
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=xhttp&security=tls&extra=%7Bbad", "XHTTP_OPTIONS_INVALID", true)]
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=xhttp&security=tls&mode=packet-up", "XHTTP_CORE_PENDING", false)]
     [InlineData("vless://" + CoreSamples.Uuid + "@a.example.com:443?type=tcp&security=tls&colour=blue", "UNKNOWN_PARAMETER_IGNORED", false)]
     [InlineData("trojan://p@a.example.com:443?allowInsecure=1", "INSECURE_TLS_REJECTED", true)]
+    [InlineData("hysteria2://p@a.example.com:443?insecure=1", "INSECURE_TLS_ENABLED", false)]
     [InlineData("hysteria2://p@a.example.com:443?obfs=other", "OBFS_UNSUPPORTED", true)]
     [InlineData("hysteria2://p@a.example.com:443?obfs=salamander", "OBFS_PASSWORD_MISSING", true)]
     [InlineData("hysteria2://p@a.example.com:443?fp=chrome", "HY2_BROWSER_FINGERPRINT_UNSUPPORTED", true)]
@@ -258,5 +260,13 @@ public class ConnectionCompatibilityTests
         Assert.Equal(blocking, CompatibilityStatus.IsBlocking(issue));
         if (blocking) Assert.Equal("TUNNEL_NODE_UNSUPPORTED", Assert.Throws<ClientFault>(() => TunnelNode.Validate(node)).Code);
         else TunnelNode.Validate(node);
+    }
+
+    [Fact]
+    public void AProviderServiceEntryIsShownAsItsNoticeAndNeverConnects()
+    {
+        var view = CoreSamples.Parse("trojan://p@device-limit.invalid:443#Лимит").View(false);
+        Assert.Equal((true, SubscriptionStatus.Text("device_limit")), (CompatibilityStatus.IsServiceNotice(view), CompatibilityStatus.EntryState(view)));
+        Assert.True(CompatibilityStatus.HasBlockingIssues(view));
     }
 }
