@@ -29,9 +29,12 @@ internal sealed class SystemProxyLease(WindowsProxySettings settings, EncryptedP
         if (journal.Exists) throw new ClientFault("PROXY_RECOVERY_REQUIRED", "Сначала требуется восстановление системного прокси.");
         // 3 is PROXY_TYPE_DIRECT | PROXY_TYPE_PROXY: no auto-detection or script overrides the proxy.
         var applied = new ProxySnapshot(3, "127.0.0.1:" + port, "<local>", null);
-        journal.Save(new ProxyJournal(settings.Read(), applied));
+        var original = settings.Read();
+        journal.Save(new ProxyJournal(original, applied));
         settings.Write(applied, "PROXY_APPLY_FAILED");
-        Confirm(applied);
+        // Restore would call an unconfirmed write NOT_OWNED, so the original goes back here, before the journal.
+        try { Confirm(applied); }
+        catch (ClientFault) { settings.Write(original, "PROXY_RESTORE_FAILED"); journal.Delete(); throw; }
         ConfigurationState = "WINDOWS_CONFIG_CONFIRMED";
     }
 
