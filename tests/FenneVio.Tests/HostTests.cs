@@ -214,3 +214,35 @@ public class ProxyLatencyBatchTests
         }
     }
 }
+
+public class SystemProxyLeaseTests
+{
+    private sealed class Settings(ProxySnapshot original) : WindowsProxySettings
+    {
+        public ProxySnapshot Current = original;
+        // Reads back one flag more (PROXY_TYPE_AUTO_DETECT) than the host wrote, so the host's own write never matches.
+        public override ProxySnapshot Read() => Current == original ? Current : Current with { Flags = Current.Flags | 8 };
+        public override void Write(ProxySnapshot value, string failureCode) => Current = value;
+    }
+
+    private sealed class Journal() : EncryptedProxyJournal("")
+    {
+        public ProxyJournal? Entry;
+        public override bool Exists => Entry is not null;
+        public override ProxyJournal? Load() => Entry;
+        public override void Save(ProxyJournal entry) => Entry = entry;
+        public override void Delete() => Entry = null;
+    }
+
+    [Fact]
+    public void AnUnconfirmedActivatePutsTheOriginalSettingsBack()
+    {
+        var original = new ProxySnapshot(1, null, null, "http://wpad.example/proxy.pac");
+        var settings = new Settings(original);
+        var journal = new Journal();
+        var lease = new SystemProxyLease(settings, journal);
+        Assert.Equal("PROXY_EFFECTIVE_CONFIG_MISMATCH", Assert.Throws<ClientFault>(() => lease.Activate(20808)).Code);
+        Assert.Equal(original, settings.Current);
+        Assert.False(lease.PendingRecovery);
+    }
+}

@@ -68,23 +68,23 @@ internal sealed class SystemProxyLease(WindowsProxySettings settings, EncryptedP
 }
 
 /// <summary>The proxy journal in the host's folder, encrypted for the current user.</summary>
-internal sealed class EncryptedProxyJournal(string directory)
+internal class EncryptedProxyJournal(string directory)
 {
     private readonly string path = Path.Combine(directory, "proxy-journal.dat");
-    public bool Exists => File.Exists(path);
-    public ProxyJournal? Load() => ProtectedFile.Read<ProxyJournal>(path);
-    public void Save(ProxyJournal entry) => ProtectedFile.Write(path, entry);
-    public void Delete() => File.Delete(path);
+    public virtual bool Exists => File.Exists(path);
+    public virtual ProxyJournal? Load() => ProtectedFile.Read<ProxyJournal>(path);
+    public virtual void Save(ProxyJournal entry) => ProtectedFile.Write(path, entry);
+    public virtual void Delete() => File.Delete(path);
 }
 
 /// <summary>The LAN connection's proxy settings through WinINet's per-connection options.</summary>
-internal sealed class WindowsProxySettings
+internal class WindowsProxySettings
 {
     private const int PerConnectionOption = 75, SettingsChanged = 39, Refresh = 37;
     // INTERNET_PER_CONN_FLAGS, _PROXY_SERVER, _PROXY_BYPASS, _AUTOCONFIG_URL.
     private static readonly int[] Options = [1, 2, 3, 4];
 
-    public ProxySnapshot Read()
+    public virtual ProxySnapshot Read()
     {
         var values = new IntPtr[Options.Length];
         if (!Exchange(values, query: true)) throw new ClientFault("PROXY_READ_FAILED", "Не удалось прочитать настройки прокси.");
@@ -94,7 +94,7 @@ internal sealed class WindowsProxySettings
         static string? Text(IntPtr value) => Marshal.PtrToStringUni(value) is { Length: > 0 } text ? text : null;
     }
 
-    public void Write(ProxySnapshot value, string failureCode)
+    public virtual void Write(ProxySnapshot value, string failureCode)
     {
         // With ProxySettingsPerUser = 0 the machine's settings apply and a user's change is ignored.
         if (Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Windows\CurrentVersion\Internet Settings", "ProxySettingsPerUser", 1) is 0)
