@@ -19,9 +19,9 @@ internal static class ProviderRoutingCompiler
         var rules = route["rules"]!.AsArray();
         var outbounds = config["outbounds"]!.AsArray();
         // As for personal rules, host names are sniffed only when domain rules or a direct default
-        // need them.
+        // need them, and before the fixed www.gstatic.com rule, whose name is known only once sniffed.
         if ((policy.Rules.Any(r => DomainKinds.Contains(r.Kind)) || policy.DefaultAction == "direct") && !rules.Any(r => (string?)r?["action"] == "sniff"))
-            rules.Add(JsonSerializer.SerializeToNode(new { action = "sniff", sniffer = new[] { "tls", "http", "quic" }, timeout = "300ms" }));
+            rules.Insert(rules.IndexOf(rules.First(r => (string?)r?["domain"]?[0] == "www.gstatic.com")), JsonSerializer.SerializeToNode(new { action = "sniff", sniffer = new[] { "tls", "http", "quic" }, timeout = "300ms" }));
         // AsIs keeps the provider's order. IPIfNonMatch tries every domain rule first, then resolves
         // a name no domain rule matched and lets the IP rules decide.
         var resolveFirst = policy.DomainStrategy == "IPIfNonMatch" && policy.Rules.Any(r => r.Kind == "ip_cidr");

@@ -95,6 +95,9 @@ public class ProviderRoutingCompilerTests
         // Under IPIfNonMatch the domain rule comes first, then resolution, then the IP rule.
         var tail = config["route"]!["rules"]!.AsArray().TakeLast(3).Select(r => r!.ToJsonString()).ToArray();
         Assert.Equal(["""{"domain_suffix":["example.org"],"action":"route","outbound":"seltenia-proxy"}""", """{"action":"resolve","strategy":"ipv4_only"}""", """{"ip_cidr":["10.0.0.0/8"],"action":"reject"}"""], tail);
+        // The direct default needs sniffing, and it precedes the fixed proxy rule for www.gstatic.com.
+        var rules = config["route"]!["rules"]!.AsArray();
+        Assert.Equal("sniff", (string?)rules[rules.IndexOf(rules.First(r => (string?)r!["domain"]?[0] == "www.gstatic.com")) - 1]!["action"]);
         var dns = config["dns"]!;
         Assert.Equal("provider-direct", (string?)dns["final"]);
         Assert.Equal(["AAAA", "router.example", "example.org"], dns["rules"]!.AsArray().Select(r => (string?)(r!["query_type"] ?? r["domain"] ?? r["domain_suffix"])![0]));
