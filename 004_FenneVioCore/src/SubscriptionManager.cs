@@ -336,6 +336,8 @@ public sealed partial class SubscriptionManager
             fetched ??= await fetcher.FetchAsync(SubscriptionRequestFormat.Url(url, format), device, conditional ? existing!.ETag : null, conditional ? existing!.LastModified : null, token);
             if (fetched.NotModified && (!conditional || existing!.ETag is null && existing.LastModified is null)) throw new ClientFault("UNEXPECTED_304", "Сервер ответил «не изменено», хотя сохранённой версии нет.");
             if (!fetched.NotModified) parsed ??= SubscriptionParser.Parse(fetched.Body, fetched.Headers, preserve);
+            // A refresh without one supported server, and no confirmed block, keeps the saved servers.
+            if (existing is not null && parsed is not null && !KnownBlockingState(parsed) && parsed.Nodes.All(n => n.UnsupportedUri.Length > 0)) throw new ClientFault("NO_COMPATIBLE_UPDATE", "В ответе нет поддерживаемых серверов. Сохранённые серверы оставлены.");
         }
         catch (ClientFault fault) when (existing is not null)
         {

@@ -134,6 +134,7 @@ public class CoreSubscriptionPreviewTests
     [Theory]
     [InlineData("trojan://pw@device-limit.invalid:443#Лимит", "HWID_LIMIT_REACHED", "device_limit")]
     [InlineData(null, "SUBSCRIPTION_TIMEOUT", "ready")]
+    [InlineData("", "NO_COMPATIBLE_UPDATE", "ready")]
     public async Task RefreshFailuresAreRecordedOnTheSavedSource(string? body, string code, string state)
     {
         var fetcher = new QueueFetcher { Answer = _ => Body("trojan://pw@a.example.com:443#A") };
