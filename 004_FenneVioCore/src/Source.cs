@@ -50,8 +50,11 @@ public sealed class Source
         var metadata = Current.Metadata;
         var provider = EffectiveRoutingMode == "provider";
         // Variants seen in the latest fetch that were never chosen are listed after the chosen ones.
-        var variants = RoutingVariants.Concat(Current.RoutingVariants.Where(v => RoutingVariants.All(s => s.Hash != v.Hash))).Select(v => new RoutingVariantView(v.Id, v.Name, v.Status, v.RuleCount, v.ErrorCode ?? "", v.Vendor, v.Origins,
-            provider && RoutingProfile?.Hash == v.Hash, RoutingProfile is null ? [] : SubscriptionRoutingReader.DifferenceFields(RoutingProfile.Json, v.Json))).ToArray();
+        // Before any choice, differences are shown against the first variant listed.
+        var listed = RoutingVariants.Concat(Current.RoutingVariants.Where(v => RoutingVariants.All(s => s.Hash != v.Hash))).ToArray();
+        var baseline = RoutingProfile ?? listed.FirstOrDefault();
+        var variants = listed.Select(v => new RoutingVariantView(v.Id, v.Name, v.Status, v.RuleCount, v.ErrorCode ?? "", v.Vendor, v.Origins,
+            provider && RoutingProfile?.Hash == v.Hash, baseline is null ? [] : SubscriptionRoutingReader.DifferenceFields(baseline.Json, v.Json))).ToArray();
         var usage = metadata.Upload is null && metadata.Download is null && metadata.Total is null && metadata.Expire is null ? null
             : new SubscriptionUsageView(metadata.Upload, metadata.Download, metadata.Total, metadata.Expire, metadata.UserInfoReceivedAt);
         return new(Id, Label.Length > 0 ? Label : metadata.Title, Kind, Current.State, LastSuccess, LastAttempt, NextRefresh, LastErrorCode, Url is not null, AutoRefresh, SendDeviceId,
