@@ -13,7 +13,7 @@ public static class NodeEndpointResolver
     public static async Task<IPAddress[]> ResolveAsync(Node node, CancellationToken token, Func<string, CancellationToken, Task<IPAddress[]>>? resolve = null)
     {
         resolve ??= static (host, ct) => Dns.GetHostAddressesAsync(host, ct);
-        if (node.AutoSelection is null) return await PublicAsync(node.Host, resolve, token);
+        if (node.AutoSelection is null) return [(await PublicAsync(node.Host, resolve, token))[0]];
         // Candidates are looked up together; each one pins to its first address, IPv4 first.
         var group = await Task.WhenAll(node.AutoSelection.Candidates.Select(async candidate =>
         {

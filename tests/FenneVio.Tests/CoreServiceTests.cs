@@ -128,6 +128,18 @@ public class NodeEndpointResolverTests
         var addresses = await NodeEndpointResolver.ResolveAsync(node, CancellationToken.None, Answers(new() { ["a.example"] = "8.8.8.8", ["private.example"] = "10.0.0.1" }));
         Assert.Equal(new IPAddress?[] { IPAddress.Parse("8.8.8.8"), null, null }, addresses);
     }
+
+    [Fact]
+    public async Task EveryAddressATunStartChecksForAPlainNodeIsExcludedFromTheTunRoute()
+    {
+        // As WindowsTunnelRuntime starts a plain node: the resolved addresses are checked, the engine
+        // is pinned to the first one and no group is passed.
+        var node = CoreSamples.Parse(CoreSamples.Vless);
+        var addresses = await NodeEndpointResolver.ResolveAsync(node, CancellationToken.None, (_, _) => Task.FromResult(new[] { IPAddress.Parse("2001:4860::8888"), IPAddress.Parse("8.8.8.8") }));
+        using var plan = TunnelConfigBuilder.Build(node, addresses[0], 20001, new string('s', 32), 20002, new string('s', 32), true);
+        var excluded = JsonNode.Parse(plan.SingBox.Content.Span)!["inbounds"]![0]!["route_exclude_address"]!.AsArray().Select(a => (string?)a);
+        Assert.Equal(addresses.Select(a => a + (a.AddressFamily == AddressFamily.InterNetwork ? "/32" : "/128")), excluded);
+    }
 }
 
 public class ServerLatencyProbeTests
