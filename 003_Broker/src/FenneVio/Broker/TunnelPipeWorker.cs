@@ -30,6 +30,7 @@ public sealed class TunnelPipeWorker(BrokerOwner owner,TunnelSupervisor supervis
         try
         {
             while(!stoppingToken.IsCancellationRequested)
+            try
             {
                 await using var pipe=NamedPipeServerStreamAcl.Create(TunnelProtocol.PipePrefix+owner.Sid,
                     PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous,8192,8192,security);
@@ -56,6 +57,8 @@ public sealed class TunnelPipeWorker(BrokerOwner owner,TunnelSupervisor supervis
                 try{await Framing.WriteAsync(pipe,reply,answer.Token);}
                 catch(Exception error) when(error is IOException or OperationCanceledException){}
             }
+            // A pipe that cannot be made or a client that connects and drops loses only its own pass.
+            catch(Exception) when(!stoppingToken.IsCancellationRequested){}
         }
         catch(OperationCanceledException) when(stoppingToken.IsCancellationRequested){}
         finally{await ticks;}
