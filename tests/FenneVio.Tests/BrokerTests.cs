@@ -63,12 +63,12 @@ public class NetworkGuardTests
             NetworkGuard.HasForeignConflict(new NetworkSnapshot([Ethernet], [Route("10.0.0.0/40", 4)]))).Code);
 }
 
-public class NetworkMaintenanceTests
+public class OwnedNetworkReleaseTests
 {
     private static readonly InterfaceState Owned = NetworkGuardTests.Nic("FENNEVIO-v3-0011223344556677", 9);
 
     [Fact]
-    public async Task WaitClearRetriesAChangedTableAndResidueUntilTheNetworkIsClear()
+    public async Task TheReleaseWaitRetriesAChangedTableAndEndsAtTheFirstCleanLook()
     {
         var looks = 0;
         Task<NetworkSnapshot> Capture(CancellationToken token) => ++looks switch
@@ -77,18 +77,19 @@ public class NetworkMaintenanceTests
             2 => Task.FromResult(new NetworkSnapshot([Owned], [])),
             _ => Task.FromResult(new NetworkSnapshot([Owned with { Up = false, IpBound = false }], []))
         };
-        await NetworkMaintenance.WaitClearAsync(Capture, CancellationToken.None, _ => Task.CompletedTask);
+        Assert.Equal("RELEASED", await OwnedNetworkRelease.WaitAsync(new OwnedNetworkLease(Owned.Name), () => [Owned], Capture, CancellationToken.None));
         Assert.Equal(3, looks);
     }
 
     [Fact]
-    public async Task WaitClearGivesUpWhenTheOwnedRoutesStay()
+    public async Task TheReleaseWaitGivesTheLastCodeWhenTheOwnedRoutesStay()
     {
-        var residue = new NetworkSnapshot([Owned with { Up = false, IpBound = false }], [NetworkGuardTests.Route("0.0.0.0/1", 9)]);
-        Assert.False(NetworkMaintenance.Clear(residue));
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            NetworkMaintenance.WaitClearAsync(_ => Task.FromResult(residue), CancellationToken.None, _ => Task.CompletedTask, 2));
-        Assert.Equal("OWNED_CLEANUP_NOT_CONFIRMED", error.Message);
+        var looks = 0;
+        // The first look finds the adapter up, every later one its route: the last code is given.
+        var code = await OwnedNetworkRelease.WaitAsync(new OwnedNetworkLease(Owned.Name), () => [Owned], _ => Task.FromResult(++looks == 1
+            ? new NetworkSnapshot([Owned], [])
+            : new NetworkSnapshot([], [NetworkGuardTests.Route("0.0.0.0/1", 9)])), CancellationToken.None);
+        Assert.Equal(("OWN_ROUTES_REMAIN", 40), (code, looks));
     }
 }
 
