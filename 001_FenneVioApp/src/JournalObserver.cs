@@ -23,11 +23,11 @@ internal sealed class JournalObserver(AppJournal journal)
         "connect" => JournalAction.Connect,
         "disconnect" => JournalAction.Disconnect,
         "preview" => request.SourceId is null ? JournalAction.Import : JournalAction.Refresh,
-        "local-create" or "local-append-preview" or "local-remove-node-preview" => JournalAction.Import,
+        "local-create" or "local-append-preview" => JournalAction.Import,
         "compatibility-preview" => JournalAction.Compatibility,
         // A commit saves whatever the last preview prepared.
         "commit" => previewAction,
-        "remove" => JournalAction.Remove,
+        "remove" or "local-remove-node-preview" => JournalAction.Remove,
         "routing-select" => JournalAction.Routing,
         _ => null
     };

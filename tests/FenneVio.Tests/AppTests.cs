@@ -135,6 +135,15 @@ public class JournalObserverTests
     }
 
     [Fact]
+    public void JournalsANodeRemovalAndItsCommitAsARemoval()
+    {
+        var (journal, observer) = Create();
+        observer.Request(new Request { Operation = "local-remove-node-preview", SourceId = "s1" });
+        observer.Request(new Request { Operation = "commit" });
+        Assert.Equal([JournalAction.Remove, JournalAction.Remove], journal.Snapshot().Select(e => e.Action));
+    }
+
+    [Fact]
     public void WarnsOnceForEachSourceFailureAndRoutingError()
     {
         var (journal, observer) = Create();
