@@ -22,7 +22,7 @@ internal static class IpcClient
         exchange.CancelAfter(TimeSpan.FromSeconds(40));
         // Another process that took the pipe name first never receives the request.
         if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var serverPid) || serverPid != hostPid)
-            throw new UnauthorizedAccessException("IPC_SERVER_NOT_HOST");
+            throw new IOException("IPC_SERVER_NOT_HOST", new UnauthorizedAccessException());
         return await ExchangeAsync(pipe, request, exchange.Token);
     }
 
@@ -36,6 +36,7 @@ internal static class IpcClient
         Reply? reply;
         try { reply = await Framing.ReadAsync<Reply>(pipe, token, Protocol.MaxMessageBytes); }
         catch (InvalidDataException exception) { throw new IOException(exception.Message, exception); }
+        catch (System.Text.Json.JsonException exception) { throw new IOException("IPC_JSON", exception); }
         if (reply is null) throw new IOException("IPC_JSON");
         // A refusal before the host validated the id carries an empty RequestId; any other id, or
         // another protocol version, is not an answer to this request.

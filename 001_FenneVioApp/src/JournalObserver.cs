@@ -50,7 +50,7 @@ internal sealed class JournalObserver(AppJournal journal)
     }
 
     internal void CommunicationFailed(Exception exception) => journal.Add(JournalKind.CommunicationFailed, JournalAction.None,
-        DesktopErrors.IsKnownCode(exception.Message) ? exception.Message : exception switch
+        DesktopErrors.IsKnownCode(exception.Message) ? exception.Message : (exception.InnerException ?? exception) switch
         {
             TimeoutException or OperationCanceledException => "IPC_TIMEOUT",
             UnauthorizedAccessException => "IPC_ACCESS_DENIED",

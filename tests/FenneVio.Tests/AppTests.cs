@@ -260,6 +260,7 @@ public class IpcClientTests
     [InlineData("other-id", "IPC_REPLY_MISMATCH")]
     [InlineData("old-version", "IPC_VERSION_MISMATCH")]
     [InlineData("not-an-object", "IPC_JSON")]
+    [InlineData("wrong-type", "IPC_JSON")]
     public async Task AcceptsOnlyTheAnswerToThisRequestInThisProtocolVersion(string host, string? fault)
     {
         var name = "fv-test-" + Guid.NewGuid().ToString("N");
@@ -269,7 +270,7 @@ public class IpcClientTests
         {
             await server.WaitForConnectionAsync();
             var received = (await Framing.ReadAsync<Request>(server, CancellationToken.None))!;
-            if (host == "not-an-object") { await Framing.WriteAsync(server, new[] { 1 }, CancellationToken.None); return received; }
+            if (host is "not-an-object" or "wrong-type") { await Framing.WriteAsync(server, host == "wrong-type" ? new { Ok = "yes" } : (object)new[] { 1 }, CancellationToken.None); return received; }
             await Framing.WriteAsync(server, new Reply
             {
                 Ok = host != "refused-before-id", Code = host == "refused-before-id" ? "IPC_REQUEST_INVALID" : null,
