@@ -167,14 +167,16 @@ public partial class App : Application
     {
         if (exiting && Desktop is null) return;
         e.Cancel = true;
-        if (exiting) return;
+        // Like the tray's exit, closing is refused while service maintenance runs.
+        if (exiting || window!.ServiceMaintenanceInProgress) return;
         exiting = true;
         journal?.Add(JournalKind.Exiting, JournalAction.None, null, "none");
         window!.PrepareForShutdown();
         var stopped = false;
         try
         {
-            if (Desktop is not null) await Desktop.StopHostAsync();
+            // A successful removal already stopped the host; a second stop could only end unconfirmed.
+            if (Desktop is not null && Desktop.MaintenanceHistory.Snapshot.LastAttempt is not { Operation: "remove", Outcome: "success" }) await Desktop.StopHostAsync();
             stopped = true;
         }
         catch (Exception exception)
