@@ -2,6 +2,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using FenneVio.Contracts;
 using FenneVio.Updates;
 using Forms = System.Windows.Forms;
 
@@ -220,6 +221,27 @@ public partial class App : Application
             var journalWindow = new JournalWindow(new AppJournal(null, null));
             journalWindow.VerifySyntheticUi();
             journalWindow.Close();
+            // The settings check moves and removes rules, so it needs three.
+            var settingsWindow = new NetworkSettingsWindow(new NetworkSettings { Rules = [new("domain", "example.org", "vpn"), new("domain_suffix", "example.net", "direct"), new("ip_cidr", "203.0.113.0/24", "block")] });
+            settingsWindow.VerifySyntheticUi();
+            settingsWindow.Close();
+            // One subscription per routing state the checks name: a compiled profile, a conflict,
+            // and two variants that differ in RemoteDNSIP.
+            var source = new SourceView("synthetic", "Synthetic", "vpn", "ready", null, null, null, null, true, false, false, null, false, 1, [],
+                Routing: new RoutingProfileView("Synthetic", "compiled", true, 3, null, "happ"));
+            var variant = new RoutingVariantView("synthetic-header", "Synthetic", "recognized", 0, "ROUTING_PROFILE_CONFLICT", "happ", ["header"], false, []);
+            foreach (var (value, check) in new (SourceView, Action<RoutingProfilesWindow>)[]
+            {
+                (source, routing => { routing.VerifySyntheticUi(); routing.VerifySyntheticFullVpnUi(); }),
+                (source with { Routing = source.Routing! with { Status = "recognized" }, RoutingError = "ROUTING_PROFILE_CONFLICT" }, routing => routing.VerifySyntheticConflictUi()),
+                (source with { Routing = null, RoutingVariants = [variant, variant with { Id = "synthetic-body", Origins = ["body"], DifferenceFields = ["RemoteDNSIP"] }] },
+                    routing => routing.VerifySyntheticVariantsUi())
+            })
+            {
+                var routingWindow = new RoutingProfilesWindow(new CatalogView("0.6.54", false, "disconnected", "", [value]), value, new NetworkSettings(), synthetic: true);
+                check(routingWindow);
+                routingWindow.Close();
+            }
             main.Close();
             using var lifecycle = new DesktopLifecycle(Guid.NewGuid().ToString("N"));
             lifecycle.Start();
