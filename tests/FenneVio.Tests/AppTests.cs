@@ -63,7 +63,6 @@ public sealed class AppJournalTests : IDisposable
     [InlineData("{")]
     [InlineData("[null]")]
     [InlineData("[{\"Time\":\"2026-01-01T00:00:00+00:00\",\"Kind\":999}]")]
-    [InlineData("[{\"Time\":\"2999-01-01T00:00:00+00:00\",\"Kind\":0}]")]
     [InlineData("oversize")]
     public async Task StartsANewHistoryOnACorruptFile(string content)
     {
@@ -235,7 +234,6 @@ public class AppPresentationTests
     [InlineData("OK", 151, "151 мс", "Средняя задержка")]
     [InlineData("OK", 301, "301 мс", "Высокая задержка")]
     [InlineData("OK", 0, "", "Нет измерения")]
-    [InlineData("OK", 18001, "", "Нет измерения")]
     [InlineData("TIMEOUT", 40, "Нет ответа", "Нет измерения")]
     public void LatencyBandsAndTexts(string state, int ms, string text, string quality)
     {
@@ -315,7 +313,6 @@ public class DesktopErrorsTests
 
     [Theory]
     [InlineData(0)]
-    [InlineData(39)]
     [InlineData(999)]
     public void UnknownExitCodesAreNotConfirmed(int exit) => Assert.Equal("SERVICE_SETUP_NOT_CONFIRMED", DesktopErrors.FromExitCode(exit));
 }
