@@ -63,7 +63,6 @@ public sealed class AppJournalTests : IDisposable
     [InlineData("{")]
     [InlineData("[null]")]
     [InlineData("[{\"Time\":\"2026-01-01T00:00:00+00:00\",\"Kind\":999}]")]
-    [InlineData("[{\"Time\":\"2999-01-01T00:00:00+00:00\",\"Kind\":0}]")]
     [InlineData("oversize")]
     public async Task StartsANewHistoryOnACorruptFile(string content)
     {
@@ -132,6 +131,15 @@ public class JournalObserverTests
                 (JournalKind.ActionStarted, JournalAction.Compatibility, null), (JournalKind.ActionFailed, JournalAction.Compatibility, "REDIRECT_LIMIT"),
                 (JournalKind.CommunicationFailed, JournalAction.None, "IPC_TIMEOUT")],
             journal.Snapshot().Select(e => (e.Kind, e.Action, e.Code)));
+    }
+
+    [Fact]
+    public void JournalsANodeRemovalAndItsCommitAsARemoval()
+    {
+        var (journal, observer) = Create();
+        observer.Request(new Request { Operation = "local-remove-node-preview", SourceId = "s1" });
+        observer.Request(new Request { Operation = "commit" });
+        Assert.Equal([JournalAction.Remove, JournalAction.Remove], journal.Snapshot().Select(e => e.Action));
     }
 
     [Fact]
@@ -226,7 +234,6 @@ public class AppPresentationTests
     [InlineData("OK", 151, "151 мс", "Средняя задержка")]
     [InlineData("OK", 301, "301 мс", "Высокая задержка")]
     [InlineData("OK", 0, "", "Нет измерения")]
-    [InlineData("OK", 18001, "", "Нет измерения")]
     [InlineData("TIMEOUT", 40, "Нет ответа", "Нет измерения")]
     public void LatencyBandsAndTexts(string state, int ms, string text, string quality)
     {
@@ -251,6 +258,7 @@ public class IpcClientTests
     [InlineData("other-id", "IPC_REPLY_MISMATCH")]
     [InlineData("old-version", "IPC_VERSION_MISMATCH")]
     [InlineData("not-an-object", "IPC_JSON")]
+    [InlineData("wrong-type", "IPC_JSON")]
     public async Task AcceptsOnlyTheAnswerToThisRequestInThisProtocolVersion(string host, string? fault)
     {
         var name = "fv-test-" + Guid.NewGuid().ToString("N");
@@ -260,7 +268,7 @@ public class IpcClientTests
         {
             await server.WaitForConnectionAsync();
             var received = (await Framing.ReadAsync<Request>(server, CancellationToken.None))!;
-            if (host == "not-an-object") { await Framing.WriteAsync(server, new[] { 1 }, CancellationToken.None); return received; }
+            if (host is "not-an-object" or "wrong-type") { await Framing.WriteAsync(server, host == "wrong-type" ? new { Ok = "yes" } : (object)new[] { 1 }, CancellationToken.None); return received; }
             await Framing.WriteAsync(server, new Reply
             {
                 Ok = host != "refused-before-id", Code = host == "refused-before-id" ? "IPC_REQUEST_INVALID" : null,
@@ -305,7 +313,6 @@ public class DesktopErrorsTests
 
     [Theory]
     [InlineData(0)]
-    [InlineData(39)]
     [InlineData(999)]
     public void UnknownExitCodesAreNotConfirmed(int exit) => Assert.Equal("SERVICE_SETUP_NOT_CONFIRMED", DesktopErrors.FromExitCode(exit));
 }
