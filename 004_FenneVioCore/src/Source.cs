@@ -50,10 +50,11 @@ public sealed class Source
         var metadata = Current.Metadata;
         var provider = EffectiveRoutingMode == "provider";
         // Variants seen in the latest fetch that were never chosen are listed after the chosen ones.
-        // Before any choice, differences are shown against the first variant listed.
+        // Before any choice, differences are shown against the first variant listed. A variant without
+        // an error of its own carries null, so the app shows the subscription's error on its row.
         var listed = RoutingVariants.Concat(Current.RoutingVariants.Where(v => RoutingVariants.All(s => s.Hash != v.Hash))).ToArray();
         var baseline = RoutingProfile ?? listed.FirstOrDefault();
-        var variants = listed.Select(v => new RoutingVariantView(v.Id, v.Name, v.Status, v.RuleCount, v.ErrorCode ?? "", v.Vendor, v.Origins,
+        var variants = listed.Select(v => new RoutingVariantView(v.Id, v.Name, v.Status, v.RuleCount, v.ErrorCode!, v.Vendor, v.Origins,
             provider && RoutingProfile?.Hash == v.Hash, baseline is null ? [] : SubscriptionRoutingReader.DifferenceFields(baseline.Json, v.Json))).ToArray();
         var usage = metadata.Upload is null && metadata.Download is null && metadata.Total is null && metadata.Expire is null ? null
             : new SubscriptionUsageView(metadata.Upload, metadata.Download, metadata.Total, metadata.Expire, metadata.UserInfoReceivedAt);

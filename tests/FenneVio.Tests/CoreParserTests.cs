@@ -125,6 +125,8 @@ public class CoreSubscriptionPreviewTests
         var routing = "happ://routing/add/" + Convert.ToBase64String(Encoding.UTF8.GetBytes("""{"Name":"Провайдер","GlobalProxy":"false","ProxySites":["domain:example.org"]}"""));
         var manager = new SubscriptionManager(new MemoryVault(), new QueueFetcher { Answer = _ => Body(routing + "\ntrojan://pw@a.example.com:443#A") });
         var source = (await manager.CommitAsync((await manager.PreviewAsync(new Request { Operation = "preview", Url = "https://sub.example.com/s" })).Id)).Sources.Single();
+        // No error of its own: null, so the app's row falls back to the subscription's error.
+        Assert.Null(source.RoutingVariants!.Single().ErrorCode);
         await manager.SelectRoutingVariantAsync(source.Id, true, source.RoutingVariants!.Single().Id, default, "provider");
         var plan = await manager.ConnectionPlanAsync(source.Id, source.Nodes.Single().Id, null, true);
         Assert.Equal(("direct", "example.org"), (plan.NetworkSettings.ProviderRouting!.DefaultAction, plan.NetworkSettings.ProviderRouting.Rules.Single().Values.Single()));
