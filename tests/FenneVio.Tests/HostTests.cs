@@ -219,6 +219,7 @@ public class SystemProxyLeaseTests
 {
     private sealed class Settings(ProxySnapshot original) : WindowsProxySettings
     {
+        private readonly ProxySnapshot original = original;
         public ProxySnapshot Current = original;
         // Reads back one flag more (PROXY_TYPE_AUTO_DETECT) than the host wrote, so the host's own write never matches.
         public override ProxySnapshot Read() => Current == original ? Current : Current with { Flags = Current.Flags | 8 };
