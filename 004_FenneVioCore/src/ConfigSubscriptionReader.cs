@@ -270,7 +270,7 @@ internal static class ConfigSubscriptionReader
         JsonElement server = settings;
         if (settings.TryGetProperty("servers", out var servers)
             && servers.ValueKind == JsonValueKind.Array && servers.GetArrayLength() > 0) server = servers[0];
-        var host = String(server, "address"); var port = Port(server);
+        var host = Host(server, "address"); var port = Port(server);
         var method = String(server, "method"); var password = String(server, "password");
         // userinfo is standard base64 of UTF-8 "method:password", so "a:b" becomes "YTpi".
         var userInfo = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{method}:{password}"));
@@ -326,7 +326,7 @@ internal static class ConfigSubscriptionReader
                 password = String(users[0], "pass", "");
             }
         }
-        var host = String(server, "address"); var port = Port(server);
+        var host = Host(server, "address"); var port = Port(server);
         var scheme = protocol == "socks" ? "socks5" : "seltenia-http";
         var query = new Dictionary<string, string>(StringComparer.Ordinal);
         // Stream settings are read for http only. For socks they are ignored.
@@ -389,7 +389,7 @@ internal static class ConfigSubscriptionReader
             return UriLine("wireguard", String(o, "private_key"), host, endpointPort, query, name);
         }
         // An absent or empty server skips the outbound instead of failing.
-        var server = String(o, "server", ""); if (string.IsNullOrEmpty(server)) return null;
+        var server = Host(o, "server", ""); if (string.IsNullOrEmpty(server)) return null;
         // An absent server_port defaults to 443. A present but invalid one throws.
         var port = o.TryGetProperty("server_port", out _) ? PortField(o, "server_port") : 443;
         var q = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -469,7 +469,7 @@ internal static class ConfigSubscriptionReader
 
     private static string? ExtractMihomoProxy(JsonElement proxy, string type, string name)
     {
-        var server = String(proxy, "server", ""); if (string.IsNullOrEmpty(server)) return null;
+        var server = Host(proxy, "server", ""); if (string.IsNullOrEmpty(server)) return null;
         var port = Port(proxy); var query = new Dictionary<string, string>(StringComparer.Ordinal);
         // alpn and skip-cert-verify are collected for every type, but the ss branch returns
         // without using them.
@@ -665,6 +665,11 @@ internal static class ConfigSubscriptionReader
         if (child.ValueKind == JsonValueKind.Number && child.TryGetInt32(out var integer)) return integer != 0;
         return fallback;
     }
+    /// <summary>
+    /// A server address for the lines written without UriLine, refused as UriLine refuses a host.
+    /// </summary>
+    private static string Host(JsonElement value, string key, string? fallback = null)
+        => String(value, key, fallback) is var host && (host.Any(char.IsControl) || host.IndexOfAny(['/', '\\', '@', '?', '#', ' ']) >= 0) ? throw Fault("CONFIG_SHAPE") : host;
     private static int Port(JsonElement value) => PortField(value, "port");
     private static int PortField(JsonElement value, string fieldName)
     {

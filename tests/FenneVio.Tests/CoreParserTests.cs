@@ -88,6 +88,9 @@ public class CoreParserTests
         { Encoding.UTF8.GetBytes("""{"kind":"subscription","version":2,"links":[]}"""), "MANIFEST_VERSION" },
         { Encoding.UTF8.GetBytes("proxies:\n  - name: H\n    type: hysteria\n    server: h.example.com\n    port: 443\n"), "HYSTERIA1_UNSUPPORTED" },
         { Encoding.UTF8.GetBytes("proxies: &a\n  - name: H\n"), "YAML_REFERENCE_UNSUPPORTED" },
+        { Encoding.UTF8.GetBytes("""{"outbounds":[{"protocol":"socks","settings":{"servers":[{"address":"a.example.com@b.example.com","port":1080}]}}]}"""), "CONFIG_SHAPE" },
+        { Encoding.UTF8.GetBytes("""{"outbounds":[{"protocol":"shadowsocks","settings":{"servers":[{"address":"a.example.com/?","port":8388,"method":"aes-256-gcm","password":"pw"}]}}]}"""), "CONFIG_SHAPE" },
+        { Encoding.UTF8.GetBytes("""{"outbounds":[{"type":"tuic","server":"a.example.com/#","server_port":443,"uuid":"11111111-1111-1111-1111-111111111111","password":"pw"}]}"""), "CONFIG_SHAPE" },
         { Encoding.UTF8.GetBytes("trojan://" + new string('a', 17_000) + "@a.example.com:443"), "LINE_LIMIT" },
         { Encoding.UTF8.GetBytes(string.Join('\n', Enumerable.Range(1, 2049).Select(i => $"trojan://pw@a.example.com:{i}"))), "NODE_LIMIT" },
     };
