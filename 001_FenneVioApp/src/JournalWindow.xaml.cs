@@ -82,11 +82,11 @@ public partial class JournalWindow : Window {
         var selected = EntriesList.SelectedItems.Cast<JournalEntry>().ToHashSet();
         var last = visible.LastOrDefault();
         // Must be read before ItemsSource is replaced, while the old containers still exist. The
-        // view only follows new entries if the last row was on screen. An empty list counts as at
-        // the bottom.
+        // view only follows new entries if the last row was on screen: a realized container below
+        // the list's bottom edge is not. An empty list counts as at the bottom.
         var wasAtBottom = visible.Length == 0 || last is not null
             && EntriesList.ItemContainerGenerator.ContainerFromItem(last) is ListBoxItem lastContainer
-            && lastContainer.IsVisible;
+            && lastContainer.IsVisible && lastContainer.TranslatePoint(new Point(), EntriesList).Y < EntriesList.ActualHeight;
         var source = paused ? frozen : journal.Snapshot();
         shownRevision = journal.Revision;
         var filter = FilterChoice.SelectedValue as string;

@@ -221,12 +221,12 @@ public partial class MainWindow : Window
         TrayStateChanged?.Invoke();
     }
     /// <summary>
-    /// This runs only for a plain disconnected state. Any special connection code keeps the message
-    /// written by Apply, and a null catalog also returns early.
+    /// This runs only for a plain disconnected state. Any special connection code, or a required
+    /// service action, keeps the message written by Apply, and a null catalog also returns early.
     /// </summary>
     void UpdateConnectionHint()
     {
-        if (catalog?.ConnectionState != "disconnected" || catalog.ConnectionCode is "CLEANUP_INCOMPLETE" or "SYSTEM_SERVICE_MISSING" or "SYSTEM_SERVICE_UPGRADE_REQUIRED" or "IMPORT_ONLY") return;
+        if (catalog?.ConnectionState != "disconnected" || catalog.ConnectionCode is "CLEANUP_INCOMPLETE" or "SYSTEM_SERVICE_MISSING" or "SYSTEM_SERVICE_UPGRADE_REQUIRED" or "IMPORT_ONLY" or "SOURCE_SESSION_INVALIDATED" || ServiceReadiness.Action(catalog) != ServiceAction.None) return;
         if (invalidNetworkSettings) { ConnectionMessage.Text = "Проверьте сохранённые параметры в «Настройках». Ваши правила не сброшены."; return; }
         var source = (SourceList.SelectedItem as SourceRow)?.Source;
         var node = (NodeList.SelectedItem as NodeRow)?.Node;

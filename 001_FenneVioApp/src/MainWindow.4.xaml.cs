@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         /// </summary>
         public string Summary => SubscriptionStatus.IsBlocked(Source.State)
             ? StateText(Source.State)
-            : ServerCount(Source.Nodes.Count(n => CompatibilityStatus.IsConnection(n) && !CompatibilityStatus.IsServiceNotice(n)));
+            : ServerCount(Source.Nodes.Count(n => CompatibilityStatus.IsConnection(n) && !CompatibilityStatus.IsServiceNotice(n) && !CompatibilityStatus.HasBlockingIssues(n)));
     }
 
     private sealed class NodeRow(NodeView node, string? sourceId = null) : INotifyPropertyChanged
