@@ -305,7 +305,9 @@ internal class Program
                 // A failing refresh is swallowed so one bad tick does not end the loop. The Safe
                 // profile never refreshes.
                 while (await periodic.WaitForNextTickAsync(stop.Token))
-                    try { if (!Protocol.IsSafeProfile) await manager.RefreshDueAsync(stop.Token); } catch (ClientFault) { }
+                    try { if (!Protocol.IsSafeProfile) await manager.RefreshDueAsync(stop.Token); }
+                    catch (Exception error) when (
+                        error is ClientFault or IOException or OperationCanceledException or TimeoutException or UnauthorizedAccessException) { }
             }
             catch (OperationCanceledException) { }
         }, stop.Token);
