@@ -184,8 +184,8 @@ public sealed class WindowsTunnelRuntime : ITunnelRuntime
 
     public async Task<bool> HealthyAsync(CancellationToken token)
     {
-        // Either live engine counts as alive.
-        if((singBox?.Alive!=true && xray?.Alive!=true)||interfaceName is null)return false;
+        // sing-box must be alive, and so must xray when it was started, as in the start loop.
+        if(singBox?.Alive!=true||xray?.Alive==false||interfaceName is null)return false;
         if(useTun){
             if(before is null||verifiedEndpoint is null)return false;
             var snapshot=await NetworkGuard.CaptureAsync(token);
