@@ -190,7 +190,7 @@ public static class SafeDiagnosticReport
             "RESTORED"
             ? catalog.ProxyConfigurationState
             : "UNCLASSIFIED_ERROR";
-        return new DiagnosticReport(4, now, "0.6.54", 17, catalog.CanConnect,
+        return new DiagnosticReport(4, now, Protocol.AppVersion, Protocol.Version, catalog.CanConnect,
             catalog.ConnectionState is "connected" or "connecting" or "disconnecting" or "disconnected" or "faulted" or
                 "unavailable"
                 ? catalog.ConnectionState

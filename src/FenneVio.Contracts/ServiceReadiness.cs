@@ -31,7 +31,7 @@ public static class ServiceReadiness
         var installed = value.InstalledServiceVersion;
         // Any well-formed installed version other than "0.6.54", lower or higher, turns a stopped
         // or unavailable service into Upgrade; a null or malformed version falls through.
-        if (installed is not null && installed != "0.6.54"
+        if (installed is not null && installed != Protocol.AppVersion
             && Regex.IsMatch(installed, @"^\d{1,3}\.\d{1,3}\.\d{1,3}$"))
             return ServiceAction.Upgrade;
         return value.ConnectionCode == "SYSTEM_SERVICE_STOPPED" ? ServiceAction.Start : ServiceAction.RetryStatus;
