@@ -224,10 +224,10 @@ public static class SafeDiagnosticReport
         // are null the result stays null.
         var error = SafeRoutingError(source.RoutingError ?? profile?.ErrorCode);
         var vendor = profile?.Vendor is "incy" or "happ" ? profile.Vendor : "unknown";
-        var duplicates = SafeRoutingFields(source.RoutingConflictFields);
+        var conflicts = SafeRoutingFields(source.RoutingConflictFields);
         var variants = Math.Clamp(source.RoutingVariants?.Count ?? 0, 0, 18);
         var mode = source.RoutingMode is "all_vpn" or "provider" or "personal" ? source.RoutingMode : "unknown";
-        return new(status, selected, rules, error, vendor, duplicates, variants, mode);
+        return new(status, selected, rules, error, vendor, conflicts, variants, mode);
     }
 
     public static string? SafeRoutingError(string? code) => code is null ? null :
