@@ -222,7 +222,7 @@ public static partial class AutoSelectionCodec
       System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes);
       throw Fault();
     }
-    return new CompiledOutbound("xray", "v26.9.30", bytes);
+    return new CompiledOutbound("xray", CoreConfigCompiler.XrayVersion, bytes);
   }
 
   private sealed record Wire(int Version, string Name, string[] Candidates, string ProbeUrl, int IntervalSeconds, bool Concurrent, int FallbackIndex);

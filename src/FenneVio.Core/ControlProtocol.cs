@@ -7,7 +7,7 @@ namespace FenneVio.Core;
 
 public static class TunnelConfigBuilder
 {
-    public static TunnelConfigurations Build(Node node, IPAddress endpoint, int bridgePort, string bridgePassword, int diagnosticPort, string diagnosticPassword, bool tun, string interfaceName = "FENNEVIO-v3", int? systemProxyPort = null, NetworkSettings? networkSettings = null, IReadOnlyList<IPAddress?>? groupEndpoints = null)
+    public static TunnelConfigurations Build(Node node, IPAddress endpoint, int bridgePort, string bridgePassword, int diagnosticPort, string diagnosticPassword, bool tun, string interfaceName = TunnelProtocol.InterfaceName, int? systemProxyPort = null, NetworkSettings? networkSettings = null, IReadOnlyList<IPAddress?>? groupEndpoints = null)
     {
         NetworkSettings settings;
         // An ArgumentException from the settings check is reported as a fixed client fault code.
@@ -15,7 +15,7 @@ public static class TunnelConfigBuilder
         catch (ArgumentException) { throw new ClientFault("NETWORK_SETTINGS_INVALID", "Проверьте сетевые настройки."); }
         // Ports must be distinct and in 1024–65535. Interface names must keep the prefix, stay
         // within 64 characters and use only ASCII letters, digits and hyphens.
-        if (bridgePort < 1024 || bridgePort > 65535 || diagnosticPort < 1024 || diagnosticPort > 65535 || bridgePort == diagnosticPort || bridgePassword.Length < 24 || diagnosticPassword.Length < 24 || !interfaceName.StartsWith("FENNEVIO-v3", StringComparison.Ordinal) || interfaceName.Length > 64 || interfaceName.Any(c => !char.IsAsciiLetterOrDigit(c) && c != '-')) throw new ClientFault("TUNNEL_PLAN_INVALID", "Некорректный внутренний сетевой план.");
+        if (bridgePort < 1024 || bridgePort > 65535 || diagnosticPort < 1024 || diagnosticPort > 65535 || bridgePort == diagnosticPort || bridgePassword.Length < 24 || diagnosticPassword.Length < 24 || !interfaceName.StartsWith(TunnelProtocol.InterfaceName, StringComparison.Ordinal) || interfaceName.Length > 64 || interfaceName.Any(c => !char.IsAsciiLetterOrDigit(c) && c != '-')) throw new ClientFault("TUNNEL_PLAN_INVALID", "Некорректный внутренний сетевой план.");
         if (systemProxyPort is { } proxyPort && (proxyPort < 1024 || proxyPort > 65535 || proxyPort == bridgePort || proxyPort == diagnosticPort)) throw new ClientFault("TUNNEL_PLAN_INVALID", "Некорректный порт системного прокси.");
         using var outbound = CoreConfigCompiler.CompileStatic(node, false);
         var root = JsonNode.Parse(outbound.Content.Span)!.AsObject();
@@ -134,5 +134,5 @@ public static class TunnelConfigBuilder
 /// <summary>
 /// ToString is redacted so connection URIs and lease IDs stay out of logs.
 /// </summary>
-public sealed class TunnelRequest { public int ProtocolVersion { get; set; } = 7; public string RequestId { get; set; } = Guid.NewGuid().ToString("N"); public string Operation { get; set; } = "status"; public string? ConnectionUri { get; set; } public string? LeaseId { get; set; } public bool UseTun { get; set; } = true; public string? StopReason { get; set; } public bool EnableSystemProxy { get; set; } public NetworkSettings? NetworkSettings { get; set; } public override string ToString() => "Tunnel request [redacted]"; }
-public sealed class TunnelReply { public bool Ok { get; set; } public int ProtocolVersion { get; set; } = 7; public string RequestId { get; set; } = ""; public string BrokerVersion { get; set; } = ""; public string? Code { get; set; } public TunnelView? Status { get; set; } }
+public sealed class TunnelRequest { public int ProtocolVersion { get; set; } = TunnelProtocol.Version; public string RequestId { get; set; } = Guid.NewGuid().ToString("N"); public string Operation { get; set; } = "status"; public string? ConnectionUri { get; set; } public string? LeaseId { get; set; } public bool UseTun { get; set; } = true; public string? StopReason { get; set; } public bool EnableSystemProxy { get; set; } public NetworkSettings? NetworkSettings { get; set; } public override string ToString() => "Tunnel request [redacted]"; }
+public sealed class TunnelReply { public bool Ok { get; set; } public int ProtocolVersion { get; set; } = TunnelProtocol.Version; public string RequestId { get; set; } = ""; public string BrokerVersion { get; set; } = ""; public string? Code { get; set; } public TunnelView? Status { get; set; } }

@@ -423,7 +423,7 @@ public sealed partial class SubscriptionManager
         }
     }
     private static bool ReusesOrigin(string link, ref Uri? origin, ref HashSet<string> privateSecrets, string secret) => !privateSecrets.Contains(secret) && origin is not null && Uri.TryCreate(link, UriKind.Absolute, out var parsed) && parsed.Scheme == "https" && parsed.IdnHost.Equals(origin.IdnHost, StringComparison.OrdinalIgnoreCase) && parsed.Port == origin.Port;
-    private static CatalogView View(VaultDocument doc) => new("0.6.54", false, "disconnected", "Сетевой модуль следующего этапа ещё не установлен. Подключение недоступно.", [.. doc.Sources.Select(s => s.View())], "LEGACY", "none", null, "NOT_REQUIRED", null, null, null, "NOT_REQUESTED", null, false, null);
+    private static CatalogView View(VaultDocument doc) => new(Protocol.AppVersion, false, "disconnected", "Сетевой модуль следующего этапа ещё не установлен. Подключение недоступно.", [.. doc.Sources.Select(s => s.View())], "LEGACY", "none", null, "NOT_REQUIRED", null, null, null, "NOT_REQUESTED", null, false, null);
     internal static string CandidateFormat(Source source)
     {
         // An unresolved or unknown format falls back to the requested one. Anything other than

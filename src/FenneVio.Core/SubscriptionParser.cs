@@ -126,7 +126,7 @@ public static partial class SubscriptionParser
         // containing "://" is rejected too. Splitting on both CR and LF with RemoveEmptyEntries
         // handles CRLF, LF and CR endings alike.
         if(lines.Any(line=>line.Length>16 * 1024 && line.Contains("://",StringComparison.Ordinal) &&
-            !SubscriptionRoutingReader.Recognizes(line) && !line.StartsWith("seltenia-auto://v1/",StringComparison.Ordinal))) throw Fault("LINE_LIMIT","Одна строка подписки слишком длинная.");
+            !SubscriptionRoutingReader.Recognizes(line) && !line.StartsWith(AutoSelectionCodec.Prefix,StringComparison.Ordinal))) throw Fault("LINE_LIMIT","Одна строка подписки слишком длинная.");
         return string.Join('\n',lines.Where(line=>!line.StartsWith('#')));
     }
     static bool IsRawConfig(string text)=>text.StartsWith('[')||text.StartsWith("%YAML",StringComparison.Ordinal)||

@@ -8,7 +8,7 @@ public sealed class TunnelConfigurations : IDisposable
 {
     public CompiledOutbound SingBox { get; }
     public CompiledOutbound? Xray { get; }
-    internal TunnelConfigurations(byte[] singBox, byte[]? xray) { SingBox = new CompiledOutbound("sing-box", "v1.14.1", singBox); Xray = xray is null ? null : new CompiledOutbound("xray", "v26.9.30", xray); }
+    internal TunnelConfigurations(byte[] singBox, byte[]? xray) { SingBox = new CompiledOutbound("sing-box", CoreConfigCompiler.SingBoxVersion, singBox); Xray = xray is null ? null : new CompiledOutbound("xray", CoreConfigCompiler.XrayVersion, xray); }
     public void Dispose() { SingBox.Dispose(); Xray?.Dispose(); }
     public override string ToString() => "Tunnel configurations [redacted]";
 }
