@@ -230,7 +230,7 @@ internal static class ConfigSubscriptionReader
             if (grpc.TryGetProperty("authority", out var auth) && auth.ValueKind == JsonValueKind.String) query["authority"] = auth.GetString()!;
             if (grpc.TryGetProperty("multiMode", out var m) && m.ValueKind is JsonValueKind.True or JsonValueKind.False) query["multiMode"] = m.GetBoolean() ? "true" : "false";
             foreach (var field in new[] { "idle_timeout", "health_check_timeout", "initial_windows_size" })
-                if (grpc.TryGetProperty(field, out var n) && n.ValueKind == JsonValueKind.Number && n.TryGetInt32(out var ms) && ms > 0) query[field] = ms.ToString(CultureInfo.InvariantCulture);
+                if (grpc.TryGetProperty(field, out var n) && n.ValueKind == JsonValueKind.Number && n.TryGetInt32(out var value) && value > 0) query[field] = value.ToString(CultureInfo.InvariantCulture);
             if (Bool(grpc, "permit_without_stream", false)) query["permit_without_stream"] = "true";
         }
         else if (type == "xhttp" && (stream.TryGetProperty("xhttpSettings", out var xh) || stream.TryGetProperty("splithttpSettings", out xh)) && xh.ValueKind == JsonValueKind.Object)
@@ -274,9 +274,9 @@ internal static class ConfigSubscriptionReader
         var method = String(server, "method"); var password = String(server, "password");
         // userinfo is standard base64 of UTF-8 "method:password", so "a:b" becomes "YTpi".
         var userInfo = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{method}:{password}"));
-        var host2 = host.Contains(':') && IPAddress.TryParse(host.Trim('[', ']'), out _)
+        var uriHost = host.Contains(':') && IPAddress.TryParse(host.Trim('[', ']'), out _)
             ? $"[{host.Trim('[', ']')}]" : host;
-        return $"ss://{userInfo}@{host2}:{port}#{Uri.EscapeDataString(title)}";
+        return $"ss://{userInfo}@{uriHost}:{port}#{Uri.EscapeDataString(title)}";
     }
 
     private static string XrayWireGuard(JsonElement settings, string title)
@@ -332,11 +332,11 @@ internal static class ConfigSubscriptionReader
         // Stream settings are read for http only. For socks they are ignored.
         if (protocol == "http" && outbound.TryGetProperty("streamSettings", out var stream) && stream.ValueKind == JsonValueKind.Object)
             ExtractXrayStreamSettings(stream, query);
-        var host2 = host.Contains(':') && IPAddress.TryParse(host.Trim('[', ']'), out _) ? $"[{host.Trim('[', ']')}]" : host;
+        var uriHost = host.Contains(':') && IPAddress.TryParse(host.Trim('[', ']'), out _) ? $"[{host.Trim('[', ']')}]" : host;
         // Without a username the password is dropped as well.
         var userInfo = username.Length > 0 ? $"{Uri.EscapeDataString(username)}:{Uri.EscapeDataString(password)}@" : "";
         var queryString = query.Count > 0 ? "?" + string.Join('&', query.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value))) : "";
-        return $"{scheme}://{userInfo}{host2}:{port}{queryString}#{Uri.EscapeDataString(title)}";
+        return $"{scheme}://{userInfo}{uriHost}:{port}{queryString}#{Uri.EscapeDataString(title)}";
     }
 
     private static string? XrayHysteria(JsonElement outbound, string name)
@@ -366,43 +366,43 @@ internal static class ConfigSubscriptionReader
             Port(outbound.GetProperty("settings")), query, name);
     }
 
-    private static string? ExtractSingBoxOutbound(JsonElement o, string type, string name)
+    private static string? ExtractSingBoxOutbound(JsonElement outbound, string type, string name)
     {
         // WireGuard хранит endpoint/key/peer отдельно от UDP-сервера; до общей
         // проверки server/server_port обязательно отдельно закрывается structural case.
         if (type == "wireguard")
         {
-            var host = String(o, "server");
-            var endpointPort = PortField(o, "server_port");
+            var host = String(outbound, "server");
+            var endpointPort = PortField(outbound, "server_port");
             var query = new Dictionary<string, string>(StringComparer.Ordinal)
             {
-                ["publickey"] = String(o, "peer_public_key"),
+                ["publickey"] = String(outbound, "peer_public_key"),
             };
-            var psk = String(o, "pre_shared_key", "");
+            var psk = String(outbound, "pre_shared_key", "");
             if (psk.Length > 0) query["presharedkey"] = psk;
-            if (o.TryGetProperty("local_address", out var addresses) && addresses.ValueKind == JsonValueKind.Array)
+            if (outbound.TryGetProperty("local_address", out var addresses) && addresses.ValueKind == JsonValueKind.Array)
                 query["address"] = string.Join(",", addresses.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString()));
-            if (o.TryGetProperty("mtu", out var mtuValue) && mtuValue.ValueKind == JsonValueKind.Number && mtuValue.TryGetInt32(out var mtu) && mtu > 0)
+            if (outbound.TryGetProperty("mtu", out var mtuValue) && mtuValue.ValueKind == JsonValueKind.Number && mtuValue.TryGetInt32(out var mtu) && mtu > 0)
                 query["mtu"] = mtu.ToString(CultureInfo.InvariantCulture);
-            if (o.TryGetProperty("reserved", out var reserved) && reserved.ValueKind == JsonValueKind.Array)
+            if (outbound.TryGetProperty("reserved", out var reserved) && reserved.ValueKind == JsonValueKind.Array)
                 query["reserved"] = string.Join(",", reserved.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.Number).Select(e => e.GetRawText()));
-            return UriLine("wireguard", String(o, "private_key"), host, endpointPort, query, name);
+            return UriLine("wireguard", String(outbound, "private_key"), host, endpointPort, query, name);
         }
         // An absent or empty server skips the outbound instead of failing.
-        var server = Host(o, "server", ""); if (string.IsNullOrEmpty(server)) return null;
+        var server = Host(outbound, "server", ""); if (string.IsNullOrEmpty(server)) return null;
         // An absent server_port defaults to 443. A present but invalid one throws.
-        var port = o.TryGetProperty("server_port", out _) ? PortField(o, "server_port") : 443;
+        var port = outbound.TryGetProperty("server_port", out _) ? PortField(outbound, "server_port") : 443;
         var q = new Dictionary<string, string>(StringComparer.Ordinal);
 
         if (type == "shadowsocks")
         {
-            var userInfo = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{String(o, "method")}:{String(o, "password")}"));
+            var userInfo = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{String(outbound, "method")}:{String(outbound, "password")}"));
             var host = server.Contains(':') && IPAddress.TryParse(server.Trim('[', ']'), out _) ? $"[{server.Trim('[', ']')}]" : server;
             return $"ss://{userInfo}@{host}:{port}#{Uri.EscapeDataString(name)}";
         }
         // TLS applies only when enabled is true. Reality then overrides security, and utls adds a
         // fingerprint unless it is disabled.
-        if (o.TryGetProperty("tls", out var tls) && tls.ValueKind == JsonValueKind.Object && Bool(tls, "enabled", false))
+        if (outbound.TryGetProperty("tls", out var tls) && tls.ValueKind == JsonValueKind.Object && Bool(tls, "enabled", false))
         {
             q["security"] = "tls"; MapIfPresent(tls, q, ("server_name", "sni"));
             var alpn = StringList(tls, "alpn"); if (alpn.Length > 0) q["alpn"] = alpn;
@@ -414,7 +414,7 @@ internal static class ConfigSubscriptionReader
                 q["security"] = "reality"; MapIfPresent(r, q, ("public_key", "pbk"), ("short_id", "sid"));
             }
         }
-        if (o.TryGetProperty("transport", out var t) && t.ValueKind == JsonValueKind.Object)
+        if (outbound.TryGetProperty("transport", out var t) && t.ValueKind == JsonValueKind.Object)
         {
             // The transport type is lowercased. grpc maps service_name, and every other type maps
             // path and host, falling back to the Host header.
@@ -426,37 +426,37 @@ internal static class ConfigSubscriptionReader
         }
         if (type == "hysteria2")
         {
-            if (o.TryGetProperty("up_mbps", out var up) && up.ValueKind == JsonValueKind.Number && up.TryGetInt32(out var upMbps) && upMbps > 0) q["upmbps"] = upMbps.ToString(CultureInfo.InvariantCulture);
-            if (o.TryGetProperty("down_mbps", out var down) && down.ValueKind == JsonValueKind.Number && down.TryGetInt32(out var downMbps) && downMbps > 0) q["downmbps"] = downMbps.ToString(CultureInfo.InvariantCulture);
-            if (o.TryGetProperty("server_ports", out var ports) && ports.ValueKind == JsonValueKind.Array)
+            if (outbound.TryGetProperty("up_mbps", out var up) && up.ValueKind == JsonValueKind.Number && up.TryGetInt32(out var upMbps) && upMbps > 0) q["upmbps"] = upMbps.ToString(CultureInfo.InvariantCulture);
+            if (outbound.TryGetProperty("down_mbps", out var down) && down.ValueKind == JsonValueKind.Number && down.TryGetInt32(out var downMbps) && downMbps > 0) q["downmbps"] = downMbps.ToString(CultureInfo.InvariantCulture);
+            if (outbound.TryGetProperty("server_ports", out var ports) && ports.ValueKind == JsonValueKind.Array)
                 q["mport"] = string.Join(",", ports.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString()!.Replace(':', '-')));
-            MapIfPresent(o, q, ("hop_interval", "hop_interval"));
-            if (o.TryGetProperty("obfs", out var obfs) && obfs.ValueKind == JsonValueKind.Object) MapIfPresent(obfs, q, ("type", "obfs"), ("password", "obfs-password"));
-            return UriLine("hysteria2", String(o, "password"), server, port, q, name);
+            MapIfPresent(outbound, q, ("hop_interval", "hop_interval"));
+            if (outbound.TryGetProperty("obfs", out var obfs) && obfs.ValueKind == JsonValueKind.Object) MapIfPresent(obfs, q, ("type", "obfs"), ("password", "obfs-password"));
+            return UriLine("hysteria2", String(outbound, "password"), server, port, q, name);
         }
         if (type == "tuic")
         {
-            MapIfPresent(o, q, ("congestion_control", "congestion_control"), ("udp_relay_mode", "udp_relay_mode"), ("heartbeat", "heartbeat"));
-            if (Bool(o, "udp_over_stream", false)) q["udp_over_stream"] = "true"; if (Bool(o, "zero_rtt_handshake", false)) q["zero_rtt_handshake"] = "true";
+            MapIfPresent(outbound, q, ("congestion_control", "congestion_control"), ("udp_relay_mode", "udp_relay_mode"), ("heartbeat", "heartbeat"));
+            if (Bool(outbound, "udp_over_stream", false)) q["udp_over_stream"] = "true"; if (Bool(outbound, "zero_rtt_handshake", false)) q["zero_rtt_handshake"] = "true";
             var host = server.Contains(':') && IPAddress.TryParse(server.Trim('[', ']'), out _) ? $"[{server.Trim('[', ']')}]" : server;
             var query = string.Join('&', q.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value)));
             // The '?' is always written, and the password may be empty.
-            return $"tuic://{Uri.EscapeDataString(String(o, "uuid"))}:{Uri.EscapeDataString(String(o, "password", ""))}@{host}:{port}?{query}#{Uri.EscapeDataString(name)}";
+            return $"tuic://{Uri.EscapeDataString(String(outbound, "uuid"))}:{Uri.EscapeDataString(String(outbound, "password", ""))}@{host}:{port}?{query}#{Uri.EscapeDataString(name)}";
         }
         if (type == "anytls")
         {
-            MapIfPresent(o, q, ("idle_session_check_interval", "idle_session_check_interval"), ("idle_session_timeout", "idle_session_timeout"));
-            if (o.TryGetProperty("min_idle_session", out var min) && min.ValueKind == JsonValueKind.Number && min.TryGetInt32(out var minimum) && minimum > 0) q["min_idle_session"] = minimum.ToString(CultureInfo.InvariantCulture);
-            return UriLine("anytls", String(o, "password"), server, port, q, name);
+            MapIfPresent(outbound, q, ("idle_session_check_interval", "idle_session_check_interval"), ("idle_session_timeout", "idle_session_timeout"));
+            if (outbound.TryGetProperty("min_idle_session", out var min) && min.ValueKind == JsonValueKind.Number && min.TryGetInt32(out var minimum) && minimum > 0) q["min_idle_session"] = minimum.ToString(CultureInfo.InvariantCulture);
+            return UriLine("anytls", String(outbound, "password"), server, port, q, name);
         }
         // Without transport or tls, vless and vmess default to tcp with no security. Trojan
         // defaults to tls.
-        if (type == "vless") { q["encryption"] = "none"; MapIfPresent(o, q, ("flow", "flow")); if (!q.ContainsKey("type")) q["type"] = "tcp"; if (!q.ContainsKey("security")) q["security"] = "none"; return UriLine("vless", String(o, "uuid"), server, port, q, name); }
-        if (type == "vmess") { q["scy"] = String(o, "security", "auto"); if (!q.ContainsKey("type")) q["type"] = "tcp"; if (!q.ContainsKey("security")) q["security"] = "none"; return UriLine("vmess", String(o, "uuid"), server, port, q, name); }
-        if (type == "trojan") { if (!q.ContainsKey("type")) q["type"] = "tcp"; if (!q.ContainsKey("security")) q["security"] = "tls"; return UriLine("trojan", String(o, "password"), server, port, q, name); }
+        if (type == "vless") { q["encryption"] = "none"; MapIfPresent(outbound, q, ("flow", "flow")); if (!q.ContainsKey("type")) q["type"] = "tcp"; if (!q.ContainsKey("security")) q["security"] = "none"; return UriLine("vless", String(outbound, "uuid"), server, port, q, name); }
+        if (type == "vmess") { q["scy"] = String(outbound, "security", "auto"); if (!q.ContainsKey("type")) q["type"] = "tcp"; if (!q.ContainsKey("security")) q["security"] = "none"; return UriLine("vmess", String(outbound, "uuid"), server, port, q, name); }
+        if (type == "trojan") { if (!q.ContainsKey("type")) q["type"] = "tcp"; if (!q.ContainsKey("security")) q["security"] = "tls"; return UriLine("trojan", String(outbound, "password"), server, port, q, name); }
         if (type == "socks" || type == "http")
         {
-            var user = String(o, "username", ""); var pass = String(o, "password", "");
+            var user = String(outbound, "username", ""); var pass = String(outbound, "password", "");
             var scheme = type == "socks" ? "socks5" : "seltenia-http";
             var host = server.Contains(':') && IPAddress.TryParse(server.Trim('[', ']'), out _) ? $"[{server.Trim('[', ']')}]" : server;
             var userInfo = user.Length > 0 ? $"{Uri.EscapeDataString(user)}:{Uri.EscapeDataString(pass)}@" : "";

@@ -33,17 +33,17 @@ public sealed class RoutingProfilePreparer : IRoutingProfilePreparer {
         var rules = new List<ProviderRoute>();
         var geo = new List<(string Kind, string Tag, string Action)>();
         int count = 0;
-        foreach (var a in order) {
-            var prefix = a == "proxy" ? "Proxy" : a == "block" ? "Block" : "Direct";
+        foreach (var section in order) {
+            var prefix = section == "proxy" ? "Proxy" : section == "block" ? "Block" : "Direct";
             foreach (var key in new[] { prefix + "Sites", prefix + "Ip" }) {
                 if (!root.TryGetProperty(key, out var arr)) continue;
                 // Each list holds at most 4096 entries.
                 if (arr.ValueKind != JsonValueKind.Array || arr.GetArrayLength() > 4096) throw SubscriptionRoutingReader.Fault("ROUTING_SIZE_LIMIT");
-                foreach (var y in arr.EnumerateArray()) {
+                foreach (var entry in arr.EnumerateArray()) {
                     // The total across all six lists is capped at 8192, geo entries included. This
                     // same count becomes RuleCount.
-                    if (++count > 8192 || y.ValueKind != JsonValueKind.String) throw SubscriptionRoutingReader.Fault("ROUTING_SIZE_LIMIT");
-                    var raw = y.GetString()!; var action = a == "proxy" ? "vpn" : a;
+                    if (++count > 8192 || entry.ValueKind != JsonValueKind.String) throw SubscriptionRoutingReader.Fault("ROUTING_SIZE_LIMIT");
+                    var raw = entry.GetString()!; var action = section == "proxy" ? "vpn" : section;
                     if (raw.StartsWith("geosite:", StringComparison.Ordinal) || raw.StartsWith("geoip:", StringComparison.Ordinal)) {
                         // A tag is 1–80 ASCII letters, digits, '-' or '_'. geoip entries belong
                         // only in *Ip lists and geosite entries only in *Sites lists. "geosite:cn"

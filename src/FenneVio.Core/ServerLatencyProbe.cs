@@ -114,7 +114,7 @@ public sealed class ServerLatencySession(ServerLatencyProbe probe, CancellationT
                         }
                         // The prepared batch is disposed once all checks of its chunk have
                         // finished. A null batch is allowed.
-                        await using var prepared0 = prepared;
+                        await using var batchLifetime = prepared;
                         await Parallel.ForEachAsync(chunk, new ParallelOptions
                         {
                             MaxDegreeOfParallelism = chunk.Length,
@@ -182,15 +182,15 @@ public sealed class ServerLatencySession(ServerLatencyProbe probe, CancellationT
 
     public async ValueTask DisposeAsync()
     {
-        Task w;
+        Task workerTask;
         lock (sync)
         {
             // The worker needs this lock in its finally block, so the wait happens after the lock
             // is released.
             cancel?.Cancel();
-            w = worker;
+            workerTask = worker;
         }
-        await w.ConfigureAwait(false);
+        await workerTask.ConfigureAwait(false);
         // The source is disposed only after the worker has finished with its token.
         lock (sync) { cancel?.Dispose(); cancel = null; }
     }

@@ -205,8 +205,8 @@ public sealed partial class SubscriptionManager
     public static string ConnectionFingerprint(string uri)
     {
         // Single() throws unless the URI parses to exactly one node.
-        var bytes = SubscriptionParser.Parse(Encoding.UTF8.GetBytes(uri)).Nodes.Single();
-        using var compiled = CoreConfigCompiler.CompileStatic(bytes, false);
+        var node = SubscriptionParser.Parse(Encoding.UTF8.GetBytes(uri)).Nodes.Single();
+        using var compiled = CoreConfigCompiler.CompileStatic(node, false);
         using var document = JsonDocument.Parse(compiled.Content);
         using var buffer = new MemoryStream();
         // The buffer holds canonical config built from the connection URI. The finally block

@@ -124,8 +124,8 @@ internal static class XhttpOptions
             else ignoredUnknown = true;
         }
         // A GET uplink is accepted only when the mode argument is "packet-up".
-        if (result.TryGetValue("uplinkHTTPMethod", out var webSocketMethod) && webSocketMethod is string webSocketText &&
-            string.Equals(webSocketText, "GET", StringComparison.Ordinal) &&
+        if (result.TryGetValue("uplinkHTTPMethod", out var uplinkMethod) && uplinkMethod is string uplinkText &&
+            string.Equals(uplinkText, "GET", StringComparison.Ordinal) &&
             mode != "packet-up") return false;
         return true;
     }
