@@ -29,8 +29,7 @@ public static class TunnelConfigBuilder
                 groupEndpoints ??= Enumerable.Repeat<IPAddress?>(endpoint, node.AutoSelection.Candidates.Count).ToArray();
                 // At least one candidate must have an address, or nothing would be left to pin.
                 if (groupEndpoints.Count != node.AutoSelection.Candidates.Count || groupEndpoints.All(a => a is null)) throw new ClientFault("TUNNEL_PLAN_INVALID", "Не удалось подготовить кандидатов.");
-                var xrayRoot = root;
-                var array = xrayRoot["outbounds"]!.AsArray();
+                var array = root["outbounds"]!.AsArray();
                 // Walk backwards so that removing a candidate does not shift the indices of
                 // candidates not yet visited. Outbound i must keep matching groupEndpoints[i] and
                 // Candidates[i].
@@ -42,7 +41,7 @@ public static class TunnelConfigBuilder
                 }
                 // The fallback candidate was removed for having no address, so the balancer falls
                 // back to the first outbound that remains.
-                if (groupEndpoints[node.AutoSelection.FallbackIndex] is null) xrayRoot["routing"]!["balancers"]![0]!["fallbackTag"] = array[0]!["tag"]!.GetValue<string>();
+                if (groupEndpoints[node.AutoSelection.FallbackIndex] is null) root["routing"]!["balancers"]![0]!["fallbackTag"] = array[0]!["tag"]!.GetValue<string>();
             }
             else
             {
@@ -70,7 +69,7 @@ public static class TunnelConfigBuilder
             if (node.ServerName == "" && !IPAddress.TryParse(node.Host, out _)) root["tls"]!["server_name"] = node.Host;
         }
         var inbounds = new JsonArray();
-        if (tun) inbounds.Add(JsonSerializer.SerializeToNode(new { type = "tun", tag = "seltenia-tun", interface_name = interfaceName, mtu = settings.Mtu, address = new[] { "172.31.253.1/30", "fdfe:6e78:7303::1/126" }, dns_mode = "hijack", dns_servers = new[] { "172.31.253.2", "fdfe:6e78:7303::2" }, auto_route = true, strict_route = true, stack = settings.Stack, route_exclude_address = (groupEndpoints ?? new IPAddress?[] { endpoint }).Where(a => a is not null).Select(a => a).Distinct().Select(a => $"{a}{(a!.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? "/32" : "/128")}").ToArray() }));
+        if (tun) inbounds.Add(JsonSerializer.SerializeToNode(new { type = "tun", tag = "seltenia-tun", interface_name = interfaceName, mtu = settings.Mtu, address = new[] { "172.31.253.1/30", "fdfe:6e78:7303::1/126" }, dns_mode = "hijack", dns_servers = new[] { "172.31.253.2", "fdfe:6e78:7303::2" }, auto_route = true, strict_route = true, stack = settings.Stack, route_exclude_address = (groupEndpoints ?? new IPAddress?[] { endpoint }).Where(a => a is not null).Distinct().Select(a => $"{a}{(a!.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? "/32" : "/128")}").ToArray() }));
         inbounds.Add(JsonSerializer.SerializeToNode(new { type = "mixed", tag = "seltenia-diagnostic", listen = "127.0.0.1", listen_port = diagnosticPort, users = new[] { new { username = "seltenia", password = diagnosticPassword } } }));
         if (systemProxyPort is int localProxyPort) inbounds.Add(JsonSerializer.SerializeToNode(new { type = "mixed", tag = "seltenia-system-proxy", listen = "127.0.0.1", listen_port = localProxyPort }));
         // DNS hijacking comes first, so port-53 traffic is caught before any later rule.

@@ -15,12 +15,11 @@ public static class NodeEndpointResolver
         resolve ??= static (host, ct) => Dns.GetHostAddressesAsync(host, ct);
         if (node.AutoSelection is null) return [(await PublicAsync(node.Host, resolve, token))[0]];
         // Candidates are looked up together; each one pins to its first address, IPv4 first.
-        var group = await Task.WhenAll(node.AutoSelection.Candidates.Select(async candidate =>
+        return (await Task.WhenAll(node.AutoSelection.Candidates.Select(async candidate =>
         {
             try { return (await PublicAsync(candidate.Host, resolve, token))[0]; }
             catch (ClientFault) { return null; }
-        }));
-        return group!;
+        })))!;
     }
 
     /// <summary>
