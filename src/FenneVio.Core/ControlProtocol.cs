@@ -7,7 +7,7 @@ namespace FenneVio.Core;
 
 public static class TunnelConfigBuilder
 {
-    public static TunnelConfigurations Build(Node node, IPAddress endpoint, int bridgePort, string bridgePassword, int diagnosticPort, string diagnosticPassword, bool tun, string interfaceName = "FENNEVIO-v3", int? systemProxyPort = null, NetworkSettings? networkSettings = null, IReadOnlyList<IPAddress?>? groupEndpoints = null)
+    public static TunnelConfigurations Build(Node node, IPAddress endpoint, int bridgePort, string bridgePassword, int diagnosticPort, string diagnosticPassword, bool tun, string interfaceName = TunnelProtocol.InterfaceName, int? systemProxyPort = null, NetworkSettings? networkSettings = null, IReadOnlyList<IPAddress?>? groupEndpoints = null)
     {
         NetworkSettings settings;
         // An ArgumentException from the settings check is reported as a fixed client fault code.
@@ -15,7 +15,7 @@ public static class TunnelConfigBuilder
         catch (ArgumentException) { throw new ClientFault("NETWORK_SETTINGS_INVALID", "Проверьте сетевые настройки."); }
         // Ports must be distinct and in 1024–65535. Interface names must keep the prefix, stay
         // within 64 characters and use only ASCII letters, digits and hyphens.
-        if (bridgePort < 1024 || bridgePort > 65535 || diagnosticPort < 1024 || diagnosticPort > 65535 || bridgePort == diagnosticPort || bridgePassword.Length < 24 || diagnosticPassword.Length < 24 || !interfaceName.StartsWith("FENNEVIO-v3", StringComparison.Ordinal) || interfaceName.Length > 64 || interfaceName.Any(c => !char.IsAsciiLetterOrDigit(c) && c != '-')) throw new ClientFault("TUNNEL_PLAN_INVALID", "Некорректный внутренний сетевой план.");
+        if (bridgePort < 1024 || bridgePort > 65535 || diagnosticPort < 1024 || diagnosticPort > 65535 || bridgePort == diagnosticPort || bridgePassword.Length < 24 || diagnosticPassword.Length < 24 || !interfaceName.StartsWith(TunnelProtocol.InterfaceName, StringComparison.Ordinal) || interfaceName.Length > 64 || interfaceName.Any(c => !char.IsAsciiLetterOrDigit(c) && c != '-')) throw new ClientFault("TUNNEL_PLAN_INVALID", "Некорректный внутренний сетевой план.");
         if (systemProxyPort is { } proxyPort && (proxyPort < 1024 || proxyPort > 65535 || proxyPort == bridgePort || proxyPort == diagnosticPort)) throw new ClientFault("TUNNEL_PLAN_INVALID", "Некорректный порт системного прокси.");
         using var outbound = CoreConfigCompiler.CompileStatic(node, false);
         var root = JsonNode.Parse(outbound.Content.Span)!.AsObject();
@@ -29,8 +29,7 @@ public static class TunnelConfigBuilder
                 groupEndpoints ??= Enumerable.Repeat<IPAddress?>(endpoint, node.AutoSelection.Candidates.Count).ToArray();
                 // At least one candidate must have an address, or nothing would be left to pin.
                 if (groupEndpoints.Count != node.AutoSelection.Candidates.Count || groupEndpoints.All(a => a is null)) throw new ClientFault("TUNNEL_PLAN_INVALID", "Не удалось подготовить кандидатов.");
-                var xrayRoot = root;
-                var array = xrayRoot["outbounds"]!.AsArray();
+                var array = root["outbounds"]!.AsArray();
                 // Walk backwards so that removing a candidate does not shift the indices of
                 // candidates not yet visited. Outbound i must keep matching groupEndpoints[i] and
                 // Candidates[i].
@@ -42,7 +41,7 @@ public static class TunnelConfigBuilder
                 }
                 // The fallback candidate was removed for having no address, so the balancer falls
                 // back to the first outbound that remains.
-                if (groupEndpoints[node.AutoSelection.FallbackIndex] is null) xrayRoot["routing"]!["balancers"]![0]!["fallbackTag"] = array[0]!["tag"]!.GetValue<string>();
+                if (groupEndpoints[node.AutoSelection.FallbackIndex] is null) root["routing"]!["balancers"]![0]!["fallbackTag"] = array[0]!["tag"]!.GetValue<string>();
             }
             else
             {
@@ -70,7 +69,7 @@ public static class TunnelConfigBuilder
             if (node.ServerName == "" && !IPAddress.TryParse(node.Host, out _)) root["tls"]!["server_name"] = node.Host;
         }
         var inbounds = new JsonArray();
-        if (tun) inbounds.Add(JsonSerializer.SerializeToNode(new { type = "tun", tag = "seltenia-tun", interface_name = interfaceName, mtu = settings.Mtu, address = new[] { "172.31.253.1/30", "fdfe:6e78:7303::1/126" }, dns_mode = "hijack", dns_servers = new[] { "172.31.253.2", "fdfe:6e78:7303::2" }, auto_route = true, strict_route = true, stack = settings.Stack, route_exclude_address = (groupEndpoints ?? new IPAddress?[] { endpoint }).Where(a => a is not null).Select(a => a).Distinct().Select(a => $"{a}{(a!.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? "/32" : "/128")}").ToArray() }));
+        if (tun) inbounds.Add(JsonSerializer.SerializeToNode(new { type = "tun", tag = "seltenia-tun", interface_name = interfaceName, mtu = settings.Mtu, address = new[] { "172.31.253.1/30", "fdfe:6e78:7303::1/126" }, dns_mode = "hijack", dns_servers = new[] { "172.31.253.2", "fdfe:6e78:7303::2" }, auto_route = true, strict_route = true, stack = settings.Stack, route_exclude_address = (groupEndpoints ?? new IPAddress?[] { endpoint }).Where(a => a is not null).Distinct().Select(a => $"{a}{(a!.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? "/32" : "/128")}").ToArray() }));
         inbounds.Add(JsonSerializer.SerializeToNode(new { type = "mixed", tag = "seltenia-diagnostic", listen = "127.0.0.1", listen_port = diagnosticPort, users = new[] { new { username = "seltenia", password = diagnosticPassword } } }));
         if (systemProxyPort is int localProxyPort) inbounds.Add(JsonSerializer.SerializeToNode(new { type = "mixed", tag = "seltenia-system-proxy", listen = "127.0.0.1", listen_port = localProxyPort }));
         // DNS hijacking comes first, so port-53 traffic is caught before any later rule.
@@ -134,5 +133,5 @@ public static class TunnelConfigBuilder
 /// <summary>
 /// ToString is redacted so connection URIs and lease IDs stay out of logs.
 /// </summary>
-public sealed class TunnelRequest { public int ProtocolVersion { get; set; } = 7; public string RequestId { get; set; } = Guid.NewGuid().ToString("N"); public string Operation { get; set; } = "status"; public string? ConnectionUri { get; set; } public string? LeaseId { get; set; } public bool UseTun { get; set; } = true; public string? StopReason { get; set; } public bool EnableSystemProxy { get; set; } public NetworkSettings? NetworkSettings { get; set; } public override string ToString() => "Tunnel request [redacted]"; }
-public sealed class TunnelReply { public bool Ok { get; set; } public int ProtocolVersion { get; set; } = 7; public string RequestId { get; set; } = ""; public string BrokerVersion { get; set; } = ""; public string? Code { get; set; } public TunnelView? Status { get; set; } }
+public sealed class TunnelRequest { public int ProtocolVersion { get; set; } = TunnelProtocol.Version; public string RequestId { get; set; } = Guid.NewGuid().ToString("N"); public string Operation { get; set; } = "status"; public string? ConnectionUri { get; set; } public string? LeaseId { get; set; } public bool UseTun { get; set; } = true; public string? StopReason { get; set; } public bool EnableSystemProxy { get; set; } public NetworkSettings? NetworkSettings { get; set; } public override string ToString() => "Tunnel request [redacted]"; }
+public sealed class TunnelReply { public bool Ok { get; set; } public int ProtocolVersion { get; set; } = TunnelProtocol.Version; public string RequestId { get; set; } = ""; public string BrokerVersion { get; set; } = ""; public string? Code { get; set; } public TunnelView? Status { get; set; } }

@@ -205,8 +205,8 @@ public sealed partial class SubscriptionManager
     public static string ConnectionFingerprint(string uri)
     {
         // Single() throws unless the URI parses to exactly one node.
-        var bytes = SubscriptionParser.Parse(Encoding.UTF8.GetBytes(uri)).Nodes.Single();
-        using var compiled = CoreConfigCompiler.CompileStatic(bytes, false);
+        var node = SubscriptionParser.Parse(Encoding.UTF8.GetBytes(uri)).Nodes.Single();
+        using var compiled = CoreConfigCompiler.CompileStatic(node, false);
         using var document = JsonDocument.Parse(compiled.Content);
         using var buffer = new MemoryStream();
         // The buffer holds canonical config built from the connection URI. The finally block
@@ -423,7 +423,7 @@ public sealed partial class SubscriptionManager
         }
     }
     private static bool ReusesOrigin(string link, ref Uri? origin, ref HashSet<string> privateSecrets, string secret) => !privateSecrets.Contains(secret) && origin is not null && Uri.TryCreate(link, UriKind.Absolute, out var parsed) && parsed.Scheme == "https" && parsed.IdnHost.Equals(origin.IdnHost, StringComparison.OrdinalIgnoreCase) && parsed.Port == origin.Port;
-    private static CatalogView View(VaultDocument doc) => new("0.6.54", false, "disconnected", "Сетевой модуль следующего этапа ещё не установлен. Подключение недоступно.", [.. doc.Sources.Select(s => s.View())], "LEGACY", "none", null, "NOT_REQUIRED", null, null, null, "NOT_REQUESTED", null, false, null);
+    private static CatalogView View(VaultDocument doc) => new(Protocol.AppVersion, false, "disconnected", "Сетевой модуль следующего этапа ещё не установлен. Подключение недоступно.", [.. doc.Sources.Select(s => s.View())], "LEGACY", "none", null, "NOT_REQUIRED", null, null, null, "NOT_REQUESTED", null, false, null);
     internal static string CandidateFormat(Source source)
     {
         // An unresolved or unknown format falls back to the requested one. Anything other than
