@@ -9,7 +9,7 @@ namespace FenneVio.Broker;
 
 public sealed class WindowsTunnelRuntime : ITunnelRuntime
 {
-    private readonly string cw;
+    private readonly string installDirectory;
     private EngineProcess? singBox;
     private EngineProcess? xray;
     private NetworkSnapshot? before;
@@ -32,7 +32,7 @@ public sealed class WindowsTunnelRuntime : ITunnelRuntime
     private string compatibilityState = "NOT_REQUESTED";
     private string effectiveTunStack = "none";
 
-    public WindowsTunnelRuntime(string directory) { cw=directory; CleanupCode="NOT_REQUIRED"; }
+    public WindowsTunnelRuntime(string directory) { installDirectory=directory; CleanupCode="NOT_REQUIRED"; }
     public TunnelLifecycleView Lifecycle
     {
         get
@@ -86,7 +86,7 @@ public sealed class WindowsTunnelRuntime : ITunnelRuntime
         compatibilityState=compatibility.Status;
         effectiveTunStack=compatibility.Stack;
         if(useTun)settings=settings with{Stack=compatibility.Stack};
-        EngineAssets.RequireProtectedInstallation(cw);TunnelNode.Validate(node,false);
+        EngineAssets.RequireProtectedInstallation(installDirectory);TunnelNode.Validate(node,false);
         IPAddress[] addressList=await NodeEndpointResolver.ResolveAsync(node,token);
         // Nulls and duplicates are dropped. The first remaining address is the endpoint the config
         // is built on, and an empty list throws here.
@@ -95,16 +95,16 @@ public sealed class WindowsTunnelRuntime : ITunnelRuntime
         verifiedEndpoints=addresses;
         before=await NetworkGuard.CaptureAsync(token);
         if(useTun)NetworkGuard.Preflight(before,[.. addresses,IPAddress.Parse("1.1.1.1")]);
-        // Port 0 lets the OS pick a free loopback port. The loops keep p, u and o distinct, and o
+        // Port 0 lets the OS pick a free loopback port. The loops keep the three ports distinct, and proxyPort
         // stays null without the system proxy. Both secrets are 32 random bytes, giving 64 hex
         // characters.
-        int p=FreePort(),u=FreePort();while(p==u)u=FreePort();int? o=null;if(enableSystemProxy)do o=FreePort();while(o==p||o==u);string secret=Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),probe=Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+        int bridgePort=FreePort(),probePort=FreePort();while(bridgePort==probePort)probePort=FreePort();int? proxyPort=null;if(enableSystemProxy)do proxyPort=FreePort();while(proxyPort==bridgePort||proxyPort==probePort);string secret=Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),probe=Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         // 8 random bytes give a 16-character hex suffix, so each start gets its own adapter name.
         interfaceName="FENNEVIO-v3-"+Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
         // Auto-selection nodes get the full resolved list, not just the primary endpoint.
-        using var configuration=TunnelConfigBuilder.Build(node,primaryEndpoint,p,secret,u,probe,useTun,interfaceName,o,settings,node.AutoSelection is null?null:addressList);
+        using var configuration=TunnelConfigBuilder.Build(node,primaryEndpoint,bridgePort,secret,probePort,probe,useTun,interfaceName,proxyPort,settings,node.AutoSelection is null?null:addressList);
         if(configuration.Xray is not null){
-            xray=new EngineProcess();xrayStop="RUNNING";await StartEngineAsync(xray,EngineAssets.Verify(cw,"xray"),configuration.Xray,"xray",token);
+            xray=new EngineProcess();xrayStop="RUNNING";await StartEngineAsync(xray,EngineAssets.Verify(installDirectory,"xray"),configuration.Xray,"xray",token);
         }
         singBox=new EngineProcess();singStop="RUNNING";
         if(useTun){
@@ -113,7 +113,7 @@ public sealed class WindowsTunnelRuntime : ITunnelRuntime
             var preSingBoxNetwork=await NetworkGuard.CaptureAsync(token);
             NetworkGuard.Preflight(preSingBoxNetwork,[.. addresses,IPAddress.Parse("1.1.1.1")]);
         }
-        string singBoxPath=EngineAssets.Verify(cw,"singbox");
+        string singBoxPath=EngineAssets.Verify(installDirectory,"singbox");
         if(useTun){
             // The lease is taken before sing-box starts, so a start that fails midway still leaves
             // ownership recorded and StopAsync waits for the adapter to be released.
@@ -133,20 +133,20 @@ public sealed class WindowsTunnelRuntime : ITunnelRuntime
         }
         // The adapter must also list this DNS server address before any probe runs.
         if(useTun&&(adapter is null||!adapter.Dns.Contains("172.31.253.2")))throw Fault("TUN_DNS_NOT_READY");
-        using var direct=ConnectionProbe.AuthenticatedLoopbackHandler(u,probe);
+        using var direct=ConnectionProbe.AuthenticatedLoopbackHandler(probePort,probe);
         using(var probeClient=new HttpClient(direct)){probeClient.Timeout=TimeSpan.FromSeconds(12);
         // The first probe goes through the authenticated loopback inbound. The target it picks is
         // reused for the later checks.
         Uri target=await ConnectionProbe.CheckAnyAsync(probeClient,false,token);
         if(!useTun){
-            using var proxy=new HttpClientHandler{UseProxy=true,Proxy=new WebProxy("http://127.0.0.1:"+o),AllowAutoRedirect=false};
+            using var proxy=new HttpClientHandler{UseProxy=true,Proxy=new WebProxy("http://127.0.0.1:"+proxyPort),AllowAutoRedirect=false};
             using var proxyClient=new HttpClient(proxy){Timeout=TimeSpan.FromSeconds(12)};
             await ConnectionProbe.CheckTargetAsync(proxyClient,target,false,token);
             verifiedEndpoint=primaryEndpoint;
             // In proxy mode no routes are checked, so HealthyAsync only needs a live engine and an
             // interface name.
             verifiedProbeAddresses=[];
-            SystemProxyPort=o;
+            SystemProxyPort=proxyPort;
             if(!await HealthyAsync(token))throw Fault("PROXY_LISTENER_NOT_READY");
             return;
         }
@@ -166,7 +166,7 @@ public sealed class WindowsTunnelRuntime : ITunnelRuntime
         verifiedProbeAddresses=targetAddresses;verifiedEndpoint=primaryEndpoint;
         if(!await HealthyAsync(token))throw Fault("TUN_ROUTE_NOT_READY");
         // The proxy port is published only after the tunnel probe and health check pass.
-        SystemProxyPort=o;
+        SystemProxyPort=proxyPort;
         }
     }
     private async Task StartEngineAsync(EngineProcess engine,string executable,CompiledOutbound config,string core,CancellationToken token)
