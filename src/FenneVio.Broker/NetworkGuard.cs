@@ -9,7 +9,7 @@ public static class NetworkGuard {
  public static bool NetworkRelevant(InterfaceState item)=>NetworkMaintenance.Relevant(item);
  public static InterfaceState[] Interfaces()=>NetworkMaintenance.Interfaces();
  public static void Preflight(InterfaceState[] interfaces){
-  if(interfaces.Any(i=>i.Name.StartsWith("FENNEVIO-v3",StringComparison.OrdinalIgnoreCase) && NetworkRelevant(i)))throw Fault("UNEXPECTED_SELTENIA_ADAPTER");
+  if(interfaces.Any(i=>i.Name.StartsWith(TunnelProtocol.InterfaceName,StringComparison.OrdinalIgnoreCase) && NetworkRelevant(i)))throw Fault("UNEXPECTED_SELTENIA_ADAPTER");
   if(interfaces.SelectMany(i=>i.Addresses).Any(a=>a.StartsWith("172.31.253.",StringComparison.Ordinal)||a.StartsWith("fdfe:6e78:7303:",StringComparison.OrdinalIgnoreCase)))throw Fault("TUN_ADDRESS_CONFLICT");
   if(interfaces.SelectMany(i=>i.Prefixes??Array.Empty<string>()).Any(prefix=>PrefixMatch(prefix,IPAddress.Parse("172.31.253.1"))>=0||PrefixMatch(prefix,IPAddress.Parse("fdfe:6e78:7303::1"))>=0))throw Fault("TUN_ADDRESS_CONFLICT");
  }
@@ -55,7 +55,7 @@ public static class NetworkGuard {
  static int PrefixMatch(string prefix,IPAddress address){var parts=prefix.Split('/');if(parts.Length!=2||!IPAddress.TryParse(parts[0],out var network)||network.AddressFamily!=address.AddressFamily||!int.TryParse(parts[1],out var bits))return -1;var raw=address.GetAddressBytes();var mask=network.GetAddressBytes();if(bits<0||bits>raw.Length*8)return -1;for(int i=0;i<bits;i++)if(((raw[i/8]&(1<<(7-i%8)))!=(mask[i/8]&(1<<(7-i%8)))))return -1;return bits;}
  public static bool Clean(NetworkSnapshot before,NetworkSnapshot after){
   // Recovery requires no residue and the complete original route plane. Concurrent foreign VPN routes change the set and fail.
-  if(after.Interfaces.Where(i=>i.Name.StartsWith("FENNEVIO-v3",StringComparison.OrdinalIgnoreCase)).ToArray().Length!=0)return false;
+  if(after.Interfaces.Where(i=>i.Name.StartsWith(TunnelProtocol.InterfaceName,StringComparison.OrdinalIgnoreCase)).ToArray().Length!=0)return false;
   foreach(var original in before.Interfaces){var copy=after.Interfaces.SingleOrDefault(i=>i.Id==original.Id);if(copy is null||!copy.Dns.SequenceEqual(original.Dns))return false;}
   return before.Routes.ToHashSet().SetEquals(after.Routes);
  }

@@ -26,7 +26,7 @@ public static class NetworkMaintenance
         || r.DestinationPrefix.StartsWith("172.31.253.", StringComparison.Ordinal)
         || r.DestinationPrefix.StartsWith("fdfe:6e78:7303:", StringComparison.OrdinalIgnoreCase));
 
-    private static bool Owned(InterfaceState item) => item.Name.StartsWith("FENNEVIO-v3", StringComparison.OrdinalIgnoreCase);
+    private static bool Owned(InterfaceState item) => item.Name.StartsWith(TunnelProtocol.InterfaceName, StringComparison.OrdinalIgnoreCase);
 
     public static InterfaceState[] Interfaces()
     {
@@ -171,7 +171,7 @@ public static class NativeIpBindings
     /// Ids are matched case-insensitively. Owned interfaces whose Id is absent become unbound.
     /// </summary>
     public static InterfaceState[] Apply(InterfaceState[] interfaces, IReadOnlySet<string> boundIds) =>
-        interfaces.Select(item => item.Name.StartsWith("FENNEVIO-v3", StringComparison.OrdinalIgnoreCase)
+        interfaces.Select(item => item.Name.StartsWith(TunnelProtocol.InterfaceName, StringComparison.OrdinalIgnoreCase)
             ? item with { IpBound = boundIds.Contains(item.Id) } : item).ToArray();
 
     private static ClientFault Fault() => new("NETWORK_BINDING_READ_FAILED",

@@ -69,7 +69,7 @@ try
         ContentRootPath=AppContext.BaseDirectory
     });
     builder.Logging.ClearProviders();
-    builder.Services.AddWindowsService(options=>options.ServiceName="FenneVioTunnel");
+    builder.Services.AddWindowsService(options=>options.ServiceName=TunnelProtocol.ServiceName);
     builder.Logging.ClearProviders();
     builder.Services.Configure<HostOptions>(options=>options.ShutdownTimeout=TimeSpan.FromSeconds(40));
     var root=AppContext.BaseDirectory;
