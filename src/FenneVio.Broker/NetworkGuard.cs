@@ -47,7 +47,7 @@ public static class NetworkGuard {
   long metric=candidates.Where(r=>r.Bits==bits).Min(r=>r.Metric);
   return candidates.Where(r=>r.Bits==bits&&r.Metric==metric).ToArray();
  }
- sealed record ActiveRoute(RouteState Route,InterfaceState Interface,AddressFamily Family,int Bits,BigInteger Start,BigInteger End){internal long Metric=>(long)Route.RouteMetric+(long)Route.InterfaceMetric;}
+ sealed record ActiveRoute(RouteState Route,InterfaceState Interface,AddressFamily Family,int Bits,BigInteger Start,BigInteger End){internal long Metric=>(long)Route.RouteMetric+Route.InterfaceMetric;}
  public static void Preflight(NetworkSnapshot snapshot,params IPAddress[] destinations){Preflight(snapshot.Interfaces);if(!RecoveryClear(snapshot))throw Fault("UNEXPECTED_SELTENIA_ADAPTER");if(HasForeignConflict(snapshot,null,destinations))throw Fault("FOREIGN_TUNNEL_ACTIVE");}
  public static Task<NetworkSnapshot> CaptureAsync(CancellationToken token)=>Task.FromResult(NetworkMaintenance.Capture(token));
  public static bool RoutesThrough(NetworkSnapshot snapshot,IPAddress address,InterfaceState expected)

@@ -253,9 +253,8 @@ public sealed class WindowsTunnelRuntime : ITunnelRuntime
         using var releaseTimeout=new CancellationTokenSource(TimeSpan.FromSeconds(18));
         try
         {
-            string release=await OwnedNetworkRelease.WaitAsync(
+            CleanupCode=await OwnedNetworkRelease.WaitAsync(
                 ownNetwork,NetworkGuard.Interfaces,NetworkGuard.CaptureAsync,releaseTimeout.Token);
-            CleanupCode=release;
             RememberReleaseBlock();
             if(CleanupCode=="RELEASED"){ownedNetwork=null;Reset();return;}
             if(CleanupCode=="OWN_ADAPTER_REMAINS")
@@ -267,9 +266,8 @@ public sealed class WindowsTunnelRuntime : ITunnelRuntime
                 {
                     await recovery.TryAsync(()=>Task.Run(()=>RemoveOwnedAdapter(ownNetwork,remaining[0])),releaseTimeout.Token);
                 }
-                release=await OwnedNetworkRelease.WaitAsync(
+                CleanupCode=await OwnedNetworkRelease.WaitAsync(
                     ownNetwork,NetworkGuard.Interfaces,NetworkGuard.CaptureAsync,releaseTimeout.Token);
-                CleanupCode=release;
                 RememberReleaseBlock();
                 if(CleanupCode=="RELEASED"){ownedNetwork=null;Reset();return;}
             }
