@@ -12,7 +12,7 @@ internal static class ZapretProcessDetection
     /// <summary>
     /// Reads detection into <c>FenneVio.Core.PacketFilterPresence</c>:
     ///   Absent  — no known process matched.
-    ///   Running — a known process matched.
+    ///   Present — a known process matched.
     ///   Unknown — detection could not query process state (e.g. insufficient privileges).
     /// </summary>
     internal static PacketFilterPresence Read()
