@@ -18,7 +18,7 @@ internal class Program
                 // own reply or timeout arrives first.
                 using var shutdown = new CancellationTokenSource(TimeSpan.FromSeconds(40));
                 await using var pipe = new NamedPipeClientStream(
-                    ".", "SELTENIA.VPN.Client.v17", PipeDirection.InOut, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous, TokenImpersonationLevel.Impersonation);
+                    ".", Protocol.PipeName, PipeDirection.InOut, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous, TokenImpersonationLevel.Impersonation);
                 await pipe.ConnectAsync(3000, shutdown.Token);
                 var request = new Request { Operation = "shutdown" };
                 await Framing.WriteAsync(pipe, request, shutdown.Token);
@@ -81,7 +81,7 @@ internal class Program
         // The test ID must be a 32-hex-digit GUID because it becomes a suffix of the pipe name,
         // the mutex name and the test directory.
         if (ipcSelfTest && !Guid.TryParseExact(testId, "N", out _)) return 3;
-        var clientPipeName = ipcSelfTest ? "SELTENIA.VPN.Client.v17." + testId : "SELTENIA.VPN.Client.v17";
+        var clientPipeName = ipcSelfTest ? Protocol.PipeName + "." + testId : Protocol.PipeName;
         // The mutex name includes the user SID, the test ID and the Safe prefix. This gives one
         // host per user and profile, and lets self-tests run beside a normal host.
         using var instance = new Mutex(true, @"Local\SELTENIA.VPN.v3.Host." + (Protocol.IsSafeProfile ? "Safe." : "") + currentUser + testId, out var first);
@@ -367,7 +367,7 @@ internal class Program
                             throw new ClientFault("IPC_REQUEST_INVALID", "Некорректный requestId.");
                         requestId = request.RequestId;
                         // 17 matches the v17 in the pipe name.
-                        if (request.ProtocolVersion != 17)
+                        if (request.ProtocolVersion != Protocol.Version)
                             throw new ClientFault("IPC_VERSION_MISMATCH", "Версии приложения и IPC несовместимы.");
                         // This is set before the switch, so a shutdown request stops the host
                         // after the reply even when the operation itself throws.

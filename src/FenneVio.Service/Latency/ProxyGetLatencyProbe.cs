@@ -306,7 +306,7 @@ public sealed class ProxyGetLatencyProbe : IServerProxyLatencyProbe, IServerProx
             diagnosticPort,
             diagnosticPassword,
             false,
-            "FENNEVIO-v3",
+            TunnelProtocol.InterfaceName,
             networkSettings: new() { IpMode = "dual" });
 
     public async Task<int?> MeasureAsync(
@@ -370,7 +370,7 @@ public sealed class ProxyGetLatencyProbe : IServerProxyLatencyProbe, IServerProx
         using var plan = dnsAddresses is not null
             ? TunnelConfigBuilder.Build(
                 node, endpoint, bridgePort, bridgePassword,
-                diagnosticPort, diagnosticPassword, false, "FENNEVIO-v3",
+                diagnosticPort, diagnosticPassword, false, TunnelProtocol.InterfaceName,
                 networkSettings: new() { IpMode = "dual" },
                 groupEndpoints: dnsAddresses)
             : BuildPlan(node, endpoint, bridgePort, bridgePassword,

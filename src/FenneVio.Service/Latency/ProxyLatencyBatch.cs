@@ -106,7 +106,7 @@ internal sealed class ProxyLatencyBatch : IServerLatencyPreparedBatch, IAsyncDis
                             var password = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
                             var ss22 = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
                             var planned = TunnelConfigBuilder.Build(node, group?.First(a => a is not null) ?? address,
-                                ports.Bridge, ss22, ports.Diagnostic, password, false, "FENNEVIO-v3",
+                                ports.Bridge, ss22, ports.Diagnostic, password, false, TunnelProtocol.InterfaceName,
                                 null, new NetworkSettings { IpMode = "dual" }, group);
                             own.Add(new Entry(target.NodeId, address, ports, password, planned));
                         }
