@@ -269,22 +269,22 @@ internal class Program
             await tunnelGate.WaitAsync(token);
             try
             {
-                var t = await ReadTunnelAsync(token);
+                var view = await ReadTunnelAsync(token);
                 return await manager.StatusAsync(token) with
                 {
-                    CanConnect = t.Available && t.Code != "CLEANUP_INCOMPLETE" && t.State != "disconnecting",
-                    ConnectionState = t.State,
-                    ConnectionMessage = TunnelClient.Message(t.Code),
-                    ConnectionCode = t.Code,
+                    CanConnect = view.Available && view.Code != "CLEANUP_INCOMPLETE" && view.State != "disconnecting",
+                    ConnectionState = view.State,
+                    ConnectionMessage = TunnelClient.Message(view.Code),
+                    ConnectionCode = view.Code,
                     ConnectionMode = connectionMode,
-                    FailureCode = t.FailureCode,
-                    CleanupCode = t.CleanupCode,
-                    BrokerVersion = t.BrokerVersion,
-                    Lifecycle = t.Lifecycle,
+                    FailureCode = view.FailureCode,
+                    CleanupCode = view.CleanupCode,
+                    BrokerVersion = view.BrokerVersion,
+                    Lifecycle = view.Lifecycle,
                     ProxyConfigurationState = proxy.ConfigurationState,
-                    ConnectedSeconds = t.ConnectedSeconds,
+                    ConnectedSeconds = view.ConnectedSeconds,
                     ConnectionParametersPending = sessionParametersPending,
-                    ActiveConnection = activeConnection?.ForState(t.State, t.LeaseId is not null && binding is not null),
+                    ActiveConnection = activeConnection?.ForState(view.State, view.LeaseId is not null && binding is not null),
                 };
             }
             finally { tunnelGate.Release(); }
@@ -313,7 +313,7 @@ internal class Program
         }, stop.Token);
         // Calling StatusAsync every 10 seconds runs the session checks, proxy activation and lease
         // cleanup in ReadTunnelAsync even when no client is asking.
-        var latencyPoller = Task.Run(async () =>
+        var statusPoller = Task.Run(async () =>
         {
             using var periodic = new PeriodicTimer(TimeSpan.FromSeconds(10));
             try
@@ -523,7 +523,7 @@ internal class Program
             // during cleanup.
             stop.Cancel();
             await timer;
-            await latencyPoller;
+            await statusPoller;
             await watcher;
             if (!noTunnel)
             {

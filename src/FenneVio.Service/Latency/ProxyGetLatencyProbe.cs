@@ -399,15 +399,15 @@ public sealed class ProxyGetLatencyProbe : IServerProxyLatencyProbe, IServerProx
                 }
             }
 
-            var warmed = 0;
+            var connections = 0;
             using var http = new HttpClient(Handler(diagnosticPort, diagnosticPassword,
-                () => Interlocked.Increment(ref warmed)))
+                () => Interlocked.Increment(ref connections)))
             {
                 // Timeouts come from the per-target deadlines in GetAsync instead.
                 Timeout = Timeout.InfiniteTimeSpan
             };
             return await GetAsync(http, token, proxyMode,
-                () => Volatile.Read(ref warmed));
+                () => Volatile.Read(ref connections));
         }
         finally
         {

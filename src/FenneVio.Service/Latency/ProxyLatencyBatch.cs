@@ -104,9 +104,9 @@ internal sealed class ProxyLatencyBatch : IServerLatencyPreparedBatch, IAsyncDis
                             // Each entry gets fresh 32-byte random keys, written as 64 hex
                             // characters.
                             var password = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
-                            var ss22 = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+                            var bridgePassword = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
                             var planned = TunnelConfigBuilder.Build(node, group?.First(a => a is not null) ?? address,
-                                ports.Bridge, ss22, ports.Diagnostic, password, false, TunnelProtocol.InterfaceName,
+                                ports.Bridge, bridgePassword, ports.Diagnostic, password, false, TunnelProtocol.InterfaceName,
                                 null, new NetworkSettings { IpMode = "dual" }, group);
                             own.Add(new Entry(target.NodeId, address, ports, password, planned));
                         }
