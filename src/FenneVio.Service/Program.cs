@@ -328,7 +328,6 @@ internal class Program
             catch (OperationCanceledException) { }
         }, stop.Token);
         Console.WriteLine("SELTENIA IPC host 0.6.54 ready; tunnel capability requires protected Windows service.");
-        int exitCode;
         try
         {
             try
@@ -452,8 +451,7 @@ internal class Program
                                     // This calls manager.StatusAsync rather than the local
                                     // StatusAsync because the gate is still held here. Going
                                     // through StatusAsync would deadlock.
-                                    var sourceBeforeIpc = await manager.StatusAsync(exchange.Token);
-                                    response.Catalog = sourceBeforeIpc with {
+                                    response.Catalog = await manager.StatusAsync(exchange.Token) with {
                                         CanConnect = current.Available, ConnectionState = current.State,
                                         ConnectionMessage = TunnelClient.Message(current.Code), ConnectionCode = current.Code,
                                         ConnectionMode = connectionMode, FailureCode = current.FailureCode, CleanupCode = current.CleanupCode,
@@ -536,7 +534,6 @@ internal class Program
             parentApp?.Dispose();
         }
         // The exit code is 0 even when cleanup failed.
-        exitCode = 0;
-        return exitCode;
+        return 0;
     }
 }

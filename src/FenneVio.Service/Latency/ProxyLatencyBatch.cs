@@ -72,9 +72,8 @@ internal sealed class ProxyLatencyBatch : IServerLatencyPreparedBatch, IAsyncDis
                     if (node.AutoSelection is not null)
                     {
                         TunnelNode.Validate(node);
-                        var resolved = await NodeEndpointResolver.ResolveAsync(node, ct,
+                        group = await NodeEndpointResolver.ResolveAsync(node, ct,
                             (host, c) => ResolveOnceAsync(host, batch, resolve, token, c));
-                        group = resolved;
                         // An auto-selected node gets a single entry keyed by IPAddress.Any, and
                         // the resolved group goes to the builder.
                         addresses = [IPAddress.Any];
