@@ -18,7 +18,7 @@ internal class Program
                 // own reply or timeout arrives first.
                 using var shutdown = new CancellationTokenSource(TimeSpan.FromSeconds(40));
                 await using var pipe = new NamedPipeClientStream(
-                    ".", "SELTENIA.VPN.Client.v17", PipeDirection.InOut, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous, TokenImpersonationLevel.Impersonation);
+                    ".", Protocol.PipeName, PipeDirection.InOut, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous, TokenImpersonationLevel.Impersonation);
                 await pipe.ConnectAsync(3000, shutdown.Token);
                 var request = new Request { Operation = "shutdown" };
                 await Framing.WriteAsync(pipe, request, shutdown.Token);
@@ -81,7 +81,7 @@ internal class Program
         // The test ID must be a 32-hex-digit GUID because it becomes a suffix of the pipe name,
         // the mutex name and the test directory.
         if (ipcSelfTest && !Guid.TryParseExact(testId, "N", out _)) return 3;
-        var clientPipeName = ipcSelfTest ? "SELTENIA.VPN.Client.v17." + testId : "SELTENIA.VPN.Client.v17";
+        var clientPipeName = ipcSelfTest ? Protocol.PipeName + "." + testId : Protocol.PipeName;
         // The mutex name includes the user SID, the test ID and the Safe prefix. This gives one
         // host per user and profile, and lets self-tests run beside a normal host.
         using var instance = new Mutex(true, @"Local\SELTENIA.VPN.v3.Host." + (Protocol.IsSafeProfile ? "Safe." : "") + currentUser + testId, out var first);
@@ -269,22 +269,22 @@ internal class Program
             await tunnelGate.WaitAsync(token);
             try
             {
-                var t = await ReadTunnelAsync(token);
+                var view = await ReadTunnelAsync(token);
                 return await manager.StatusAsync(token) with
                 {
-                    CanConnect = t.Available && t.Code != "CLEANUP_INCOMPLETE" && t.State != "disconnecting",
-                    ConnectionState = t.State,
-                    ConnectionMessage = TunnelClient.Message(t.Code),
-                    ConnectionCode = t.Code,
+                    CanConnect = view.Available && view.Code != "CLEANUP_INCOMPLETE" && view.State != "disconnecting",
+                    ConnectionState = view.State,
+                    ConnectionMessage = TunnelClient.Message(view.Code),
+                    ConnectionCode = view.Code,
                     ConnectionMode = connectionMode,
-                    FailureCode = t.FailureCode,
-                    CleanupCode = t.CleanupCode,
-                    BrokerVersion = t.BrokerVersion,
-                    Lifecycle = t.Lifecycle,
+                    FailureCode = view.FailureCode,
+                    CleanupCode = view.CleanupCode,
+                    BrokerVersion = view.BrokerVersion,
+                    Lifecycle = view.Lifecycle,
                     ProxyConfigurationState = proxy.ConfigurationState,
-                    ConnectedSeconds = t.ConnectedSeconds,
+                    ConnectedSeconds = view.ConnectedSeconds,
                     ConnectionParametersPending = sessionParametersPending,
-                    ActiveConnection = activeConnection?.ForState(t.State, t.LeaseId is not null && binding is not null),
+                    ActiveConnection = activeConnection?.ForState(view.State, view.LeaseId is not null && binding is not null),
                 };
             }
             finally { tunnelGate.Release(); }
@@ -313,7 +313,7 @@ internal class Program
         }, stop.Token);
         // Calling StatusAsync every 10 seconds runs the session checks, proxy activation and lease
         // cleanup in ReadTunnelAsync even when no client is asking.
-        var latencyPoller = Task.Run(async () =>
+        var statusPoller = Task.Run(async () =>
         {
             using var periodic = new PeriodicTimer(TimeSpan.FromSeconds(10));
             try
@@ -328,7 +328,6 @@ internal class Program
             catch (OperationCanceledException) { }
         }, stop.Token);
         Console.WriteLine("SELTENIA IPC host 0.6.54 ready; tunnel capability requires protected Windows service.");
-        int exitCode;
         try
         {
             try
@@ -367,7 +366,7 @@ internal class Program
                             throw new ClientFault("IPC_REQUEST_INVALID", "Некорректный requestId.");
                         requestId = request.RequestId;
                         // 17 matches the v17 in the pipe name.
-                        if (request.ProtocolVersion != 17)
+                        if (request.ProtocolVersion != Protocol.Version)
                             throw new ClientFault("IPC_VERSION_MISMATCH", "Версии приложения и IPC несовместимы.");
                         // This is set before the switch, so a shutdown request stops the host
                         // after the reply even when the operation itself throws.
@@ -452,8 +451,7 @@ internal class Program
                                     // This calls manager.StatusAsync rather than the local
                                     // StatusAsync because the gate is still held here. Going
                                     // through StatusAsync would deadlock.
-                                    var sourceBeforeIpc = await manager.StatusAsync(exchange.Token);
-                                    response.Catalog = sourceBeforeIpc with {
+                                    response.Catalog = await manager.StatusAsync(exchange.Token) with {
                                         CanConnect = current.Available, ConnectionState = current.State,
                                         ConnectionMessage = TunnelClient.Message(current.Code), ConnectionCode = current.Code,
                                         ConnectionMode = connectionMode, FailureCode = current.FailureCode, CleanupCode = current.CleanupCode,
@@ -523,7 +521,7 @@ internal class Program
             // during cleanup.
             stop.Cancel();
             await timer;
-            await latencyPoller;
+            await statusPoller;
             await watcher;
             if (!noTunnel)
             {
@@ -536,7 +534,6 @@ internal class Program
             parentApp?.Dispose();
         }
         // The exit code is 0 even when cleanup failed.
-        exitCode = 0;
-        return exitCode;
+        return 0;
     }
 }

@@ -72,9 +72,8 @@ internal sealed class ProxyLatencyBatch : IServerLatencyPreparedBatch, IAsyncDis
                     if (node.AutoSelection is not null)
                     {
                         TunnelNode.Validate(node);
-                        var resolved = await NodeEndpointResolver.ResolveAsync(node, ct,
+                        group = await NodeEndpointResolver.ResolveAsync(node, ct,
                             (host, c) => ResolveOnceAsync(host, batch, resolve, token, c));
-                        group = resolved;
                         // An auto-selected node gets a single entry keyed by IPAddress.Any, and
                         // the resolved group goes to the builder.
                         addresses = [IPAddress.Any];
@@ -104,9 +103,9 @@ internal sealed class ProxyLatencyBatch : IServerLatencyPreparedBatch, IAsyncDis
                             // Each entry gets fresh 32-byte random keys, written as 64 hex
                             // characters.
                             var password = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
-                            var ss22 = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+                            var bridgePassword = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
                             var planned = TunnelConfigBuilder.Build(node, group?.First(a => a is not null) ?? address,
-                                ports.Bridge, ss22, ports.Diagnostic, password, false, "FENNEVIO-v3",
+                                ports.Bridge, bridgePassword, ports.Diagnostic, password, false, TunnelProtocol.InterfaceName,
                                 null, new NetworkSettings { IpMode = "dual" }, group);
                             own.Add(new Entry(target.NodeId, address, ports, password, planned));
                         }
