@@ -238,7 +238,7 @@ public partial class App : Application
                     routing => routing.VerifySyntheticVariantsUi())
             })
             {
-                var routingWindow = new RoutingProfilesWindow(new CatalogView("0.6.54", false, "disconnected", "", [value]), value, new NetworkSettings(), synthetic: true);
+                var routingWindow = new RoutingProfilesWindow(new CatalogView(Protocol.AppVersion, false, "disconnected", "", [value]), value, new NetworkSettings(), synthetic: true);
                 check(routingWindow);
                 routingWindow.Close();
             }

@@ -431,7 +431,7 @@ internal sealed class DesktopLifecycle : IDisposable
             request,
             token,
             host.Id,
-            testId is null ? null : "SELTENIA.VPN.Client.v17." + testId);
+            testId is null ? null : Protocol.PipeName + "." + testId);
     }
 
     internal async Task<Reply> TestRequestAsync(string operation)

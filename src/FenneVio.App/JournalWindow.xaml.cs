@@ -222,7 +222,7 @@ internal static class MaintenanceThemePreview {
         Layout(window.ContentRoot, new Size(1080, 740));
         var background = Bitmap(window.ContentRoot, 1080, 740, dpi);
         var dialog = new SelteniaDialog(
-            "Подготовить SELTENIA для работы VPN? Windows попросит разрешение на установку, обновление или запуск сетевой службы SELTENIA.\n\nПодписки сохранятся. Другие VPN не изменяются. После подготовки выберите сервер и нажмите «Подключиться».",
+            DesktopLifecycle.ServicePreparationMessage,
             "Подготовка FENNEVIO",
             MessageBoxButton.YesNo,
             MessageBoxImage.Question);

@@ -218,7 +218,7 @@ public partial class MainWindow : Window
             var lifecycle = ((App)Application.Current).Desktop ?? throw new InvalidOperationException("DESKTOP_LIFECYCLE_UNAVAILABLE");
             // Exact string comparison: any other reported version, or none at all, leads to a
             // reinstall first.
-            if (catalog?.BrokerVersion != "0.6.54")
+            if (catalog?.BrokerVersion != Protocol.AppVersion)
                 await lifecycle.EnsureServiceAsync(this);
         }
         catch (Exception ex)

@@ -88,7 +88,7 @@ public partial class MainWindow : Window
             Nodes = new[] { active }
         };
         var correct = new CatalogView(
-            "0.6.54", true, "connected", "Тест",
+            Protocol.AppVersion, true, "connected", "Тест",
             new[] { first, second }, "CONNECTED", "none", null,
             "NOT_REQUIRED", null, null, null, "NOT_REQUESTED", null, false, null);
         var exact = ActiveConnectionView.Capture(correct, first.Id, active.Id);

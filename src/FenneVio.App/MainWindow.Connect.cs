@@ -162,7 +162,7 @@ public partial class MainWindow : Window
                 // The service is updated when the reported broker version differs from the one
                 // this build expects, including when no catalog has arrived yet. The connect
                 // command is sent only after that update succeeds.
-                if (catalog?.BrokerVersion != "0.6.54")
+                if (catalog?.BrokerVersion != Protocol.AppVersion)
                 {
                     ServiceMaintenanceInProgress = true;
                     journal?.Add(JournalKind.MaintenanceStarted, JournalAction.None, null, "none");

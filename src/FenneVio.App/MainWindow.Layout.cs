@@ -455,13 +455,13 @@ public partial class MainWindow : Window
         designPreview = true;
         if (state == "settling")
         {
-            Apply(new CatalogView("0.6.54", false, "disconnecting", "Завершаем сеанс.", [], "STOPPING", "tun", null, "SETTLING", null, null), null);
+            Apply(new CatalogView(Protocol.AppVersion, false, "disconnecting", "Завершаем сеанс.", [], "STOPPING", "tun", null, "SETTLING", null, null), null);
             UpdateButtons();
             return;
         }
         if (state == "upgrade")
         {
-            Apply(new CatalogView("0.6.54", false, "unavailable", "Обновление не запускает VPN и сохраняет подписку.", [], "SYSTEM_SERVICE_UPGRADE_REQUIRED", "none", null, "NOT_REQUIRED", null, null), null);
+            Apply(new CatalogView(Protocol.AppVersion, false, "unavailable", "Обновление не запускает VPN и сохраняет подписку.", [], "SYSTEM_SERVICE_UPGRADE_REQUIRED", "none", null, "NOT_REQUIRED", null, null), null);
             UpdateButtons();
             return;
         }
@@ -469,13 +469,13 @@ public partial class MainWindow : Window
         {
             // Only "stopped-current-service" yields the STOPPED code. Only "stopped-old-service"
             // reports the older installed version, "0.6.18" against "0.6.54".
-            Apply(new CatalogView("0.6.54", false, "unavailable", "Синтетический пример состояния службы.", [], state == "stopped-current-service" ? "SYSTEM_SERVICE_STOPPED" : "SYSTEM_SERVICE_UNAVAILABLE", "none", null, "NOT_REQUIRED", null, state == "stopped-old-service" ? "0.6.18" : "0.6.54", null), null);
+            Apply(new CatalogView(Protocol.AppVersion, false, "unavailable", "Синтетический пример состояния службы.", [], state == "stopped-current-service" ? "SYSTEM_SERVICE_STOPPED" : "SYSTEM_SERVICE_UNAVAILABLE", "none", null, "NOT_REQUIRED", null, state == "stopped-old-service" ? "0.6.18" : Protocol.AppVersion, null), null);
             UpdateButtons();
             return;
         }
         if (state == "cleanup")
         {
-            Apply(new CatalogView("0.6.54", false, "faulted", "Не подтверждена очистка сети. Повторное подключение заблокировано.", [], "CLEANUP_INCOMPLETE", "none", "DISCONNECTED", "OWN_ADAPTER_REMAINS"), null);
+            Apply(new CatalogView(Protocol.AppVersion, false, "faulted", "Не подтверждена очистка сети. Повторное подключение заблокировано.", [], "CLEANUP_INCOMPLETE", "none", "DISCONNECTED", "OWN_ADAPTER_REMAINS"), null);
             UpdateButtons();
             StatusText.Text = "Синтетический пример очистки · никаких изменений сети";
             return;
@@ -483,7 +483,7 @@ public partial class MainWindow : Window
         var node = new NodeView("preview", "Пример локации • 320 МБ / 50 ГБ", "vless", "XHTTP · REALITY", [new IssueView("XHTTP_CORE_PENDING", "query.type", "Требуется проверка ядра.")]);
         if (state == "connected-full")
         {
-            Apply(new CatalogView("0.6.54", true, "connected", "Синтетический сеанс; сеть не запускалась.", [new SourceView("preview", "FENNEVIO", "vpn", "ready", null, null, null, null, true, false, false, null, false, 1, [node], RoutingMode: "all_vpn")],
+            Apply(new CatalogView(Protocol.AppVersion, true, "connected", "Синтетический сеанс; сеть не запускалась.", [new SourceView("preview", "FENNEVIO", "vpn", "ready", null, null, null, null, true, false, false, null, false, 1, [node], RoutingMode: "all_vpn")],
                 "CONNECTED", "tun", null, "NOT_REQUIRED", null, null, null, "NOT_REQUESTED", 3661), null);
             UpdateButtons();
             return;
@@ -502,7 +502,7 @@ public partial class MainWindow : Window
             // Inserting at index 2 gives 7 entries, 6 nodes plus 1 unrecognised entry, which is
             // the "6 + 1" shown in the status text.
             nodes.Insert(2, new NodeView("preview-blocked", "Нераспознанная запись подписки", "unsupported", "Не VPN-узел до классификации · сохранена защищённо", [new IssueView("PROTOCOL_UNSUPPORTED", "protocol", "Может быть служебной ссылкой. Не открывается автоматически.")]));
-            Apply(new CatalogView("0.6.54", false, "unavailable", "Проверка импорта: VPN и изменение сети отключены.", [new SourceView("preview", "VPN · режим совместимости", "vpn", "ready", null, null, null, null, true, false, true, "Нераспознанных записей: 1. Это может быть служебная ссылка; автоматически не открывается. Остальные узлы проходят обычную проверку.", true, 1, nodes,
+            Apply(new CatalogView(Protocol.AppVersion, false, "unavailable", "Проверка импорта: VPN и изменение сети отключены.", [new SourceView("preview", "VPN · режим совместимости", "vpn", "ready", null, null, null, null, true, false, true, "Нераспознанных записей: 1. Это может быть служебная ссылка; автоматически не открывается. Остальные узлы проходят обычную проверку.", true, 1, nodes,
                 RoutingMode: "personal", Usage: new SubscriptionUsageView(1_073_741_824, 2_147_483_648, 53_687_091_200, 1_798_761_600, DateTimeOffset.Parse("2026-10-10T12:00:00+03:00")),
                 HasWebsiteLink: true)],
                 "IMPORT_ONLY", "none", null, "NOT_REQUIRED"), null);
@@ -510,7 +510,7 @@ public partial class MainWindow : Window
             return;
         }
         // "ready" carries no notice; every other state gets BlockedNotice for that state.
-        Apply(new CatalogView("0.6.54", false, "disconnected", "Сетевой модуль ещё не установлен.", [new SourceView("preview", "БС · пример интерфейса", "whitelist", state,
+        Apply(new CatalogView(Protocol.AppVersion, false, "disconnected", "Сетевой модуль ещё не установлен.", [new SourceView("preview", "БС · пример интерфейса", "whitelist", state,
             DateTimeOffset.Parse("2026-10-05T12:00:00+03:00"), null, null, null, true, false, false, state == "ready" ? null : BlockedNotice(state), false, 1, [node], RoutingMode: "personal")], "LEGACY", "none", null, "NOT_REQUIRED"), null);
         StatusText.Text = "Визуальный пример · это не рабочая подписка";
     }

@@ -406,7 +406,7 @@ public partial class MainWindow : Window
                 "Updates"));
             // Keeps only the part before the first '-'; for example "0.6.54-rc1" would become
             // "0.6.54".
-            string current = "0.6.54".Split('-')[0];
+            string current = Protocol.AppVersion.Split('-')[0];
             UpdateRelease? release = await updateClient.CheckAsync(
                 current,
                 lifetime.Token);
