@@ -13,10 +13,10 @@ namespace FenneVio.App;
 public partial class MainWindow
 {
     /// <summary>
-    /// A selection change while a latency run is active only cancels that run. It never starts a
-    /// second run. The next selection change after the run ends starts a new one.
+    /// A call while a latency run is active only cancels that run. It never starts a second run.
+    /// The next call after the run ends starts a new one.
     /// </summary>
-    async void SourceList_SelectionChanged(object sender, SelectionChangedEventArgs? e)
+    async void ToggleLatencyRun(object sender, SelectionChangedEventArgs? e)
     {
         if (latencyCancellation != null)
         {

@@ -155,7 +155,7 @@ public partial class MainWindow : Window
 
     // One button both starts and stops: the latency run (latency-start/status/cancel by run id)
     // cancels an active run instead of starting a second one.
-    private void Latency_Click(object sender, RoutedEventArgs e) => SourceList_SelectionChanged(sender, null);
+    private void Latency_Click(object sender, RoutedEventArgs e) => ToggleLatencyRun(sender, null);
 
     internal void VerifyLatencyUi()
     {
