@@ -154,14 +154,14 @@ public partial class MainWindow : Window
         get
         {
             var status = closingUi ? "Завершение работы…" : ConnectionText.Text;
-            var busyState = catalog?.ConnectionState is "connected" or "connecting";
+            var active = catalog?.ConnectionState is "connected" or "connecting";
             var maintenanceAllowed = !ServiceMaintenanceInProgress && !closingUi;
             // A toggle needs an enabled Connect button, no maintenance, no shutdown, no incomplete
             // cleanup and no pending service action.
-            var action = maintenanceAllowed && ConnectButton.IsEnabled && catalog?.ConnectionCode != "CLEANUP_INCOMPLETE" && ServiceReadiness.Action(catalog!) == ServiceAction.None;
+            var canToggle = maintenanceAllowed && ConnectButton.IsEnabled && catalog?.ConnectionCode != "CLEANUP_INCOMPLETE" && ServiceReadiness.Action(catalog!) == ServiceAction.None;
             // While connected or connecting the tray offers disconnect. During disconnecting it
             // shows progress.
-            return new(status, busyState ? "Отключить VPN" : catalog?.ConnectionState == "disconnecting" ? "Отключение…" : "Подключить VPN", action, maintenanceAllowed);
+            return new(status, active ? "Отключить VPN" : catalog?.ConnectionState == "disconnecting" ? "Отключение…" : "Подключить VPN", canToggle, maintenanceAllowed);
         }
     }
     internal async Task ToggleFromTrayAsync()
@@ -229,24 +229,24 @@ public partial class MainWindow : Window
             MessageBoxButton.OK, MessageBoxImage.Warning);return;
         }
         finally { busy = false; UpdateButtons(); }
-        var r = await SendAsync(new Request { Operation = "disconnect" }, false);
-        if (r is null)
+        var reply = await SendAsync(new Request { Operation = "disconnect" }, false);
+        if (reply is null)
         {
             SelteniaDialog.Show(this,"Ответ SELTENIA не получен. Пока завершение соединения не подтверждено, подключиться заново нельзя. Откройте «Помощь» → «Технические подробности и восстановление».", "Завершение соединения",
             MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        var diag = r.Catalog is null ? null : SafeDiagnosticReport.Create(r.Catalog);
+        var diag = reply.Catalog is null ? null : SafeDiagnosticReport.Create(reply.Catalog);
         // The service is still finishing the disconnect. Only the status text changes, with no
         // dialog.
-        if (r.Ok && r.Catalog?.ConnectionState == "disconnecting")
+        if (reply.Ok && reply.Catalog?.ConnectionState == "disconnecting")
         {
             StatusText.Text = "Отключение завершается автоматически…";
             return;
         }
         // Counts as freed only when the reply is Ok, the state is disconnected and the cleanup
         // code is no longer CLEANUP_INCOMPLETE.
-        var cleared = r.Ok && r.Catalog?.ConnectionState == "disconnected" && r.Catalog.ConnectionCode != "CLEANUP_INCOMPLETE";
+        var cleared = reply.Ok && reply.Catalog?.ConnectionState == "disconnected" && reply.Catalog.ConnectionCode != "CLEANUP_INCOMPLETE";
         StatusText.Text = cleared ? "Сеть освобождена. Новое подключение не запускалось." : "Освобождение сети не подтверждено. Подключение остаётся заблокированным.";
         var detail = diag is null ? "Сохраните обезличенный отчёт для диагностики." :
             "Код: " + diag.ConnectionCode + "\nПроверка завершения: " + diag.CleanupCode;

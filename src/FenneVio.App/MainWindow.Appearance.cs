@@ -322,7 +322,7 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog(this) != true)
             return;
 
-        string? createdName = null;
+        string? createdPath = null;
         try
         {
             AppearanceStore.RequireOrdinaryPath(dialog.FileName);
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
             var fileName = "background-" + Guid.NewGuid().ToString("N") + ".png";
             var target = Path.Combine(AppearanceStore.Folder, fileName);
             // Set before the file exists so the catch block can delete a partly written copy.
-            createdName = target;
+            createdPath = target;
             AppearanceStore.RequireOrdinaryPath(target);
             Directory.CreateDirectory(AppearanceStore.Folder);
             // Checked again once the folder exists, because the first check ran before it was
@@ -363,8 +363,8 @@ public partial class MainWindow : Window
         {
             // Remove the new file only while settings don't reference it. If Save succeeded and a
             // later step threw, the file is now the active background and must stay.
-            if (createdName is not null && Path.GetFileName(createdName) != appearance.Background)
-                DeleteOwnedPhoto(Path.GetFileName(createdName));
+            if (createdPath is not null && Path.GetFileName(createdPath) != appearance.Background)
+                DeleteOwnedPhoto(Path.GetFileName(createdPath));
             StatusText.Text = "Не удалось загрузить фон. Выберите локальный PNG или JPEG до 32 МБ.";
         }
     }
@@ -432,10 +432,10 @@ public partial class MainWindow : Window
         var source = BitmapSource.Create(2, 2, 96, 96, PixelFormats.Bgra32, null, pixels, 8);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(source));
-        using var jpeg = new MemoryStream();
-        encoder.Save(jpeg);
-        jpeg.Position = 0;
-        var image = DecodePhoto(jpeg);
+        using var png = new MemoryStream();
+        encoder.Save(png);
+        png.Position = 0;
+        var image = DecodePhoto(png);
         if (!image.IsFrozen || image.PixelWidth != 2 || image.PixelHeight != 2)
             throw new InvalidOperationException("TEST_BACKGROUND_DECODE_REQUIRED");
         var rejected = false;

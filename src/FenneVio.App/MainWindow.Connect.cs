@@ -125,12 +125,12 @@ public partial class MainWindow : Window
         var selectedGroup = (SourceList.SelectedItem as SourceRow)?.Source;
         // A group whose routing mode is all_vpn replaces the user's settings with their all-VPN
         // form before validation.
-        var request = selectedGroup?.RoutingMode == "all_vpn" ? networkSettings.AllVpn() : networkSettings;
+        var settings = selectedGroup?.RoutingMode == "all_vpn" ? networkSettings.AllVpn() : networkSettings;
         // Validate before showing consent or sending the connect command: the helper remains
         // disconnected, so a malformed local value cannot create a tunnel or remote request.
         try
         {
-            request.Checked(useTun);
+            settings.Checked(useTun);
         }
         catch (ArgumentException exception)
         {
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
             }
             finally { ServiceMaintenanceInProgress = false; busy = false; UpdateButtons(); }
             _ = await SendAsync(new() { Operation = "connect", SourceId = sourceId, NodeId = nodeId,
-                EnableSystemProxy = enableSystemProxy, UseTun = useTun, NetworkSettings = request });
+                EnableSystemProxy = enableSystemProxy, UseTun = useTun, NetworkSettings = settings });
         }
         catch (Exception ex)
         {

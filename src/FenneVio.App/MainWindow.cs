@@ -170,16 +170,16 @@ public partial class MainWindow : Window
             throw new InvalidOperationException("TEST_KEEPALIVE_DEFAULT_REQUIRED");
         // Each probe below swaps the settings temporarily and checks how the controls respond; the
         // original values are restored afterwards.
-        NetworkSettings proxyTest = networkSettings;
-        networkSettings = proxyTest with { PingTestMethod = "tcp" };
+        NetworkSettings original = networkSettings;
+        networkSettings = original with { PingTestMethod = "tcp" };
         SyncPingChoices();
         if (PingProxyPanel.Visibility != Visibility.Collapsed)
             throw new InvalidOperationException("TEST_TCP_HIDES_PROXY_VARIANTS");
-        networkSettings = proxyTest with { PingProxyMode = "fresh" };
+        networkSettings = original with { PingProxyMode = "fresh" };
         SyncPingChoices();
         if (!PingProxyDescription.Text.Contains("TLS"))
             throw new InvalidOperationException("TEST_FRESH_DESCRIPTION_REQUIRED");
-        networkSettings = proxyTest;
+        networkSettings = original;
         SyncPingChoices();
         if (!LatencyButton.IsEnabled || LatencyButton.MinHeight < 44)
             throw new InvalidOperationException("TEST_LATENCY_ACTION_REQUIRED");
