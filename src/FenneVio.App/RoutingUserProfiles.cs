@@ -11,24 +11,24 @@ internal sealed record RoutingUserProfile(string Name, NetworkSettings Settings)
 internal static class RoutingUserProfiles
 {
     private static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FENNEVIO", "Preferences");
-    private static string FileName => Path.Combine(Folder, "routing-profiles.json");
+    private static string FilePath => Path.Combine(Folder, "routing-profiles.json");
     /// <summary>
     /// Walks from the folder up to the root. A reparse point anywhere on that chain, or on the file
     /// itself, aborts both load and save.
     /// </summary>
-    private static void Ordinary()
+    private static void RequireOrdinaryPath()
     {
         for (var directory = new DirectoryInfo(Folder); directory is not null; directory = directory.Parent)
             if (directory.Exists && (directory.Attributes & FileAttributes.ReparsePoint) != 0) throw new IOException("PROFILE_PATH_UNTRUSTED");
-        if (File.Exists(FileName) && (File.GetAttributes(FileName) & FileAttributes.ReparsePoint) != 0) throw new IOException("PROFILE_PATH_UNTRUSTED");
+        if (File.Exists(FilePath) && (File.GetAttributes(FilePath) & FileAttributes.ReparsePoint) != 0) throw new IOException("PROFILE_PATH_UNTRUSTED");
     }
     internal static RoutingUserProfile[] Load()
     {
-        Ordinary();
-        if (!File.Exists(FileName)) return Array.Empty<RoutingUserProfile>();
+        RequireOrdinaryPath();
+        if (!File.Exists(FilePath)) return Array.Empty<RoutingUserProfile>();
         // Files over 1 MiB are rejected before any bytes are read.
-        if (new FileInfo(FileName).Length > 1024 * 1024) throw new IOException("PROFILE_LIMIT");
-        var values = JsonSerializer.Deserialize<RoutingUserProfile[]>(File.ReadAllBytes(FileName), Protocol.Json) ?? throw new IOException("PROFILE_INVALID");
+        if (new FileInfo(FilePath).Length > 1024 * 1024) throw new IOException("PROFILE_LIMIT");
+        var values = JsonSerializer.Deserialize<RoutingUserProfile[]>(File.ReadAllBytes(FilePath), Protocol.Json) ?? throw new IOException("PROFILE_INVALID");
         // These are the same name rules Save enforces. A file holding more than 16 entries or any
         // provider routing is rejected as a whole.
         if (values.Length > 16 || values.Any(p => p.Name.Length is 0 or > 80 || p.Name.Any(char.IsControl) || p.Name.Contains("://", StringComparison.Ordinal) || p.Settings.ProviderRouting is not null)) throw new IOException("PROFILE_INVALID");
@@ -45,11 +45,11 @@ internal static class RoutingUserProfiles
         if (values.Length > 16) throw new IOException("PROFILE_LIMIT");
         Directory.CreateDirectory(Folder);
         // Checked again after CreateDirectory, so newly created folders are covered too.
-        Ordinary();
+        RequireOrdinaryPath();
         var temp = Path.Combine(Folder, "routing-" + Guid.NewGuid().ToString("N") + ".tmp");
         // The temp file sits in the same folder and is flushed to disk before it replaces the
         // target. If the move fails, finally removes the temp file.
-        try { using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { JsonSerializer.Serialize(stream, values, Protocol.Json); stream.Flush(true); } File.Move(temp, FileName, true); }
+        try { using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { JsonSerializer.Serialize(stream, values, Protocol.Json); stream.Flush(true); } File.Move(temp, FilePath, true); }
         finally
         {
             if (File.Exists(temp)) File.Delete(temp);
