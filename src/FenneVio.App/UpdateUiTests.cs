@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using FenneVio.Updates;
-using Wpf = System.Windows.Controls.Button;
 
 namespace FenneVio.App;
 
@@ -37,10 +36,10 @@ internal static class UpdateUiTests
             if (notice.Install.Content?.ToString() != "Обновить" || notice.Later.Content?.ToString() != "Позже" || !notice.Later.IsCancel || notice.Install.IsDefault)
                 throw new InvalidOperationException("TEST_UPDATES_OPT_IN_ACTIONS_REQUIRED");
             // Raising Click directly runs the button handlers without showing the window.
-            notice.Later.RaiseEvent(new RoutedEventArgs(Wpf.ClickEvent));
+            notice.Later.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             if (notice.Accepted) throw new InvalidOperationException("TEST_UPDATES_LATER_MUST_NOT_INSTALL");
             var accepted = new UpdateAvailableWindow(release);
-            accepted.Install.RaiseEvent(new RoutedEventArgs(Wpf.ClickEvent));
+            accepted.Install.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             if (!accepted.Accepted) throw new InvalidOperationException("TEST_UPDATES_EXPLICIT_ACCEPT_REQUIRED");
         }
         finally
