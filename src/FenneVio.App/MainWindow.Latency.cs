@@ -186,30 +186,30 @@ public partial class MainWindow
                 "Добавление серверов · FENNEVIO", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        var p = preview?.Preview;
+        var previewed = preview?.Preview;
         // With no reply or no preview, nothing is shown and nothing is saved.
-        if (p == null) return;
-        var blockedSub = SubscriptionStatus.IsBlocked(p.State);
-        var message = $"{p.Title}\n{KindText(p.Kind)} · {StateText(p.State)}\n\n";
-        if (blockedSub) message += $"{BlockedNotice(p.State)}\nРанее сохранённые узлы и ссылка обновления останутся в хранилище.\n{p.Announcement}";
+        if (previewed == null) return;
+        var blockedSub = SubscriptionStatus.IsBlocked(previewed.State);
+        var message = $"{previewed.Title}\n{KindText(previewed.Kind)} · {StateText(previewed.State)}\n\n";
+        if (blockedSub) message += $"{BlockedNotice(previewed.State)}\nРанее сохранённые узлы и ссылка обновления останутся в хранилище.\n{previewed.Announcement}";
         else
         {
-            if (!string.IsNullOrWhiteSpace(p.Announcement))
-                message += p.Announcement + "\n\n";
+            if (!string.IsNullOrWhiteSpace(previewed.Announcement))
+                message += previewed.Announcement + "\n\n";
             // Counts only connection nodes with no blocking issues. For example, 10 nodes, 3 of
             // them blocked, gives 7.
-            var connectableNodes = p.Nodes.Count(n =>
+            var connectableNodes = previewed.Nodes.Count(n =>
                 CompatibilityStatus.IsConnection(n) && !CompatibilityStatus.HasBlockingIssues(n));
             message += $"Доступно серверов: {connectableNodes}.\n";
             if (request.Operation is "local-append-preview" or "local-remove-node-preview")
-                message += $"Добавлено: {p.Diff.Added}. Изменено: {p.Diff.Changed}. Удалено: {p.Diff.Removed}.\n";
-            if (p.Diff.Unsupported > 0)
+                message += $"Добавлено: {previewed.Diff.Added}. Изменено: {previewed.Diff.Changed}. Удалено: {previewed.Diff.Removed}.\n";
+            if (previewed.Diff.Unsupported > 0)
                 message += "Часть записей недоступна для подключения. Остальные серверы можно использовать. Подробности останутся в отчёте.\n";
         }
         message += "\n\nСохранить эту версию?";
         // Inserts the profile text before the closing question, so the question stays at the end
         // of this part.
-        if (p.Routing is { } route)
+        if (previewed.Routing is { } route)
             message = message.Replace(
                 "\n\nСохранить эту версию?",
                 $"\n\nПрофиль сайтов: {route.Name}" +
@@ -217,7 +217,7 @@ public partial class MainWindow
                     ? "\nДля новой подписки он будет выбран автоматически. Некоторые сайты могут открываться без VPN или блокироваться по его правилам. Изменить выбор можно в «Настройках»."
                     : "\nНе удалось подготовить профиль. В «Настройках» выберите другой профиль или «Весь трафик через VPN».") +
                 "\n\nСохранить эту версию?");
-        if (p.RoutingError is { } routeError)
+        if (previewed.RoutingError is { } routeError)
             message += routeError == "ROUTING_PROFILE_CONFLICT"
                 ? "\nВ подписке несколько профилей маршрутизации. После сохранения выберите основной в профилях. Прежний выбор сохранён."
                 : $"\nНовый профиль не применён: {routeError}. Предыдущая версия сохранена, если она была.";
@@ -230,7 +230,7 @@ public partial class MainWindow
         {
             // The commit refers only to the preview id. Nothing is saved unless the user answers
             // Yes.
-            var commit = await SendAsync(new Request { Operation = "commit", PreviewId = p.Id });
+            var commit = await SendAsync(new Request { Operation = "commit", PreviewId = previewed.Id });
             if (commit is { Ok: false })
                 SelteniaDialog.Show(this, ImportFeedback.Message(commit.Code), "Сохранение серверов · FENNEVIO",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
