@@ -57,10 +57,10 @@ public sealed class ServerNameText : TextBlock
         AutomationProperties.SetName(this, label);
         // Text elements keep flag pairs, ZWJ sequences and keycaps together, so one image replaces
         // the whole sequence and not its separate code points.
-        TextElementEnumerator value = StringInfo.GetTextElementEnumerator(label);
-        while (value.MoveNext())
+        TextElementEnumerator elements = StringInfo.GetTextElementEnumerator(label);
+        while (elements.MoveNext())
         {
-            string element = value.GetTextElement();
+            string element = elements.GetTextElement();
             // The first candidate key present in the index wins. With no match, the element stays
             // plain text.
             string? asset = EmojiName.Keys(element).FirstOrDefault(assets.Contains);
