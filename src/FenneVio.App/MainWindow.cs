@@ -155,7 +155,7 @@ public partial class MainWindow : Window
 
     // One button both starts and stops: the latency run (latency-start/status/cancel by run id)
     // cancels an active run instead of starting a second one.
-    private void Latency_Click(object sender, RoutedEventArgs e) => SourceList_SelectionChanged(sender, null);
+    private void Latency_Click(object sender, RoutedEventArgs e) => ToggleLatencyRun(sender, null);
 
     internal void VerifyLatencyUi()
     {
@@ -170,16 +170,16 @@ public partial class MainWindow : Window
             throw new InvalidOperationException("TEST_KEEPALIVE_DEFAULT_REQUIRED");
         // Each probe below swaps the settings temporarily and checks how the controls respond; the
         // original values are restored afterwards.
-        NetworkSettings proxyTest = networkSettings;
-        networkSettings = proxyTest with { PingTestMethod = "tcp" };
+        NetworkSettings original = networkSettings;
+        networkSettings = original with { PingTestMethod = "tcp" };
         SyncPingChoices();
         if (PingProxyPanel.Visibility != Visibility.Collapsed)
             throw new InvalidOperationException("TEST_TCP_HIDES_PROXY_VARIANTS");
-        networkSettings = proxyTest with { PingProxyMode = "fresh" };
+        networkSettings = original with { PingProxyMode = "fresh" };
         SyncPingChoices();
         if (!PingProxyDescription.Text.Contains("TLS"))
             throw new InvalidOperationException("TEST_FRESH_DESCRIPTION_REQUIRED");
-        networkSettings = proxyTest;
+        networkSettings = original;
         SyncPingChoices();
         if (!LatencyButton.IsEnabled || LatencyButton.MinHeight < 44)
             throw new InvalidOperationException("TEST_LATENCY_ACTION_REQUIRED");
@@ -406,7 +406,7 @@ public partial class MainWindow : Window
                 "Updates"));
             // Keeps only the part before the first '-'; for example "0.6.54-rc1" would become
             // "0.6.54".
-            string current = "0.6.54".Split('-')[0];
+            string current = Protocol.AppVersion.Split('-')[0];
             UpdateRelease? release = await updateClient.CheckAsync(
                 current,
                 lifetime.Token);
