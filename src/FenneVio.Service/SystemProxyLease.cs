@@ -88,7 +88,7 @@ internal class WindowsProxySettings
     {
         var values = new IntPtr[Options.Length];
         if (!Exchange(values, query: true)) throw new ClientFault("PROXY_READ_FAILED", "Не удалось прочитать настройки прокси.");
-        try { return new((int)(long)values[0], Text(values[1]), Text(values[2]), Text(values[3])); }
+        try { return new((int)values[0], Text(values[1]), Text(values[2]), Text(values[3])); }
         finally { foreach (var value in values.Skip(1)) if (value != IntPtr.Zero) Native.GlobalFree(value); }
 
         static string? Text(IntPtr value) => Marshal.PtrToStringUni(value) is { Length: > 0 } text ? text : null;
