@@ -20,11 +20,14 @@ public static class NetworkMaintenance
     /// destination contains ':' and to V4Index otherwise.
     /// </summary>
     public static bool Clear(NetworkSnapshot snapshot) => !snapshot.Interfaces.Any(i => Owned(i) && Relevant(i))
-        && !snapshot.Routes.Any(r => r.NextHop is "172.31.253.2" or "fdfe:6e78:7303::2"
-        || snapshot.Interfaces.Any(i => Owned(i) && r.InterfaceIndex > 0 &&
+        && !snapshot.Routes.Any(r => TunnelRoute(r, snapshot.Interfaces.Where(Owned)));
+
+    /// <summary>The route rule of Clear, over the given owned interfaces; OwnedNetworkLease.ReleaseCode uses it too.</summary>
+    internal static bool TunnelRoute(RouteState r, IEnumerable<InterfaceState> owned) => r.NextHop is "172.31.253.2" or "fdfe:6e78:7303::2"
+        || owned.Any(i => r.InterfaceIndex > 0 &&
             ((r.DestinationPrefix.Contains(':') ? i.V6Index : i.V4Index) == r.InterfaceIndex))
         || r.DestinationPrefix.StartsWith("172.31.253.", StringComparison.Ordinal)
-        || r.DestinationPrefix.StartsWith("fdfe:6e78:7303:", StringComparison.OrdinalIgnoreCase));
+        || r.DestinationPrefix.StartsWith("fdfe:6e78:7303:", StringComparison.OrdinalIgnoreCase);
 
     private static bool Owned(InterfaceState item) => item.Name.StartsWith(TunnelProtocol.InterfaceName, StringComparison.OrdinalIgnoreCase);
 

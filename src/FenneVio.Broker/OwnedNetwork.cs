@@ -48,11 +48,7 @@ public sealed class OwnedNetworkLease(string interfaceName)
             AdapterPublication=adapters.Length==0?"ABSENT":adapters.Any(i=>i.IpBound)?"IP_INTERFACE_PRESENT":"UNBOUND_PLACEHOLDER";
             if(adapters.Any(NetworkMaintenance.Relevant))return "OWN_ADAPTER_REMAINS";
             InterfaceState[] owned=[.. seen,.. adapters];
-            return snapshot.Routes.Any(r=>r.NextHop is "172.31.253.2" or "fdfe:6e78:7303::2"
-                ||r.DestinationPrefix.StartsWith("172.31.253.",StringComparison.Ordinal)
-                ||r.DestinationPrefix.StartsWith("fdfe:6e78:7303:",StringComparison.OrdinalIgnoreCase)
-                ||owned.Any(i=>r.InterfaceIndex>0&&(r.DestinationPrefix.Contains(':')?i.V6Index:i.V4Index)==r.InterfaceIndex))
-                ?"OWN_ROUTES_REMAIN":"RELEASED";
+            return snapshot.Routes.Any(r=>NetworkMaintenance.TunnelRoute(r,owned))?"OWN_ROUTES_REMAIN":"RELEASED";
         }
     }
 }
