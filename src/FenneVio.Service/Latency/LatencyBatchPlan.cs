@@ -65,12 +65,10 @@ internal sealed class LatencyBatchPlan : IDisposable
             ["log"] = new JsonObject { ["disabled"] = true }, ["inbounds"] = inbounds, ["outbounds"] = outbounds,
             ["route"] = new JsonObject { ["auto_detect_interface"] = true, ["rules"] = rules },
         };
-        var singVersion = entries.Count > 0 ? entries[0].SingBox.Version : "";
-        var xrayVersion = entries.FirstOrDefault(e => e.Xray is not null)?.Xray!.Version ?? "";
         return new LatencyBatchPlan
         {
-            SingBox = new CompiledOutbound("sing-box", singVersion, JsonSerializer.SerializeToUtf8Bytes(singBox)),
-            Xray = [.. shards.Select(s => new CompiledOutbound("xray", xrayVersion, JsonSerializer.SerializeToUtf8Bytes(s)))],
+            SingBox = new CompiledOutbound("sing-box", CoreConfigCompiler.SingBoxVersion, JsonSerializer.SerializeToUtf8Bytes(singBox)),
+            Xray = [.. shards.Select(s => new CompiledOutbound("xray", CoreConfigCompiler.XrayVersion, JsonSerializer.SerializeToUtf8Bytes(s)))],
             XrayShardByEntry = shardByEntry,
         };
     }
