@@ -297,6 +297,9 @@ internal class Program
         // is allowed.
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Deny));
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(currentUser), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+        // The errors a tick of the refresh loop or the status poller may end with; the loop goes on.
+        static bool Tolerated(Exception error) =>
+            error is ClientFault or IOException or OperationCanceledException or TimeoutException or UnauthorizedAccessException;
         var timer = Task.Run(async () =>
         {
             using var periodic = new PeriodicTimer(TimeSpan.FromMinutes(1));
@@ -306,8 +309,7 @@ internal class Program
                 // profile never refreshes.
                 while (await periodic.WaitForNextTickAsync(stop.Token))
                     try { if (!Protocol.IsSafeProfile) await manager.RefreshDueAsync(stop.Token); }
-                    catch (Exception error) when (
-                        error is ClientFault or IOException or OperationCanceledException or TimeoutException or UnauthorizedAccessException) { }
+                    catch (Exception error) when (Tolerated(error)) { }
             }
             catch (OperationCanceledException) { }
         }, stop.Token);
@@ -321,8 +323,7 @@ internal class Program
                 while (await periodic.WaitForNextTickAsync(stop.Token))
                 {
                     try { await StatusAsync(stop.Token); }
-                    catch (Exception error) when (
-                        error is ClientFault or IOException or OperationCanceledException or TimeoutException or UnauthorizedAccessException) { }
+                    catch (Exception error) when (Tolerated(error)) { }
                 }
             }
             catch (OperationCanceledException) { }
