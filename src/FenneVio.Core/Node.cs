@@ -50,8 +50,10 @@ public sealed class Node
     /// </summary>
     public NodeView View(bool allowHysteriaFingerprintFallback)
     {
-        var stored = ConnectionCompatibility.Issues(this).Select(i => i.Code).ToHashSet(StringComparer.Ordinal);
-        var issues = UnsupportedUri.Length > 0 ? Issues : [.. ConnectionCompatibility.Issues(this, allowHysteriaFingerprintFallback), .. Issues.Where(i => !stored.Contains(i.Code))];
+        var validated = ConnectionCompatibility.Issues(this);
+        var current = allowHysteriaFingerprintFallback ? ConnectionCompatibility.Issues(this, true) : validated;
+        var stored = validated.Select(i => i.Code).ToHashSet(StringComparer.Ordinal);
+        var issues = UnsupportedUri.Length > 0 ? Issues : [.. current, .. Issues.Where(i => !stored.Contains(i.Code))];
         var details = AutoSelection is { } group ? $"Автовыбор · {group.Candidates.Count}"
             : UnsupportedUri.Length > 0 ? "Не поддерживается"
             : string.Join(" · ", new[] { Transport, Security == "none" ? "" : Security }.Where(v => v.Length > 0).Select(v => v.ToUpperInvariant()));
