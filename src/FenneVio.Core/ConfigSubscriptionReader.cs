@@ -669,7 +669,8 @@ internal static class ConfigSubscriptionReader
     /// A server address for the lines written without UriLine, refused as UriLine refuses a host.
     /// </summary>
     private static string Host(JsonElement value, string key, string? fallback = null)
-        => String(value, key, fallback) is var host && (host.Any(char.IsControl) || host.IndexOfAny(['/', '\\', '@', '?', '#', ' ']) >= 0) ? throw Fault("CONFIG_SHAPE") : host;
+        => String(value, key, fallback) is var host && UnsafeHost(host) ? throw Fault("CONFIG_SHAPE") : host;
+    private static bool UnsafeHost(string host) => host.Any(char.IsControl) || host.IndexOfAny(['/', '\\', '@', '?', '#', ' ']) >= 0;
     private static int Port(JsonElement value) => PortField(value, "port");
     private static int PortField(JsonElement value, string fieldName)
     {
@@ -706,7 +707,7 @@ internal static class ConfigSubscriptionReader
         // host is inserted unescaped, so '/', '\', '@', '?', '#' and spaces are refused. Control
         // characters are refused in the credential, host and query values. The name is only
         // percent-escaped.
-        if (credential.Any(char.IsControl) || host.Any(char.IsControl) || host.IndexOfAny(['/', '\\', '@', '?', '#', ' ']) >= 0 || query.Values.Any(v => v.Any(char.IsControl))) throw Fault("CONFIG_SHAPE");
+        if (credential.Any(char.IsControl) || UnsafeHost(host) || query.Values.Any(v => v.Any(char.IsControl))) throw Fault("CONFIG_SHAPE");
         // Only a colon-bearing host that parses as an IP gets brackets. For example, 2001:db8::1
         // becomes [2001:db8::1], and an already bracketed literal is not doubled.
         if (host.Contains(':') && IPAddress.TryParse(host.Trim('[', ']'), out _)) host = $"[{host.Trim('[', ']')}]";
