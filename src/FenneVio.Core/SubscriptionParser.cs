@@ -70,9 +70,9 @@ public static partial class SubscriptionParser
         ReadDisplayComments(text,merged);
         var notice=false;
         if(text.StartsWith('{')||IsRawConfig(text))text=ConfigOrManifest(text,ref notice);
-        else if(!WithoutComments(text).Contains("://",StringComparison.Ordinal))
+        else if(WithoutComments(text) is var uncommented&&!uncommented.Contains("://",StringComparison.Ordinal))
         {
-            text=DecodeBase64(WithoutComments(text)).Trim('\uFEFF',' ','\r','\n','\t');
+            text=DecodeBase64(uncommented).Trim('\uFEFF',' ','\r','\n','\t');
             ReadDisplayComments(text,merged);
             if(text.StartsWith('{')||IsRawConfig(text))text=ConfigOrManifest(text,ref notice);
         }
