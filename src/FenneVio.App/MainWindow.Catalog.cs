@@ -226,7 +226,7 @@ public partial class MainWindow : Window
     /// </summary>
     void UpdateConnectionHint()
     {
-        if (catalog?.ConnectionState != "disconnected" || catalog.ConnectionCode is "CLEANUP_INCOMPLETE" or "SYSTEM_SERVICE_MISSING" or "SYSTEM_SERVICE_UPGRADE_REQUIRED" or "IMPORT_ONLY" or "SOURCE_SESSION_INVALIDATED" || ServiceReadiness.Action(catalog) != ServiceAction.None) return;
+        if (catalog?.ConnectionState != "disconnected" || catalog.ConnectionCode is "CLEANUP_INCOMPLETE" or "IMPORT_ONLY" or "SOURCE_SESSION_INVALIDATED" || ServiceReadiness.Action(catalog) != ServiceAction.None) return;
         if (invalidNetworkSettings) { ConnectionMessage.Text = "Проверьте сохранённые параметры в «Настройках». Ваши правила не сброшены."; return; }
         var source = (SourceList.SelectedItem as SourceRow)?.Source;
         var node = (NodeList.SelectedItem as NodeRow)?.Node;
