@@ -10,8 +10,7 @@ internal sealed class ImportFeedback
 {
     internal ImportFailureView? LastFailure { get; private set; }
 
-    internal static bool IsImport(Request request) => request.Operation is "preview" or "local-create" or "local-append-preview"
-        or "local-remove-node-preview" or "compatibility-preview" or "commit";
+    internal static bool IsImport(Request request) => SafeDiagnosticReport.IsImportOperation(request.Operation);
 
     internal void Observe(Request request, Reply reply)
     {

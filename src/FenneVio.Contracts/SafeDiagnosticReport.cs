@@ -37,9 +37,12 @@ public static class SafeDiagnosticReport
     /// so it is always an allowlisted value.
     /// </summary>
     public static ImportFailureView? SafeImportFailure(ImportFailureView? value) => value is null ? null :
-        new ImportFailureView(value.Time, value.Operation is "preview" or "local-create" or "local-append-preview" or
-            "local-remove-node-preview" or "compatibility-preview" or "commit" ? value.Operation : "unknown",
+        new ImportFailureView(value.Time, IsImportOperation(value.Operation) ? value.Operation : "unknown",
             SafeEventCode(value.Code));
+
+    /// <summary>The operations that import or change servers; the app records their failures.</summary>
+    public static bool IsImportOperation(string? operation) => operation is "preview" or "local-create" or "local-append-preview" or
+            "local-remove-node-preview" or "compatibility-preview" or "commit";
 
     /// <summary>
     /// Fixed IPC and engine codes pass through unchanged. Any other value goes to each classifier
