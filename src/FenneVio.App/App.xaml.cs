@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using System.Windows;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using FenneVio.Contracts;
 using FenneVio.Updates;
@@ -292,12 +291,8 @@ public partial class App : Application
             foreach (var dpi in new[] { 96, 144 }) MaintenanceThemePreview.Save(main, directory, dpi);
             return 0;
         }
-        var size = new Size(1080, 740);
-        main.ContentRoot.Measure(size);
-        main.ContentRoot.Arrange(new Rect(size));
-        main.ContentRoot.UpdateLayout();
-        var bitmap = new RenderTargetBitmap(1080, 740, 96, 96, PixelFormats.Pbgra32);
-        bitmap.Render(main.ContentRoot);
+        MaintenanceThemePreview.Layout(main.ContentRoot, new Size(1080, 740));
+        var bitmap = MaintenanceThemePreview.Bitmap(main.ContentRoot, 1080, 740, 96);
         Directory.CreateDirectory(directory);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));

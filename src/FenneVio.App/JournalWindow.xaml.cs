@@ -318,13 +318,13 @@ internal static class MaintenanceThemePreview {
         }
     }
 
-    private static void Layout(FrameworkElement root, Size size) {
+    internal static void Layout(FrameworkElement root, Size size) {
         root.Measure(size);
         root.Arrange(new Rect(new Point(), size));
         root.UpdateLayout();
     }
 
-    private static RenderTargetBitmap Bitmap(Visual root, int width, int height, int dpi) {
+    internal static RenderTargetBitmap Bitmap(Visual root, int width, int height, int dpi) {
         // Pixel size scales by dpi/96 with integer division. At 144 dpi, 1080 by 740 becomes 1620
         // by 1110.
         var bitmap = new RenderTargetBitmap(width * dpi / 96, height * dpi / 96, dpi, dpi, System.Windows.Media.PixelFormats.Pbgra32);
