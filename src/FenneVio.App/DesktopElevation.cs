@@ -44,8 +44,7 @@ static class DesktopElevation
     {
         // A token without a user SID cannot be matched later, so it is treated as an owner
         // mismatch.
-        var sid = WindowsIdentity.GetCurrent().User?.Value
-            ?? throw new InvalidOperationException("ADMIN_OWNER_MISMATCH");
+        var sid = DesktopInstallation.Owner;
         return Enter(args, DesktopInstallation.Admin, sid, Protocol.IsSafeProfile, Confirm,
             () => LaunchElevated(sid));
     }
